@@ -34,7 +34,7 @@ namespace EDManager
 			this.tsStatusDeviceCount = new System.Windows.Forms.ToolStripStatusLabel();
 			this.helpProvider1 = new System.Windows.Forms.HelpProvider();
 			this.mainPanel = new cytaVel.GradiantPanel(this.components);
-			this.EDDevicePanel = new cytaVel.EDPanel();
+			this.EDDevicePanel = new cytaVel.EDDeviceList();
 			this.menuStripMain = new System.Windows.Forms.MenuStrip();
 			this.menuFile = new System.Windows.Forms.ToolStripMenuItem();
 			this.menuFindDevices = new System.Windows.Forms.ToolStripMenuItem();

@@ -42,7 +42,7 @@ namespace EDManager
 		private ToolStripMenuItem toolStripMenuItem2;
 		private ToolStripMenuItem menuManualAdd;
 		private ToolStripSeparator toolStripSeparator1;
-		private EDPanel EDDevicePanel;
+		private EDDeviceList EDDevicePanel;
 		private ToolStripSeparator toolStripSeparator2;
 		private ToolStripMenuItem menuIconsView;
 		private ToolStripMenuItem menuDetailsView;
@@ -138,8 +138,8 @@ namespace EDManager
 			EDDevicePanel.Refresh();
 			// Handlers are attached before DetectInstalledDevices so its status and list events
 			// reach the status bar.
-			EDDevicePanel.OnStatusMessage += new EDPanel.OnStatusMessageHandler(EDDevicePanel_OnStatusMessage);
-			EDDevicePanel.OnDeviceListChanged+=new EDPanel.OnDeviceListChangedHandler(EDDevicePanel_OnDeviceListChanged);
+			EDDevicePanel.OnStatusMessage += new EDDeviceList.OnStatusMessageHandler(EDDevicePanel_OnStatusMessage);
+			EDDevicePanel.OnDeviceListChanged+=new EDDeviceList.OnDeviceListChangedHandler(EDDevicePanel_OnDeviceListChanged);
 			EDDevicePanel.DetectInstalledDevices();
 
 			// Update
@@ -244,7 +244,7 @@ namespace EDManager
 			menuTilesView.Checked = true;
 			menuIconsView.Checked = false;
 			menuDetailsView.Checked = false;
-			EDDevicePanel.ChangeView(ViewModeType.Tiles);
+			EDDevicePanel.ChangeView(ViewModeType.ViewModeTiles);
 		}
 
 		//Icons view
@@ -253,7 +253,7 @@ namespace EDManager
 			menuTilesView.Checked = false;
 			menuIconsView.Checked = true;
 			menuDetailsView.Checked = false;
-			EDDevicePanel.ChangeView(ViewModeType.Icon);
+			EDDevicePanel.ChangeView(ViewModeType.ViewModeIcon);
 		}
 
 		// Detail View
@@ -262,7 +262,7 @@ namespace EDManager
 			menuTilesView.Checked = false;
 			menuIconsView.Checked = false;
 			menuDetailsView.Checked = true;
-			EDDevicePanel.ChangeView(ViewModeType.Details);
+			EDDevicePanel.ChangeView(ViewModeType.ViewModeDetails);
 		}
 
 

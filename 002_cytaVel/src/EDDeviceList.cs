@@ -2758,6 +2758,61 @@ namespace cytaVel
         }
 
         /// <summary>
+        /// Reads the update information from UpdateUrl, marks each device's firmware update and
+        /// offers a newer program version.
+        /// </summary>
+        public void CheckForUpdate()
+        {
+            this.UpdateInfo = new EDDeviceUtil().GetLastestUpdateInfo();
+            int iNoOfUpdates = 0;
+            foreach (EDDevice dev in this._Devices.Values)
+            {
+                string FirmwareUpdateFile = "";
+                dev.FirmwareUpdateAvailable = (this.UpdateInfo != null) && this.UpdateInfo.IsFirmwareUpdateAvailable(dev, out FirmwareUpdateFile);
+                dev.FirmwareUpdateFile = FirmwareUpdateFile;
+                if (dev.FirmwareUpdateAvailable)
+                    iNoOfUpdates++;
+            }
+            if (this.OnStatusMessage != null)
+                this.OnStatusMessage(this.UpdateInfo == null ? "Update check is off." : iNoOfUpdates.ToString() + " device firmware update(s) available.");
+
+            string SetupUrl;
+            if ((this.UpdateInfo != null) && EDDeviceUtil.IsCheckBoostIOUpdate() && this.UpdateInfo.IsBoostIOUpdateAvailable(out SetupUrl))
+            {
+                if (MessageBox.Show("A newer version of this program is available.\r\nDo you want to download and install it?", "Update", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
+                    return;
+                string SetupFile;
+                if (this.UpdateInfo.GetBoostIOSetupFile(out SetupFile))
+                    System.Diagnostics.Process.Start(SetupFile);
+                else
+                    MessageBox.Show("Error downloading the update.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+
+        public void AddDeviceManually()
+        {
+            EDDevice dev = new cytaVel.AddDeviceManually().AddDeviceForm();
+            if (dev != null)
+                this.AddDeviceManually(dev, true);
+        }
+
+        public void ManualUpgrade()
+        {
+            this.ShowUpgradeWizard();
+        }
+
+        public void SetupDeviceTunnel()
+        {
+            if (this._CurrentDevice == null)
+                return;
+            TunnelSetup_WizardSheet wiz = new TunnelSetup_WizardSheet();
+            wiz.Devices = this.Devices;
+            wiz.DeviceListCtrl = this;
+            wiz.SetMasterDevice(this._CurrentDevice, 0);
+            wiz.ShowDialog();
+        }
+
+        /// <summary>
         /// Every selected row's Tag must be an EDDevice; the cast is not checked.
         /// </summary>
         public void ShowUpgradeWizard()

@@ -1,0 +1,19 @@
+using System;
+using System.Windows.Forms;
+
+namespace EDManager
+{
+	/// <summary>
+	/// The program's start: runs the main window until it closes.
+	/// </summary>
+	public static class Program
+	{
+		[STAThread]
+		public static void Main()
+		{
+			Application.EnableVisualStyles();
+			Application.SetCompatibleTextRenderingDefault(false);
+			Application.Run(new EDManagerMainForm());
+		}
+	}
+}
