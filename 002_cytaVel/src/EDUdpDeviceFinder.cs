@@ -25,6 +25,18 @@ namespace cytaVel
 
         #region Public Constants
         private const string _MulticastIP = "239.255.255.250";
+
+        /// <summary>
+        /// Where the search is sent: the app setting DiscoveryAddress, else the SSDP multicast address.
+        /// </summary>
+        private static IPAddress _DiscoveryAddress
+        {
+            get
+            {
+                string strAddress = System.Configuration.ConfigurationManager.AppSettings["DiscoveryAddress"];
+                return IPAddress.Parse(string.IsNullOrEmpty(strAddress) ? _MulticastIP : strAddress);
+            }
+        }
         #endregion
 
         #region Private Members
@@ -270,7 +282,7 @@ namespace cytaVel
             // the try and the search ends with only a log entry.
             IPAddress HostIP = Dns.GetHostAddresses(Dns.GetHostName())[0];
             IPEndPoint localEP = new IPEndPoint(IPAddress.Any, _LocalPort);
-            IPEndPoint remoteEP = new IPEndPoint(FindSpecificDeviceID ? IPAddress.Parse(_MulticastIP) : IPAddress.Parse(_MulticastIP), 1900);
+            IPEndPoint remoteEP = new IPEndPoint(_DiscoveryAddress, 1900);
 
             try
             {
@@ -292,9 +304,10 @@ namespace cytaVel
                 _MulticastSender.ReceiveTimeout = 1000;
                 // A TTL of 1 keeps the search on the local subnet.
                 _MulticastSender.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
-                // Joins the SSDP group so byebye NOTIFY messages sent to the group reach this
-                // socket as well as direct replies.
-                _MulticastSender.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse(_MulticastIP)));
+                // Joins the SSDP group, when the search goes to a multicast address, so byebye
+                // NOTIFY messages sent to the group reach this socket as well as direct replies.
+                if ((remoteEP.Address.GetAddressBytes()[0] & 0xF0) == 0xE0)
+                    _MulticastSender.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse(_MulticastIP)));
 
                 try
                 {
