@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Windows.Forms;
 using cytaVel;
 using Xunit;
@@ -7,11 +6,6 @@ namespace EDManager.Tests
 {
     public class StartTests
     {
-        private static T GetField<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
         [Fact]
         public void MainFormLoadsWithVersionTitleAndTiledDeviceList()
         {
@@ -21,9 +15,9 @@ namespace EDManager.Tests
                 Application.DoEvents();
 
                 Assert.Contains("(Version:" + EDManagerMainForm.AssemblyVersion + ")", form.Text);
-                EDDeviceList list = GetField<EDDeviceList>(form, "EDDevicePanel");
+                EDDeviceList list = UI.Field<EDDeviceList>(form, "EDDevicePanel");
                 Assert.Same(form, list.ParentForm);
-                Assert.Equal(View.Tile, GetField<ListView>(list, "lvDevices").View);
+                Assert.Equal(View.Tile, UI.Field<ListView>(list, "lvDevices").View);
                 form.Close();
             }
         }

@@ -372,6 +372,8 @@ namespace cytaVel
                         }
                     }
                 }
+                XReader.Close();
+                webResponse.Close();
             }
             catch (Exception err)
             {
@@ -753,6 +755,8 @@ namespace cytaVel
                         }
                     }
                 }
+                XReader.Close();
+                webResponse.Close();
             }
             catch (Exception err)
             {
@@ -871,6 +875,8 @@ namespace cytaVel
                         }
                     }
                 }
+                XReader.Close();
+                webResponse.Close();
             }
             catch (Exception err)
             {

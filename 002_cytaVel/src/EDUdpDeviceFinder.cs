@@ -295,7 +295,14 @@ namespace cytaVel
                 _MulticastSender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 _MulticastSender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ExclusiveAddressUse, 0);//bug22275: Mac OS have to disable Exclusive Address Use, or will cause Bind() fail. 
                 _MulticastSender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
-                _MulticastSender.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
+                try
+                {
+                    _MulticastSender.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
+                }
+                catch (SocketException)
+                {
+                    // Not every platform has a UDP debug option (Mono on Linux has none).
+                }
                 _MulticastSender.EnableBroadcast = true;
 
                 _MulticastSender.Bind(localEP);
