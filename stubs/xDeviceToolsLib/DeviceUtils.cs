@@ -1,14 +1,17 @@
 // Stand-in: replaces DeviceUtils, DeviceRegistryInfo, COMPortUtil, PortUtil and DeviceNotification
 // of the Windows-only xDeviceToolsLib (a wrapper of SetupAPI, the configuration manager, the
-// device registry keys, msports' COM name database and RegisterDeviceNotification).
-// Windows' device manager is not here. Until a device store is added, no device node exists:
-// device info sets are empty, lookups find nothing, changes fail and no notification is raised.
-// GetHwIdFromInfFile does its real work: it parses the INF file.
+// device registry keys, msports' COM name database and RegisterDeviceNotification), and the
+// virtual COM bus driver whose nodes they handle. Windows' device manager is not here: the nodes,
+// their parameters and the COM name database live in the file-backed DeviceStore (path from the
+// environment variable EDMANAGER_DEVICE_STORE). GetHwIdFromInfFile parses the INF file.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 
 namespace xDeviceToolsLib
 {
@@ -23,14 +26,18 @@ namespace xDeviceToolsLib
             DriverStatus_NotPresent,
         }
 
+        private const string _Started = "Started";
+        private const string _Disabled = "Disabled";
+        private const string _Problem = "Problem";
+
         private static readonly object _SetLock = new object();
-        private static readonly HashSet<ulong> _OpenSets = new HashSet<ulong>();
+        private static readonly Dictionary<ulong, Win32API.DIGCF> _OpenSets = new Dictionary<ulong, Win32API.DIGCF>();
         private static ulong _NextSet = 0x10000;
 
         /// <summary>
-        /// SetupDiGetClassDevs: returns the handle of a new device info set holding the device
-        /// nodes that match Flags (none exist here). Release it with
-        /// Win32API.SetupDiDestroyDeviceInfoList.
+        /// SetupDiGetClassDevs: returns the handle of a new device info set over the store's
+        /// nodes; with DIGCF_PRESENT it holds only nodes present in the device tree. Release it
+        /// with Win32API.SetupDiDestroyDeviceInfoList.
         /// </summary>
         public UIntPtr CreateDeviceInfoSet(Win32API.DIGCF Flags)
         {
@@ -38,7 +45,7 @@ namespace xDeviceToolsLib
             {
                 ulong handle = DeviceUtils._NextSet;
                 DeviceUtils._NextSet += 0x10;
-                DeviceUtils._OpenSets.Add(handle);
+                DeviceUtils._OpenSets.Add(handle, Flags);
                 return new UIntPtr(handle);
             }
         }
@@ -51,25 +58,180 @@ namespace xDeviceToolsLib
             }
         }
 
-        /// <summary>
-        /// The nodes of the set whose hardware IDs include HardwareID; a new list each call.
-        /// </summary>
-        public List<Win32API.DEVINFO_DATA> FindDeviceByHardwareID(UIntPtr DeviceInfoSet, string HardwareID)
+        private static bool PresentOnly(UIntPtr DeviceInfoSet)
         {
-            return new List<Win32API.DEVINFO_DATA>();
+            lock (DeviceUtils._SetLock)
+            {
+                Win32API.DIGCF flags;
+                return DeviceUtils._OpenSets.TryGetValue(DeviceInfoSet.ToUInt64(), out flags) && (flags & Win32API.DIGCF.DIGCF_PRESENT) != 0;
+            }
+        }
+
+        private static Win32API.DEVINFO_DATA InfoData(XmlElement node)
+        {
+            Win32API.DEVINFO_DATA data = new Win32API.DEVINFO_DATA(true);
+            data.DevInst = DeviceStore.DevInst(node);
+            return data;
         }
 
         /// <summary>
-        /// Removes the node (DIF_REMOVE); false when it does not exist.
+        /// The nodes of the set whose hardware IDs include HardwareID (case-insensitive); a new
+        /// list each call.
+        /// </summary>
+        public List<Win32API.DEVINFO_DATA> FindDeviceByHardwareID(UIntPtr DeviceInfoSet, string HardwareID)
+        {
+            bool presentOnly = DeviceUtils.PresentOnly(DeviceInfoSet);
+            return DeviceStore.Read(root =>
+            {
+                List<Win32API.DEVINFO_DATA> found = new List<Win32API.DEVINFO_DATA>();
+                foreach (XmlElement node in DeviceStore.Nodes(root))
+                {
+                    if ((!presentOnly || node.GetAttribute("Present") == "true")
+                        && DeviceStore.HardwareIds(node).Exists(id => string.Equals(id, HardwareID, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        found.Add(DeviceUtils.InfoData(node));
+                    }
+                }
+                return found;
+            });
+        }
+
+        /// <summary>
+        /// SetupDiCreateDeviceInfo (DICD_GENERATE_ID) with SPDRP_HARDWAREID set to HardwareID, then
+        /// DIF_REGISTERDEVICE: a new root-enumerated node "ROOT\&lt;ID&gt;\0000" (the first free
+        /// number) that is registered but not present until InstallDevice. Added for EDDriverUtil.
+        /// </summary>
+        public bool CreateDevice(UIntPtr DeviceInfoSet, string HardwareID, ref Win32API.DEVINFO_DATA DeviceInfoData)
+        {
+            if (string.IsNullOrEmpty(HardwareID))
+            {
+                return false;
+            }
+            string name = HardwareID.ToUpperInvariant();
+            name = name.StartsWith(@"ROOT\") ? name.Substring(5) : name;
+            string prefix = @"ROOT\" + name.Replace('\\', '_') + @"\";
+            XmlElement created = null;
+            DeviceStore.Change(root =>
+            {
+                int number = 0;
+                while (DeviceStore.NodeByInstanceId(root, prefix + number.ToString("0000")) != null)
+                {
+                    number++;
+                }
+                created = DeviceStore.AddNode(root, prefix + number.ToString("0000"), "", HardwareID, false, DeviceUtils._Started);
+                return true;
+            });
+            DeviceInfoData.DevInst = DeviceStore.DevInst(created);
+            return true;
+        }
+
+        /// <summary>
+        /// DIF_INSTALLDEVICE: the node joins the device tree and its driver starts. The virtual COM
+        /// bus driver starts only when its "UI1" key holds MACAddress1, MACAddress2 and
+        /// AddressToConnect; otherwise the node has a problem (CM_PROB_FAILED_START). False when the
+        /// node does not exist. Added for EDDriverUtil.
+        /// </summary>
+        public bool InstallDevice(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA DeviceInfoData)
+        {
+            uint devInst = DeviceInfoData.DevInst;
+            return DeviceStore.Change(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                if (node == null)
+                {
+                    return false;
+                }
+                node.SetAttribute("Present", "true");
+                node.SetAttribute("Status", DeviceUtils.StartStatus(node));
+                return true;
+            });
+        }
+
+        private static string StartStatus(XmlElement node)
+        {
+            if (node.GetAttribute("Parent") == "")
+            {
+                foreach (string name in new string[] { "MACAddress1", "MACAddress2", "AddressToConnect" })
+                {
+                    if (DeviceStore.GetValue(node, name, "UI1") == null)
+                    {
+                        return DeviceUtils._Problem;
+                    }
+                }
+            }
+            return DeviceUtils._Started;
+        }
+
+        /// <summary>
+        /// What the bus driver does when a port is plugged into it: a started bus node reports a
+        /// new child node (instance ID "&lt;HardwareID&gt;\&lt;bus number&gt;&amp;&lt;nn&gt;"), and the ports class
+        /// installer claims the lowest free name in the COM name database for it and writes it as
+        /// the child's PortName. False when the parent is missing, not started, or no name is
+        /// free. Added for EDDriverUtil.
+        /// </summary>
+        public bool CreateChildDevice(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA ParentInfoData, string HardwareID, ref Win32API.DEVINFO_DATA ChildInfoData)
+        {
+            uint parentInst = ParentInfoData.DevInst;
+            XmlElement created = null;
+            DeviceStore.Change(root =>
+            {
+                XmlElement parent = DeviceStore.NodeByDevInst(root, parentInst);
+                if (parent == null || parent.GetAttribute("Present") != "true" || parent.GetAttribute("Status") != DeviceUtils._Started)
+                {
+                    return false;
+                }
+                string portName = PortUtil.FirstFreeName(root);
+                if (portName == null)
+                {
+                    return false;
+                }
+                string parentId = parent.GetAttribute("InstanceId");
+                string prefix = HardwareID.ToUpperInvariant() + @"\" + parentId.Substring(parentId.LastIndexOf('\\') + 1) + "&";
+                int number = DeviceStore.Children(root, parent).Count + 1;
+                while (DeviceStore.NodeByInstanceId(root, prefix + number.ToString("00")) != null)
+                {
+                    number++;
+                }
+                created = DeviceStore.AddNode(root, prefix + number.ToString("00"), parentId, HardwareID, true, DeviceUtils._Started);
+                DeviceStore.ClaimComName(root, portName);
+                DeviceStore.SetValue(created, "PortName", "", portName);
+                return true;
+            });
+            if (created == null)
+            {
+                return false;
+            }
+            ChildInfoData.DevInst = DeviceStore.DevInst(created);
+            return true;
+        }
+
+        /// <summary>
+        /// Removes the node and its children (DIF_REMOVE); their COM names are released. False
+        /// when it does not exist.
         /// </summary>
         public bool RemoveDevice(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA DeviceInfoData)
         {
-            return false;
+            uint devInst = DeviceInfoData.DevInst;
+            return DeviceStore.Change(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                if (node == null)
+                {
+                    return false;
+                }
+                DeviceStore.RemoveNode(root, node);
+                return true;
+            });
         }
 
         public UInt32 GetNoOfChildDevices(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA DeviceInfoData)
         {
-            return 0;
+            uint devInst = DeviceInfoData.DevInst;
+            return DeviceStore.Read(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                return node == null ? 0u : (uint)DeviceStore.Children(root, node).Count;
+            });
         }
 
         /// <summary>
@@ -77,16 +239,33 @@ namespace xDeviceToolsLib
         /// </summary>
         public string GetChildHardwareID(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA DeviceInfoData, uint Index)
         {
-            return "";
+            uint devInst = DeviceInfoData.DevInst;
+            return DeviceStore.Read(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                if (node == null)
+                {
+                    return "";
+                }
+                List<XmlElement> children = DeviceStore.Children(root, node);
+                return Index < children.Count ? children[(int)Index].GetAttribute("InstanceId") : "";
+            });
         }
 
         /// <summary>
         /// SetupDiOpenDeviceInfo: fills DeviceInfoData (DevInst among others) for the node with
-        /// that instance ID; false when there is none.
+        /// that instance ID, present or not; false when there is none.
         /// </summary>
         public bool GetDeviceInfoDataFromDevInstId(UIntPtr DeviceInfoSet, ref string DeviceInstanceID, ref Win32API.DEVINFO_DATA DeviceInfoData)
         {
-            return false;
+            string instanceId = DeviceInstanceID;
+            XmlElement node = DeviceStore.Read(root => DeviceStore.NodeByInstanceId(root, instanceId));
+            if (node == null)
+            {
+                return false;
+            }
+            DeviceInfoData.DevInst = DeviceStore.DevInst(node);
+            return true;
         }
 
         public DeviceDriverStatusType GetDeviceNodeStatus(Win32API.DEVINFO_DATA DeviceInfoData)
@@ -95,12 +274,30 @@ namespace xDeviceToolsLib
         }
 
         /// <summary>
-        /// CM_Get_DevNode_Status for the DevInst number; DriverStatus_NotPresent when no such
-        /// node exists.
+        /// CM_Get_DevNode_Status for the DevInst number: DEVICE_DISABLED for a disabled node
+        /// (CM_PROB_DISABLED), DriverStatus_HardwareError for a node with another problem,
+        /// DriverStatus_Working for a started one, DriverStatus_NotPresent when no such node is in
+        /// the device tree.
         /// </summary>
         public DeviceDriverStatusType GetDeviceNodeStatus(uint DevInst)
         {
-            return DeviceDriverStatusType.DriverStatus_NotPresent;
+            return DeviceStore.Read(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, DevInst);
+                if (node == null || node.GetAttribute("Present") != "true")
+                {
+                    return DeviceDriverStatusType.DriverStatus_NotPresent;
+                }
+                switch (node.GetAttribute("Status"))
+                {
+                    case DeviceUtils._Disabled:
+                        return DeviceDriverStatusType.DEVICE_DISABLED;
+                    case DeviceUtils._Problem:
+                        return DeviceDriverStatusType.DriverStatus_HardwareError;
+                    default:
+                        return DeviceDriverStatusType.DriverStatus_Working;
+                }
+            });
         }
 
         /// <summary>
@@ -109,12 +306,36 @@ namespace xDeviceToolsLib
         /// </summary>
         public bool DisbleDevice(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA DeviceInfoData)
         {
-            return false;
+            uint devInst = DeviceInfoData.DevInst;
+            return DeviceStore.Change(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                if (node == null)
+                {
+                    return false;
+                }
+                node.SetAttribute("Status", DeviceUtils._Disabled);
+                return true;
+            });
         }
 
+        /// <summary>
+        /// Enables the node (DICS_ENABLE): its driver starts again, by the rule InstallDevice
+        /// tells; false when it does not exist.
+        /// </summary>
         public bool EnableDevice(UIntPtr DeviceInfoSet, ref Win32API.DEVINFO_DATA DeviceInfoData)
         {
-            return false;
+            uint devInst = DeviceInfoData.DevInst;
+            return DeviceStore.Change(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                if (node == null)
+                {
+                    return false;
+                }
+                node.SetAttribute("Status", DeviceUtils.StartStatus(node));
+                return true;
+            });
         }
 
         /// <summary>
@@ -383,7 +604,15 @@ namespace xDeviceToolsLib
         /// </summary>
         public string[] HardwareIDs
         {
-            get { return new string[0]; }
+            get
+            {
+                uint devInst = this._DeviceInfoData.DevInst;
+                return DeviceStore.Read(root =>
+                {
+                    XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                    return node == null ? new string[0] : DeviceStore.HardwareIds(node).ToArray();
+                });
+            }
         }
 
         /// <summary>
@@ -392,16 +621,39 @@ namespace xDeviceToolsLib
         /// </summary>
         public object m_GetDeviceParameter(string Name, string SubKey)
         {
-            return null;
+            uint devInst = this._DeviceInfoData.DevInst;
+            return DeviceStore.Read(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                return node == null ? null : DeviceStore.GetValue(node, Name, SubKey);
+            });
         }
 
         /// <summary>
-        /// Writes Value (UInt32 or string) as Name under SubKey; false when the node does not
-        /// exist.
+        /// Writes Value (UInt32, a non-negative Int32 or string) as Name under SubKey; false when
+        /// the node does not exist or the value is of another type.
         /// </summary>
         public bool m_SetDeviceParameter(string Name, string SubKey, object Value)
         {
-            return false;
+            uint devInst = this._DeviceInfoData.DevInst;
+            if (Value is int && (int)Value >= 0)
+            {
+                Value = (uint)(int)Value;
+            }
+            if (!(Value is uint) && !(Value is string))
+            {
+                return false;
+            }
+            return DeviceStore.Change(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                if (node == null)
+                {
+                    return false;
+                }
+                DeviceStore.SetValue(node, Name, SubKey, Value);
+                return true;
+            });
         }
     }
 
@@ -417,22 +669,51 @@ namespace xDeviceToolsLib
         }
 
         /// <summary>
-        /// Renames the port node's COM name to NewPortName (PortName parameter and COM name
-        /// database); Interactive lets it show messages owned by Owner. False when the port node
-        /// does not exist or the change fails.
+        /// Renames the port node's COM name to NewPortName ("COM1".."COM256"): the old name is
+        /// released in the COM name database, the new one claimed and written as PortName. A name
+        /// that another port node holds is refused (Windows would ask; no dialog is shown here, so
+        /// Interactive and Owner are not used). False when the port node does not exist, the name
+        /// is not valid or is held by another port.
         /// </summary>
         public bool m_ChangeComNumber(string NewPortName, bool Interactive, IWin32Window Owner)
         {
-            return false;
+            uint devInst = this._DeviceInfoData.DevInst;
+            int number = PortUtil.PortNumber(NewPortName);
+            if (number < 1 || number > PortUtil.ComDBSize)
+            {
+                return false;
+            }
+            string newName = "COM" + number.ToString(CultureInfo.InvariantCulture);
+            return DeviceStore.Change(root =>
+            {
+                XmlElement node = DeviceStore.NodeByDevInst(root, devInst);
+                string oldName = node == null ? null : DeviceStore.GetValue(node, "PortName", "") as string;
+                if (oldName == null)
+                {
+                    return false;
+                }
+                foreach (XmlElement other in DeviceStore.Nodes(root))
+                {
+                    if (other != node && string.Equals(DeviceStore.GetValue(other, "PortName", "") as string, newName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return false;
+                    }
+                }
+                DeviceStore.ReleaseComName(root, oldName);
+                DeviceStore.ClaimComName(root, newName);
+                DeviceStore.SetValue(node, "PortName", "", newName);
+                return true;
+            });
         }
     }
 
     /// <summary>
-    /// The COM name database (ComDBOpen / ComDBGetCurrentPortUsage / ComDBClose).
+    /// The COM name database (ComDBOpen / ComDBGetCurrentPortUsage / ComDBClaimNextFreePort /
+    /// ComDBClose) over the store's claimed names.
     /// </summary>
     public class PortUtil
     {
-        private const int _ComDBSize = 256;
+        internal const int ComDBSize = 256;
         private const string _InUse = " (in use)";
         private bool _IsOpen;
 
@@ -445,7 +726,7 @@ namespace xDeviceToolsLib
         /// <summary>
         /// "COM1".."COM256" in number order, each name claimed in the database followed by
         /// " (in use)"; CurrentPortName is listed even when outside that range. Empty when the
-        /// database is not open. The database here holds no claims.
+        /// database is not open.
         /// </summary>
         public List<string> GetPortList(string CurrentPortName)
         {
@@ -455,14 +736,15 @@ namespace xDeviceToolsLib
                 return ports;
             }
 
+            List<string> claimed = DeviceStore.Read(root => DeviceStore.ClaimedComNames(root));
             int current = PortUtil.PortNumber(CurrentPortName);
-            for (int n = 1; n <= PortUtil._ComDBSize; n++)
+            for (int n = 1; n <= PortUtil.ComDBSize; n++)
             {
-                ports.Add("COM" + n.ToString() + (this.IsClaimed(n) ? PortUtil._InUse : ""));
+                ports.Add(PortUtil.ListName(n, claimed));
             }
-            if (current > PortUtil._ComDBSize)
+            if (current > PortUtil.ComDBSize)
             {
-                ports.Add("COM" + current.ToString() + (this.IsClaimed(current) ? PortUtil._InUse : ""));
+                ports.Add(PortUtil.ListName(current, claimed));
             }
             return ports;
         }
@@ -472,16 +754,34 @@ namespace xDeviceToolsLib
             this._IsOpen = false;
         }
 
-        private bool IsClaimed(int number)
+        private static string ListName(int number, List<string> claimed)
         {
-            return false;
+            string name = "COM" + number.ToString(CultureInfo.InvariantCulture);
+            bool inUse = claimed.Exists(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
+            return name + (inUse ? PortUtil._InUse : "");
         }
 
-        private static int PortNumber(string portName)
+        /// <summary>
+        /// ComDBClaimNextFreePort's choice: the lowest unclaimed name; null when all are claimed.
+        /// </summary>
+        internal static string FirstFreeName(XmlElement root)
+        {
+            for (int n = 1; n <= PortUtil.ComDBSize; n++)
+            {
+                string name = "COM" + n.ToString(CultureInfo.InvariantCulture);
+                if (!DeviceStore.IsComNameClaimed(root, name))
+                {
+                    return name;
+                }
+            }
+            return null;
+        }
+
+        internal static int PortNumber(string portName)
         {
             int number;
             if (portName != null && portName.StartsWith("COM", StringComparison.OrdinalIgnoreCase)
-                && int.TryParse(portName.Substring(3), out number))
+                && int.TryParse(portName.Substring(3), NumberStyles.None, CultureInfo.InvariantCulture, out number))
             {
                 return number;
             }
@@ -490,8 +790,11 @@ namespace xDeviceToolsLib
     }
 
     /// <summary>
-    /// RegisterDeviceNotification for device node changes. No device node changes here, so
-    /// OnDeviceNodeChange is not raised.
+    /// RegisterDeviceNotification for device node changes (WM_DEVICECHANGE, DBT_DEVNODES_CHANGED).
+    /// Once registered, the store is looked at every second; when its Generation has moved (a
+    /// change by this or another process), OnDeviceNodeChange is raised once on the registered
+    /// window's thread, as a window message would arrive. A window that no longer exists gets
+    /// nothing; with no window (IntPtr.Zero) the event is raised on a pool thread.
     /// </summary>
     public class DeviceNotification
     {
@@ -500,6 +803,8 @@ namespace xDeviceToolsLib
         public event OnDeviceNodeChangeHandler OnDeviceNodeChange;
 
         private IntPtr _WindowHandle = IntPtr.Zero;
+        private string _LastSeen;
+        private System.Threading.Timer _Timer;
 
         /// <summary>
         /// Registers the window that receives the notifications; true when registered.
@@ -507,7 +812,54 @@ namespace xDeviceToolsLib
         public bool Register(IntPtr WindowHandle)
         {
             this._WindowHandle = WindowHandle;
+            this._LastSeen = DeviceNotification.StoreState();
+            if (this._Timer == null)
+            {
+                this._Timer = new System.Threading.Timer(this.Poll, null, 1000, 1000);
+            }
             return true;
+        }
+
+        private static string StoreState()
+        {
+            try
+            {
+                return DeviceStore.StorePath + "#" + DeviceStore.Read(root => DeviceStore.Generation(root)).ToString(CultureInfo.InvariantCulture);
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
+        private void Poll(object state)
+        {
+            string now = DeviceNotification.StoreState();
+            if (now == this._LastSeen)
+            {
+                return;
+            }
+            this._LastSeen = now;
+
+            if (this._WindowHandle == IntPtr.Zero)
+            {
+                this.RaiseDeviceNodeChange();
+                return;
+            }
+            Control window = Control.FromHandle(this._WindowHandle);
+            if (window == null || window.IsDisposed || !window.IsHandleCreated)
+            {
+                this._Timer.Dispose();
+                return;
+            }
+            try
+            {
+                window.BeginInvoke(new MethodInvoker(this.RaiseDeviceNodeChange));
+            }
+            catch (Exception)
+            {
+                // the window went away meanwhile
+            }
         }
 
         internal void RaiseDeviceNodeChange()
