@@ -216,7 +216,9 @@ namespace EDManager.Tests
                 form.Controls.Add(list);
                 form.Show();
                 list.AddDeviceManually(dev, false);
-                ListViewItem row = ((ListView)typeof(EDDeviceList).GetField("lvDevices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list)).Items[0];
+                ListView devices = (ListView)typeof(EDDeviceList).GetField("lvDevices", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(list);
+                ListViewItem row = devices.Items[0];
+                Assert.NotNull(devices.ContextMenuStrip);
 
                 Assert.Equal("NotInstalledOnline", row.Group.Name);
                 Assert.Equal("Virtual COM Port Not Installed", row.SubItems[3].Text);

@@ -2983,6 +2983,7 @@ namespace cytaVel
             this.lvDevices.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this.lvDevices.BorderStyle = BorderStyle.None;
             this.lvDevices.Columns.AddRange(new ColumnHeader[] { this.colName, this.colStatus, this.colModel, this.colIP, this.colMacAddress });
+            this.lvDevices.ContextMenuStrip = this.cmenuDevice;
             this.lvDevices.Font = new Font("Tahoma", 8.25f, FontStyle.Regular, GraphicsUnit.Point, 0);
             this.lvDevices.FullRowSelect = true;
             this.lvDevices.HideSelection = false;
