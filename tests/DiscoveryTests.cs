@@ -11,28 +11,37 @@ namespace EDManager.Tests
         [Fact]
         public void FindDevicesListsEveryDeviceOnTheLanAndCountsThemOnline()
         {
-            using (EDManagerMainForm form = new EDManagerMainForm())
+            UI.OnOwnThread(() =>
             {
-                form.Show();
-                EDDeviceList list = UI.Field<EDDeviceList>(form, "EDDevicePanel");
-                ListView lv = UI.Field<ListView>(list, "lvDevices");
-
-                list.FindDevice();
-                Assert.True(UI.WaitFor(() => lv.Items.Count == TestLanFixture.NoOfDevices
-                    && lv.Items.Cast<ListViewItem>().All(i => i.SubItems[3].Text == "Virtual COM Port Not Installed"), 60000));
-
-                for (int i = 1; i <= TestLanFixture.NoOfDevices; i++)
+                using (EDManagerMainForm form = new EDManagerMainForm())
                 {
-                    ListViewItem item = lv.Items.Cast<ListViewItem>().Single(it => it.SubItems[2].Text == TestLanFixture.IPAddressOf(i));
-                    EDDevice dev = (EDDevice)item.Tag;
-                    Assert.Equal(TestLanFixture.MacAddressOf(i), item.SubItems[4].Text.ToUpper());
-                    Assert.Equal(dev.DeviceName, item.SubItems[0].Text);
-                    Assert.StartsWith("ED-", item.SubItems[1].Text);
-                    Assert.Equal(DeviceStateType.Online, dev.DeviceState);
+                    try
+                    {
+                        form.Show();
+                        EDDeviceList list = UI.Field<EDDeviceList>(form, "EDDevicePanel");
+                        ListView lv = UI.Field<ListView>(list, "lvDevices");
+
+                        list.FindDevice();
+                        Assert.True(UI.WaitFor(() => lv.Items.Count == TestLanFixture.NoOfDevices
+                            && lv.Items.Cast<ListViewItem>().All(i => i.SubItems[3].Text == "Virtual COM Port Not Installed"), 60000));
+
+                        for (int i = 1; i <= TestLanFixture.NoOfDevices; i++)
+                        {
+                            ListViewItem item = lv.Items.Cast<ListViewItem>().Single(it => it.SubItems[2].Text == TestLanFixture.IPAddressOf(i));
+                            EDDevice dev = (EDDevice)item.Tag;
+                            Assert.Equal(TestLanFixture.MacAddressOf(i), item.SubItems[4].Text.ToUpper());
+                            Assert.Equal(dev.DeviceName, item.SubItems[0].Text);
+                            Assert.StartsWith("ED-", item.SubItems[1].Text);
+                            Assert.Equal(DeviceStateType.Online, dev.DeviceState);
+                        }
+                        Assert.Equal("3 devices online", UI.Field<ToolStripStatusLabel>(form, "tsStatusDeviceCount").Text);
+                    }
+                    finally
+                    {
+                        form.Close();
+                    }
                 }
-                Assert.Equal("3 devices online", UI.Field<ToolStripStatusLabel>(form, "tsStatusDeviceCount").Text);
-                form.Close();
-            }
+            });
         }
 
         [Fact]

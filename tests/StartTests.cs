@@ -9,17 +9,20 @@ namespace EDManager.Tests
         [Fact]
         public void MainFormLoadsWithVersionTitleAndTiledDeviceList()
         {
-            using (EDManagerMainForm form = new EDManagerMainForm())
+            UI.OnOwnThread(() =>
             {
-                form.Show();
-                Application.DoEvents();
+                using (EDManagerMainForm form = new EDManagerMainForm())
+                {
+                    form.Show();
+                    Application.DoEvents();
 
-                Assert.Contains("(Version:" + EDManagerMainForm.AssemblyVersion + ")", form.Text);
-                EDDeviceList list = UI.Field<EDDeviceList>(form, "EDDevicePanel");
-                Assert.Same(form, list.ParentForm);
-                Assert.Equal(View.Tile, UI.Field<ListView>(list, "lvDevices").View);
-                form.Close();
-            }
+                    Assert.Contains("(Version:" + EDManagerMainForm.AssemblyVersion + ")", form.Text);
+                    EDDeviceList list = UI.Field<EDDeviceList>(form, "EDDevicePanel");
+                    Assert.Same(form, list.ParentForm);
+                    Assert.Equal(View.Tile, UI.Field<ListView>(list, "lvDevices").View);
+                    form.Close();
+                }
+            });
         }
     }
 }

@@ -91,6 +91,33 @@ namespace EDManager.Tests
             return true;
         }
 
+        /// <summary>
+        /// Runs a test on a new STA thread: the main form names its thread once in Load, so each
+        /// main form needs a thread of its own.
+        /// </summary>
+        public static void OnOwnThread(Action Test)
+        {
+            Exception error = null;
+            Thread t = new Thread(() =>
+            {
+                try
+                {
+                    Test();
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+            if (error != null)
+            {
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+            }
+        }
+
         public static T Field<T>(object o, string Name)
         {
             return (T)o.GetType().GetField(Name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
