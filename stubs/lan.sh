@@ -14,7 +14,8 @@
 #
 # Environment: EDLAN_DIR state folder (pid files, logs; default /tmp/edlan); EDLAN_SIM the
 # simulator's .exe; per device I: EDLAN_MODEL_I, EDLAN_PORTS_I, EDLAN_FW_I, EDLAN_FWTYPE_I,
-# EDLAN_NAME_I, and EDLAN_EXTRA_OPTS_I (more simulator options, split on spaces).
+# EDLAN_NAME_I, and EDLAN_EXTRA_OPTS_I (more simulator options, split on spaces); EDLAN_NS the
+# namespaces' name prefix (default edns).
 # Devices cycle through the models ED-204 (4 ports), ED-008 (8), ED-004 (4), ED-038 (2).
 set -euo pipefail
 
@@ -22,6 +23,7 @@ HERE="$(cd "$(dirname "$0")" && pwd)"
 STATE="${EDLAN_DIR:-/tmp/edlan}"
 SIM="${EDLAN_SIM:-$HERE/EDDeviceSim/bin/Debug/net48/EDDeviceSim.exe}"
 BR=edbr0
+NS="${EDLAN_NS:-edns}"
 NET=10.77.0
 MODELS=(ED-204 ED-008 ED-004 ED-038)
 declare -A PORTS=([ED-204]=4 [ED-008]=8 [ED-004]=4 [ED-038]=2)
@@ -65,7 +67,7 @@ stop_pids() {
 # Device I's simulators: the pid file's, and any of an earlier run whose pid file is gone
 # (only this script starts processes in the ednsI namespaces).
 dev_pids() {
-  local i="$1" ns="edns$1" pid
+  local i="$1" ns="$NS$1" pid
   sim_pid "$i"
   if ip netns list | awk '{print $1}' | grep -qx "$ns"; then
     for pid in $(ip netns pids "$ns" 2>/dev/null); do
@@ -75,7 +77,7 @@ dev_pids() {
 }
 
 dev_down() {
-  local i="$1" ns="edns$1"
+  local i="$1" ns="$NS$1"
   stop_pids $(dev_pids "$i" | sort -u)
   rm -f "$STATE/dev$i.pid"
   if ip netns list | awk '{print $1}' | grep -qx "$ns"; then ip netns del "$ns"; fi
@@ -83,7 +85,7 @@ dev_down() {
 }
 
 dev_up() {
-  local i="$1" ns="edns$1" ip="$NET.$((10 + $1))" mac model v
+  local i="$1" ns="$NS$1" ip="$NET.$((10 + $1))" mac model v
   [ "$i" -ge 1 ] && [ "$i" -le 240 ] || die "device number must be 1..240"
   ip link show "$BR" >/dev/null 2>&1 || die "no $BR: run 'lan.sh up N' first"
   mac="$(printf '00:0a:4f:00:00:%02x' "$i")"
@@ -145,8 +147,8 @@ lan_down() {
     f="${f##*/dev}"
     devices="$devices ${f%.pid}"
   done
-  for ns in $(ip netns list | awk '{print $1}' | grep -E '^edns[0-9]+$' || true); do
-    devices="$devices ${ns#edns}"
+  for ns in $(ip netns list | awk '{print $1}' | grep -E "^$NS[0-9]+\$" || true); do
+    devices="$devices ${ns#$NS}"
   done
   devices="$(echo $devices | tr ' ' '\n' | sort -un)"
   stop_pids $(for i in $devices; do dev_pids "$i"; done | sort -u)
@@ -178,8 +180,8 @@ case "${1:-}" in
   del) need; [[ "${2:-}" =~ ^[0-9]+$ ]] || die "usage: lan.sh del I"; dev_down "$2" ;;
   status)
     ip -br addr show "$BR" 2>/dev/null || echo "no $BR"
-    for ns in $(ip netns list | awk '{print $1}' | grep -E '^edns[0-9]+$' || true); do
-      i="${ns#edns}"
+    for ns in $(ip netns list | awk '{print $1}' | grep -E "^$NS[0-9]+\$" || true); do
+      i="${ns#$NS}"
       echo "$ns pid=$(sim_pid "$i") $(ip -n "$ns" -br addr show eth0 2>/dev/null)"
     done ;;
   *) echo "usage: lan.sh up N | add I | del I | down | status" >&2; exit 2 ;;
