@@ -9,7 +9,7 @@ using System.Threading;
 
 namespace EDDeviceSim
 {
-    internal sealed class DeviceSimulator
+    internal sealed partial class DeviceSimulator
     {
         private readonly Options _Options;
         private readonly Device _Device;
