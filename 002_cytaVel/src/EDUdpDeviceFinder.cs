@@ -146,7 +146,8 @@ namespace cytaVel
                 // Paired with the decrement in StopFindingDevice. Since the stop call below also
                 // decrements, the counter does not stay raised while a search runs.
                 count++;
-                _DeviceList.Clear();
+                lock (_DeviceList)
+                    _DeviceList.Clear();
                 try
                 {
                     // Stops any earlier search first, so two sender threads never share
@@ -190,7 +191,8 @@ namespace cytaVel
 
                 _bStop = true;
 
-                _DeviceList.Clear();
+                lock (_DeviceList)
+                    _DeviceList.Clear();
 
                 try
                 {
@@ -581,20 +583,23 @@ namespace cytaVel
            
 
             _FoundDevice Devdata = (_FoundDevice)obj;
-            // Duplicates are detected by IP address. The dictionary is used from many threads
-            // without a lock, and the Add catch takes care of two threads adding the same IP.
-            if (_DeviceList.ContainsValue(Devdata.DevEndPoint.Address.ToString()) == false)
+            // Duplicates are detected by IP address. The dictionary is used from many threads,
+            // so it is locked while it is checked and filled.
+            lock (_DeviceList)
             {
-                try
+                if (_DeviceList.ContainsValue(Devdata.DevEndPoint.Address.ToString()) == false)
                 {
-                    _DeviceList.Add(Devdata.DevEndPoint.Address.ToString(), Devdata.DevEndPoint.Address.ToString());
-                }
-                catch (Exception ex)
-                {
+                    try
+                    {
+                        _DeviceList.Add(Devdata.DevEndPoint.Address.ToString(), Devdata.DevEndPoint.Address.ToString());
+                    }
+                    catch (Exception ex)
+                    {
                     
+                    }
+                    if (OnDeviceFound != null)
+                        OnDeviceFound(IPAddress.Parse(Devdata.DevEndPoint.Address.ToString()), Devdata.strDocUrl, Devdata.strUniqueName);
                 }
-                if (OnDeviceFound != null)
-                    OnDeviceFound(IPAddress.Parse(Devdata.DevEndPoint.Address.ToString()), Devdata.strDocUrl, Devdata.strUniqueName);
             }
 
         }
