@@ -459,8 +459,7 @@ namespace EDManager
 				// Cancel leaves the setting unchanged and skips the update check.
 				if(ofd.ShowDialog() == DialogResult.Cancel)
 					return;
-				setAppSetting("LocalFirmwareUpdateFile", ofd.FileName);
-				menuSetRemoveLocalFrimwareUpdate.Text = "Remove Local Firmware Update";
+				_SetLocalFirmwareUpdateFile(ofd.FileName);
 				// Setting a file returns here, so only the remove path, answered Yes or No,
 				// reaches CheckForUpdate.
 				return;
@@ -476,6 +475,13 @@ namespace EDManager
 				}
 			}
 			EDDevicePanel.CheckForUpdate();
+		}
+
+		// Stores the file chosen in the dialog; the menu item offers removal from now on.
+		private void _SetLocalFirmwareUpdateFile(string FileName)
+		{
+			setAppSetting("LocalFirmwareUpdateFile", FileName);
+			menuSetRemoveLocalFrimwareUpdate.Text = "Remove Local Firmware Update";
 		}
 
 		private void menuStripMain_ItemClicked(object sender, ToolStripItemClickedEventArgs e)
