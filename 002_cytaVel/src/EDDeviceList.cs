@@ -2782,10 +2782,20 @@ namespace cytaVel
                 if (MessageBox.Show("A newer version of this program is available.\r\nDo you want to download and install it?", "Update", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.No)
                     return;
                 string SetupFile;
-                if (this.UpdateInfo.GetBoostIOSetupFile(out SetupFile))
-                    System.Diagnostics.Process.Start(SetupFile);
-                else
+                if (!this.UpdateInfo.GetBoostIOSetupFile(out SetupFile))
+                {
                     MessageBox.Show("Error downloading the update.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
+                try
+                {
+                    System.Diagnostics.Process.Start(SetupFile);
+                }
+                catch (Exception ex)
+                {
+                    TraceLogger.LogError(ex, "EDDeviceList", "CheckForUpdate");
+                    MessageBox.Show("Error starting the update setup.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
 
