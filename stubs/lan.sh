@@ -11,6 +11,7 @@
 #   lan.sh del I    stop device I and remove its namespace
 #   lan.sh down     stop the devices this script started (pid files) and remove what it made
 #   lan.sh status   the devices, their pids and addresses
+#   lan.sh crash I TEXT   device I broadcasts the crash report TEXT (EDDeviceSim --crash)
 #
 # Environment: EDLAN_DIR state folder (pid files, logs; default /tmp/edlan); EDLAN_SIM the
 # simulator's .exe; per device I: EDLAN_MODEL_I, EDLAN_PORTS_I, EDLAN_FW_I, EDLAN_FWTYPE_I,
@@ -178,11 +179,15 @@ case "${1:-}" in
     need; [[ "${2:-}" =~ ^[0-9]+$ ]] || die "usage: lan.sh add I"
     build_sim; mkdir -p "$STATE"; dev_down "$2"; dev_up "$2"; dev_wait "$2" ;;
   del) need; [[ "${2:-}" =~ ^[0-9]+$ ]] || die "usage: lan.sh del I"; dev_down "$2" ;;
+  crash)
+    need; [[ "${2:-}" =~ ^[0-9]+$ ]] && [ -n "${3:-}" ] || die "usage: lan.sh crash I TEXT"
+    [ -n "$(sim_pid "$2")" ] || die "device $2 is not running"
+    ip netns exec "$NS$2" mono "$SIM" --ip "$NET.$((10 + $2))" --mac "$(printf '00:0a:4f:00:00:%02x' "$2")" --crash "$3" ;;
   status)
     ip -br addr show "$BR" 2>/dev/null || echo "no $BR"
     for ns in $(ip netns list | awk '{print $1}' | grep -E "^$NS[0-9]+\$" || true); do
       i="${ns#$NS}"
       echo "$ns pid=$(sim_pid "$i") $(ip -n "$ns" -br addr show eth0 2>/dev/null)"
     done ;;
-  *) echo "usage: lan.sh up N | add I | del I | down | status" >&2; exit 2 ;;
+  *) echo "usage: lan.sh up N | add I | del I | down | status | crash I TEXT" >&2; exit 2 ;;
 esac

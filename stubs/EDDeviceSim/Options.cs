@@ -27,6 +27,7 @@ namespace EDDeviceSim
             "  --dhcp               the device is set to DHCP (its LAN address stays --ip)\n" +
             "  --bind A.B.C.D       local address of the listeners (default 0.0.0.0)\n" +
             "  --ssdpport 1900      SSDP port\n" +
+            "  --crash TEXT         send the crash report TEXT from this device (CrashReport.cs), exit\n" +
             "  --multicast          also join the SSDP group 239.255.255.250 (off: joining makes the\n" +
             "                       kernel send IGMP reports, and the test LAN sends to 10.77.0.x only)\n";
 
@@ -41,6 +42,7 @@ namespace EDDeviceSim
         public int SsdpPort { get; private set; } = 1900;
         public bool JoinMulticast { get; private set; }
         public bool ShowHelp { get; private set; }
+        public string CrashText { get; private set; }
 
         /// <summary>Parses the command line; throws ArgumentException with the reason.</summary>
         public static Options Parse(string[] Args)
@@ -140,6 +142,9 @@ namespace EDDeviceSim
                         break;
                     case "--bind":
                         options.BindAddress = IPAddress.Parse(ParseAddress(name, value));
+                        break;
+                    case "--crash":
+                        options.CrashText = value;
                         break;
                     case "--ssdpport":
                         options.SsdpPort = ParseNumber(name, value, 1, 65535);

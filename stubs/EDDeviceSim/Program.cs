@@ -80,6 +80,11 @@ namespace EDDeviceSim
                 return 0;
             }
 
+            if (options.CrashText != null)
+            {
+                return CrashReport.Send(options.Device, options.CrashText);
+            }
+
             try
             {
                 new DeviceSimulator(options).Start();
