@@ -1,6 +1,8 @@
 using System;
 using System.Windows.Forms;
 
+using cytaVel;
+
 namespace EDManager
 {
 	/// <summary>
@@ -11,6 +13,7 @@ namespace EDManager
 		[STAThread]
 		public static void Main()
 		{
+			TraceLogger.LogSystemInfo();
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			Application.Run(new EDManagerMainForm());
