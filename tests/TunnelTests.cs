@@ -11,11 +11,20 @@ namespace EDManager.Tests
     [Collection("TestLan")]
     public class TunnelTests
     {
-        private static EDDevice Add(EDDeviceList list, int device)
+        /// <summary>
+        /// Adds the stand-ins by hand and waits until they are online and their icons are in: a
+        /// reload while the icon download runs throws in WebClient before it reaches the ports.
+        /// </summary>
+        private static EDDevice[] Add(EDDeviceList list, params int[] devices)
         {
-            EDDevice dev = new AddDeviceManually().AddDevice(TestLanFixture.IPAddressOf(device), 9000);
-            list.AddDeviceManually(dev, false);
-            return dev;
+            EDDevice[] added = devices.Select(d => new AddDeviceManually().AddDevice(TestLanFixture.IPAddressOf(d), 9000)).ToArray();
+            foreach (EDDevice dev in added)
+            {
+                list.AddDeviceManually(dev, false);
+            }
+            Assert.True(UI.WaitFor(() => list.GetNumberOfOnlineDevices() == devices.Length
+                && added.All(d => !UI.Field<bool>(d, "_bRetrieveDeviceIcon")), 10000));
+            return added;
         }
 
         private static void Select(EDDeviceList list, EDDevice dev)
@@ -43,8 +52,8 @@ namespace EDManager.Tests
                 EDDeviceList list = new EDDeviceList();
                 host.Controls.Add(list);
                 host.Show();
-                EDDevice master = Add(list, 1), slave = Add(list, 2), offline = Add(list, 3);
-                Assert.True(UI.WaitFor(() => list.GetNumberOfOnlineDevices() == 3, 10000));
+                EDDevice[] devices = Add(list, 1, 2, 3);
+                EDDevice master = devices[0], slave = devices[1], offline = devices[2];
                 offline.DeviceState = DeviceStateType.Offline;
 
                 using (TunnelSetup_WizardSheet wiz = new TunnelSetup_WizardSheet())
@@ -90,8 +99,8 @@ namespace EDManager.Tests
                 EDDeviceList list = new EDDeviceList();
                 host.Controls.Add(list);
                 host.Show();
-                EDDevice dev = Add(list, 3), remote = Add(list, 2);
-                Assert.True(UI.WaitFor(() => list.GetNumberOfOnlineDevices() == 2, 10000));
+                EDDevice[] devices = Add(list, 3, 2);
+                EDDevice dev = devices[0], remote = devices[1];
                 Select(list, dev);
                 const int port = 2;
                 string[] setup = { "Setup Tunnelling As Master", "Setup Tunnelling As Slave" };
