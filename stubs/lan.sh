@@ -118,9 +118,11 @@ dev_up() {
   echo "device $i: $ns $ip $mac $model ports $ports fw $fw$fwtype pid $!"
 }
 
-# Waits until device I answers HTTP on the configuration port (at most 30 s).
+# Waits until device I answers HTTP on the configuration port (at most 30 s); a device started
+# in upgrade mode (--upgrade-mode in EDLAN_EXTRA_OPTS_I) has no HTTP, so it is not waited for.
 dev_wait() {
-  local i="$1" ip="$NET.$((10 + $1))" n
+  local i="$1" ip="$NET.$((10 + $1))" n vx="EDLAN_EXTRA_OPTS_$1"
+  [[ " ${!vx:-} " != *" --upgrade-mode "* ]] || return 0
   for n in $(seq 150); do
     if curl -s -o /dev/null -m 2 "http://$ip:9000/description.xml"; then return 0; fi
     if [ -z "$(sim_pid "$i")" ]; then

@@ -25,6 +25,7 @@ namespace EDDeviceSim
             "  --configport 9000    configuration port (same pages; SSDP LOCATION names it)\n" +
             "  --mask, --gateway, --dns   network settings (default 255.255.255.0, A.B.C.1, gateway)\n" +
             "  --dhcp               the device is set to DHCP (its LAN address stays --ip)\n" +
+            "  --upgrade-mode       start in upgrade mode (BOOTP requests, no HTTP or SSDP)\n" +
             "  --bind A.B.C.D       local address of the listeners (default 0.0.0.0)\n" +
             "  --ssdpport 1900      SSDP port\n" +
             "  --multicast          also join the SSDP group 239.255.255.250 (off: joining makes the\n" +
@@ -41,6 +42,7 @@ namespace EDDeviceSim
         public int SsdpPort { get; private set; } = 1900;
         public bool JoinMulticast { get; private set; }
         public bool ShowHelp { get; private set; }
+        public bool UpgradeMode { get; private set; }
 
         /// <summary>Parses the command line; throws ArgumentException with the reason.</summary>
         public static Options Parse(string[] Args)
@@ -64,6 +66,11 @@ namespace EDDeviceSim
                 if (name == "--dhcp")
                 {
                     device.UseDhcp = true;
+                    continue;
+                }
+                if (name == "--upgrade-mode")
+                {
+                    options.UpgradeMode = true;
                     continue;
                 }
                 if (name == "--multicast")

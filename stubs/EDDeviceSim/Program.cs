@@ -30,6 +30,11 @@ namespace EDDeviceSim
         /// <summary>SSDP first, so that a device answering HTTP also answers searches.</summary>
         public void Start()
         {
+            if (this._Options.UpgradeMode)
+            {
+                this.EnterUpgradeMode(1);
+                return;
+            }
             this._Ssdp.Start();
             this._Http.Start();
             Device d = this._Device;
@@ -56,6 +61,7 @@ namespace EDDeviceSim
                 int index = i;
                 this._Http.Map("/p" + (i + 1).ToString(CultureInfo.InvariantCulture), r => HttpResponse.Xml(this._Pages.Port(index)));
             }
+            this.MapUpgCgi();
         }
     }
 
