@@ -551,9 +551,9 @@ namespace cytaVel
                     rTable[i] = (Win32API.MIB_IPNETROW)Marshal.PtrToStructure(new IntPtr(ptrNext.ToInt64() + (i * Marshal.SizeOf(typeof(Win32API.MIB_IPNETROW)))), typeof(Win32API.MIB_IPNETROW));
                 }
 
-                // dwAddr is compared with the numeric value from ConvertIPAddressStringToLong, so
-                // both must use the same byte order for a match.
-                UInt32 nIpAddr = (UInt32)EDDeviceUtil.ConvertIPAddressStringToLong(IPAddress);
+                // dwAddr is in network byte order (as EDDeviceUtil._GetArpTable reads it), so it is
+                // compared with the value packed for the Win32 API.
+                UInt32 nIpAddr = (UInt32)EDDeviceUtil.ConvertIPAddressStringToLongForWin32API(IPAddress);
 
                 for (int i = 0; i < uiNumEntries; i++)
                 {
