@@ -78,11 +78,13 @@ namespace cytaVel
 
         /// <summary>
         /// Starts each listener thread only if it is not already running, so calling Start twice
-        /// creates no duplicates. Returns false if a thread could not be created; _bStarted is set
-        /// only on success.
+        /// creates no duplicates. Returns false if a thread could not be created; _bStarted stays
+        /// set only on success. It is set before the threads start, since each listener loop runs
+        /// only while it is set.
         /// </summary>
         public bool Start()
         {
+            _bStarted = true;
             try
             {
                 if (_MonitorBOOTPThread == null)
@@ -101,10 +103,9 @@ namespace cytaVel
             }
             catch (Exception)
             {
+                _bStarted = false;
                 return false;
             }
-
-            _bStarted = true;
 
             return true;
         }
