@@ -1873,6 +1873,7 @@ namespace cytaVel
                     StuckInUpgradeDevice.Start();
                     if (_evtDeviceFound.WaitOne (5000) == true)
                     {
+                        StuckInUpgradeDevice.Stop();
                         return result;
                     }
 
@@ -1903,18 +1904,23 @@ namespace cytaVel
                             StuckInUpgradeDevice.Start();
                             if (_evtDeviceFound.WaitOne (10000) == true)
                             {
+                                StuckInUpgradeDevice.Stop();
                                 return result;
                             }
                         }
                         else
                         {
+                            StuckInUpgradeDevice.Stop();
                             return result;
                         }
                     }
                 }
             }
 
-            // Reaching here returns Success even if the device was never seen in upgrade mode.
+            // Reaching here returns Success even if the device was never seen in upgrade mode. The
+            // monitor is stopped on every return once started, so its listeners do not outlive
+            // the call.
+            StuckInUpgradeDevice.Stop();
             TraceLogger.LogVerbose("Out -" + this.IPAddress, "EDDevice", "SetUpgradeMode");
             return EDDeviceUtil.CgiReturnCode.Success;
         }
