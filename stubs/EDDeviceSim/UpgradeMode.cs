@@ -123,9 +123,9 @@ namespace EDDeviceSim
 
             // The restart into the new firmware.
             Thread.Sleep(1000);
-            SetPingAnswered(true);
             this._Ssdp.Start();
             this._Http.Start();
+            SetPingAnswered(true);
             lock (this._UpgradeSync)
             {
                 this._InUpgradeMode = false;
