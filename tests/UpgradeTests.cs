@@ -119,11 +119,11 @@ namespace EDManager.Tests
                 UI.Field<TextBox>(wiz, "_txtFile").Text = Firmware("ED-008-FW2.5T.efw");
                 UI.Field<Button>(wiz, "_btnNext").PerformClick();
                 Assert.StartsWith("The firmware file does not match", error.Text);
-                Assert.EndsWith("(ED-204S).", error.Text);
+                Assert.EndsWith("it takes ED-204S firmware.", error.Text);
 
                 UI.Field<TextBox>(wiz, "_txtFile").Text = Archive("other.fw", "ED-008-FW2.5T.efw", "ED-204-FW3.11T.efw");
                 UI.Field<Button>(wiz, "_btnNext").PerformClick();
-                Assert.StartsWith("The archive holds no firmware for", error.Text);
+                Assert.StartsWith("The archive holds no ED-204S firmware for", error.Text);
                 Assert.Empty(UI.Field<ListView>(wiz, "_lvResults").Items);
             }
         }

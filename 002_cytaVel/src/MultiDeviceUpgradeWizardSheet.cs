@@ -284,11 +284,11 @@ namespace cytaVel
             }
             if ((Path.GetExtension(FileName).ToLower() == ".fw") && !EDDeviceUtil.GetFirmwareFileFromFW(FileName, dev, out FileName))
             {
-                return "The archive holds no firmware for " + _DeviceText(dev) + " (" + dev.ModelNumber + dev.FirmwareType + ").";
+                return "The archive holds no " + dev.ModelNumber + dev.FirmwareType + " firmware for " + _DeviceText(dev) + ".";
             }
             if (!EDUpgradeUtil.IsCorrectFirmwareFile(FileName, dev.ModelNumber + dev.FirmwareType))
             {
-                return "The firmware file does not match " + _DeviceText(dev) + " (" + dev.ModelNumber + dev.FirmwareType + ").";
+                return "The firmware file does not match " + _DeviceText(dev) + ": it takes " + dev.ModelNumber + dev.FirmwareType + " firmware.";
             }
             return null;
         }
@@ -305,6 +305,7 @@ namespace cytaVel
             }
             this.BeginInvoke((MethodInvoker)delegate
             {
+                this._lblMessage.Text = "";
                 this._btnCancel.Text = "Close";
                 this._btnCancel.Enabled = true;
             });
