@@ -40,9 +40,9 @@ namespace EDDeviceSim
 
         public IPAddress BindAddress { get; private set; } = IPAddress.Any;
         public int SsdpPort { get; private set; } = 1900;
+        public bool UpgradeMode { get; private set; }
         public bool JoinMulticast { get; private set; }
         public bool ShowHelp { get; private set; }
-        public bool UpgradeMode { get; private set; }
 
         /// <summary>Parses the command line; throws ArgumentException with the reason.</summary>
         public static Options Parse(string[] Args)
