@@ -78,11 +78,13 @@ namespace cytaVel
 
         /// <summary>
         /// Starts each listener thread only if it is not already running, so calling Start twice
-        /// creates no duplicates. Returns false if a thread could not be created; _bStarted is set
-        /// only on success.
+        /// creates no duplicates. Returns false if a thread could not be created; _bStarted stays
+        /// set only on success. It is set before the threads start, since each listener loop runs
+        /// only while it is set.
         /// </summary>
         public bool Start()
         {
+            _bStarted = true;
             try
             {
                 if (_MonitorBOOTPThread == null)
@@ -101,10 +103,9 @@ namespace cytaVel
             }
             catch (Exception)
             {
+                _bStarted = false;
                 return false;
             }
-
-            _bStarted = true;
 
             return true;
         }
@@ -551,9 +552,9 @@ namespace cytaVel
                     rTable[i] = (Win32API.MIB_IPNETROW)Marshal.PtrToStructure(new IntPtr(ptrNext.ToInt64() + (i * Marshal.SizeOf(typeof(Win32API.MIB_IPNETROW)))), typeof(Win32API.MIB_IPNETROW));
                 }
 
-                // dwAddr is compared with the numeric value from ConvertIPAddressStringToLong, so
-                // both must use the same byte order for a match.
-                UInt32 nIpAddr = (UInt32)EDDeviceUtil.ConvertIPAddressStringToLong(IPAddress);
+                // dwAddr is in network byte order (as EDDeviceUtil._GetArpTable reads it), so it is
+                // compared with the value packed for the Win32 API.
+                UInt32 nIpAddr = (UInt32)EDDeviceUtil.ConvertIPAddressStringToLongForWin32API(IPAddress);
 
                 for (int i = 0; i < uiNumEntries; i++)
                 {

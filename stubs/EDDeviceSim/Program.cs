@@ -30,6 +30,11 @@ namespace EDDeviceSim
         /// <summary>SSDP first, so that a device answering HTTP also answers searches.</summary>
         public void Start()
         {
+            if (this._Options.UpgradeMode)
+            {
+                this.EnterUpgradeMode(1);
+                return;
+            }
             this._Ssdp.Start();
             this._Http.Start();
             Device d = this._Device;
@@ -58,6 +63,7 @@ namespace EDDeviceSim
             }
             this.MapPortCgi();
             this.MapTunnelCgi();
+            this.MapUpgCgi();
         }
     }
 
