@@ -350,7 +350,18 @@ namespace cytaVel
                 {
                     return "User aborted";
                 }
-                bool bOK = upgrade.Upgrade(ref MAC, (uint)EDDeviceUtil.ConvertIPAddressStringToLong(address), (uint)EDDeviceUtil.ConvertIPAddressStringToLong(dev.NetworkMask), FileName);
+                // A device stuck in upgrade mode has no mask: it gets the mask of the local
+                // network that holds the address it is given.
+                string mask = dev.NetworkMask;
+                if ((mask == "") || (mask == "0.0.0.0"))
+                {
+                    mask = this._GetLocalNetworkMask(address);
+                    if (mask == null)
+                    {
+                        return "No local network holds " + address;
+                    }
+                }
+                bool bOK = upgrade.Upgrade(ref MAC, (uint)EDDeviceUtil.ConvertIPAddressStringToLong(address), (uint)EDDeviceUtil.ConvertIPAddressStringToLong(mask), FileName);
                 this._Upgrade = null;
                 if (bOK && (dev.DeviceState != DeviceStateType.StuckInUpgrade))
                 {
@@ -394,6 +405,23 @@ namespace cytaVel
                     this._pbProgress.Value = (int)Math.Min(Percent, 100);
                 }
             });
+        }
+
+        /// <summary>
+        /// The mask of the local network card whose network holds the address, or null.
+        /// </summary>
+        private string _GetLocalNetworkMask(string Address)
+        {
+            long lAddress = EDDeviceUtil.ConvertIPAddressStringToLong(Address);
+            foreach (xDeviceToolsLib.NetworkCard card in xDeviceToolsLib.NetworkUtil.GetIPEnabledNetworkCards())
+            {
+                long lMask = EDDeviceUtil.ConvertIPAddressStringToLong(card.NetworkMask);
+                if ((lMask != 0) && ((EDDeviceUtil.ConvertIPAddressStringToLong(card.IP4Address) & lMask) == (lAddress & lMask)))
+                {
+                    return card.NetworkMask;
+                }
+            }
+            return null;
         }
     }
 }
