@@ -20,12 +20,11 @@ namespace EDDeviceSim
             Device d = this._Device;
             lock (d.Sync)
             {
-                int number;
-                if (!int.TryParse(Request.Arg("port", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number < 1 || number > d.Ports.Count)
+                SerialPortSettings p = PortOf(Request);
+                if (p == null)
                 {
                     return HttpResponse.NotFound();
                 }
-                SerialPortSettings p = d.Ports[number - 1];
                 try
                 {
                     p.PortMode = IntArg(Request, "portmode", p.PortMode);

@@ -15,6 +15,17 @@ namespace EDDeviceSim
         internal const int TunnelDisconnected = 0x02;
         internal const int TunnelSlave = 0x04;
 
+        /// <summary>The port a CGI names with port=N (1-based), or null. Call under Device.Sync.</summary>
+        private SerialPortSettings PortOf(HttpRequest Request)
+        {
+            int number;
+            if (!int.TryParse(Request.Arg("port", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number < 1 || number > this._Device.Ports.Count)
+            {
+                return null;
+            }
+            return this._Device.Ports[number - 1];
+        }
+
         private void MapTunnelCgi()
         {
             this._Http.Map("/tunnel.cgi", r => this.TunnelCgi(r));
@@ -29,12 +40,11 @@ namespace EDDeviceSim
             Device d = this._Device;
             lock (d.Sync)
             {
-                int number;
-                if (!int.TryParse(Request.Arg("port", ""), NumberStyles.Integer, CultureInfo.InvariantCulture, out number) || number < 1 || number > d.Ports.Count)
+                SerialPortSettings p = PortOf(Request);
+                if (p == null)
                 {
                     return HttpResponse.NotFound();
                 }
-                SerialPortSettings p = d.Ports[number - 1];
                 bool master = (p.TunnelMode & (TunnelOn | TunnelSlave)) == TunnelOn;
                 if (Request.Query.ContainsKey("Stop"))
                 {

@@ -60,19 +60,14 @@ namespace xDeviceToolsLib
             public int dwType;
         }
 
-        public const int MIB_IPNET_TYPE_OTHER = 1;
-        public const int MIB_IPNET_TYPE_INVALID = 2;
         public const int MIB_IPNET_TYPE_DYNAMIC = 3;
         public const int MIB_IPNET_TYPE_STATIC = 4;
 
         [Flags]
         public enum DIGCF
         {
-            DIGCF_DEFAULT = 0x00000001,
             DIGCF_PRESENT = 0x00000002,
             DIGCF_ALLCLASSES = 0x00000004,
-            DIGCF_PROFILE = 0x00000008,
-            DIGCF_DEVICEINTERFACE = 0x00000010,
         }
 
         /// <summary>

@@ -14,9 +14,6 @@ namespace xDeviceToolsLib
         {
             NoProgress = 0,
             Intermediate = 0x1,
-            Normal = 0x2,
-            Error = 0x4,
-            Paused = 0x8,
         }
 
         private static readonly object _Lock = new object();
