@@ -2,6 +2,7 @@
 // MAC, model, firmware) plus the address it got on the test LAN, taken from the command line.
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -25,6 +26,8 @@ namespace EDDeviceSim
             "  --configport 9000    configuration port (same pages; SSDP LOCATION names it)\n" +
             "  --mask, --gateway, --dns   network settings (default 255.255.255.0, A.B.C.1, gateway)\n" +
             "  --dhcp               the device is set to DHCP (its LAN address stays --ip)\n" +
+            "  --iolines N          IO lines (default 0): N/2 digital outputs, the rest inputs\n" +
+            "  --reboot 40          seconds a reboot (restart.cgi, defaults.cgi) keeps it off the LAN\n" +
             "  --bind A.B.C.D       local address of the listeners (default 0.0.0.0)\n" +
             "  --ssdpport 1900      SSDP port\n" +
             "  --multicast          also join the SSDP group 239.255.255.250 (off: joining makes the\n" +
@@ -41,11 +44,16 @@ namespace EDDeviceSim
         public int SsdpPort { get; private set; } = 1900;
         public bool JoinMulticast { get; private set; }
         public bool ShowHelp { get; private set; }
+        public int RebootSeconds { get; private set; } = 40;
+
+        /// <summary>The command line it was parsed from (defaults.cgi parses it again).</summary>
+        public string[] Args { get; private set; }
 
         /// <summary>Parses the command line; throws ArgumentException with the reason.</summary>
         public static Options Parse(string[] Args)
         {
             Options options = new Options();
+            options.Args = Args;
             Device device = options._Device;
             int ports = -1;
             int portType = -1;
@@ -119,6 +127,16 @@ namespace EDDeviceSim
                             throw new ArgumentException("--fwtype must be upper-case letters, e.g. S or T");
                         }
                         device.FirmwareType = value;
+                        break;
+                    case "--reboot":
+                        options.RebootSeconds = ParseNumber(name, value, 1, 600);
+                        break;
+                    case "--iolines":
+                        device.IOLines = ParseNumber(name, value, 0, 32);
+                        device.DigitalOutputs = device.IOLines / 2;
+                        device.DigitalInputs = device.IOLines - device.DigitalOutputs;
+                        device.IOPowerOnValues = device.IOSafeValues = device.IOEStopValues =
+                            string.Join(",", Enumerable.Repeat("0", device.IOLines).ToArray());
                         break;
                     case "--fwdate":
                         device.FirmwareDate = value;

@@ -56,6 +56,9 @@ namespace EDDeviceSim
                 int index = i;
                 this._Http.Map("/p" + (i + 1).ToString(CultureInfo.InvariantCulture), r => HttpResponse.Xml(this._Pages.Port(index)));
             }
+            this.MapDeviceCgi();
+            this.MapPortCgi();
+            this.MapUpgCgi();
         }
     }
 
