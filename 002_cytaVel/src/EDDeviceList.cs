@@ -33,7 +33,7 @@ namespace cytaVel
         private Thread _DetectInstalledDevicesThread;
         private Thread _RescanDeviceDriverForDeviceThread;
         private EDUdpDeviceFinder _EDUdpDeviceFinder;
-        private ViewModeType _ViewMode = ViewModeType.ViewModeIcon;
+        private ViewModeType _ViewMode = ViewModeType.ViewModeTiles;
 
         /// <summary>
         /// Lower-case hardware IDs from the driver INF. AddDeviceManually drops any model not
