@@ -2884,8 +2884,9 @@ namespace cytaVel
                 #region Port Settings
                 // Settings are sent in a fixed order: ports, name, IO, DCON, then network last. A
                 // network change can move the device, so the earlier requests must go to the
-                // current address first.
-                for (int i = 2; i <= this.NoOfPorts; i++)
+                // current address first. Index i - 2 holds element Port{i-1}, which goes back to
+                // port i - 1.
+                for (int i = 3; i <= this.NoOfPorts; i++)
                 {
                     String[] arrayIP = strImpPortTunnelDeviceIP[i - 2].Split('.');
                 
@@ -2899,11 +2900,11 @@ namespace cytaVel
                     // sent in both forms.
                     if (strImpPortTunnelEnabled[i - 2] == "0")
                     {
-                        SendBytes = Encoding.ASCII.GetBytes("GET /port.cgi?port=" + (i) + "&portmode=" + strImpPortPortMode[i - 2] + "&override=" + strImpPortOverRide[i - 2] + "&duplex=" + strImpPortDuplexMode[i - 2] + "&baud=" + strImpPortBaudRate[i - 2] + "&databits=" + strImpPortDataBits[i - 2] + "&parity=" + strImpPortParity[i - 2] + "&stopbits=" + strImpPortStopBits[i - 2] + "&flow=" + strImpPortFlowControl[i - 2] + "&protocol=" + strImpPortNetworkProtocol[i - 2] + "&tcpport=" + strImpPortNetworkPort[i - 2] + "&timeout=" + strImpPortConnectionIdleTimeout[i - 2] + "&txint=" + strImpPortTxInterval[i - 2] + "&trel=" + strImpPortTunnelMode[i - 2] + "&rip1=" + arrayIP[0] + "&rip2=" + arrayIP[1] + "&rip3=" + arrayIP[2] + "&rip4=" + arrayIP[3] + "&rtcpport=" + strImpPortTunnelDevicePort[i - 2] + " HTTP/1.1\r\n");
+                        SendBytes = Encoding.ASCII.GetBytes("GET /port.cgi?port=" + (i - 1) + "&portmode=" + strImpPortPortMode[i - 2] + "&override=" + strImpPortOverRide[i - 2] + "&duplex=" + strImpPortDuplexMode[i - 2] + "&baud=" + strImpPortBaudRate[i - 2] + "&databits=" + strImpPortDataBits[i - 2] + "&parity=" + strImpPortParity[i - 2] + "&stopbits=" + strImpPortStopBits[i - 2] + "&flow=" + strImpPortFlowControl[i - 2] + "&protocol=" + strImpPortNetworkProtocol[i - 2] + "&tcpport=" + strImpPortNetworkPort[i - 2] + "&timeout=" + strImpPortConnectionIdleTimeout[i - 2] + "&txint=" + strImpPortTxInterval[i - 2] + "&trel=" + strImpPortTunnelMode[i - 2] + "&rip1=" + arrayIP[0] + "&rip2=" + arrayIP[1] + "&rip3=" + arrayIP[2] + "&rip4=" + arrayIP[3] + "&rtcpport=" + strImpPortTunnelDevicePort[i - 2] + " HTTP/1.1\r\n");
                     }
                     else
                     {
-                        SendBytes = Encoding.ASCII.GetBytes("GET /port.cgi?port=" + (i) + "&portmode=" + strImpPortPortMode[i - 2] + "&override=" + strImpPortOverRide[i - 2] + "&duplex=" + strImpPortDuplexMode[i - 2] + "&baud=" + strImpPortBaudRate[i - 2] + "&databits=" + strImpPortDataBits[i - 2] + "&parity=" + strImpPortParity[i - 2] + "&stopbits=" + strImpPortStopBits[i - 2] + "&flow=" + strImpPortFlowControl[i - 2] + "&protocol=" + strImpPortNetworkProtocol[i - 2] + "&tcpport=" + strImpPortNetworkPort[i - 2] + "&timeout=" + strImpPortConnectionIdleTimeout[i - 2] + "&txint=" + strImpPortTxInterval[i - 2] + "&tunnelling=1&trel=" + strImpPortTunnelMode[i - 2] + "&rip1=" + arrayIP[0] + "&rip2=" + arrayIP[1] + "&rip3=" + arrayIP[2] + "&rip4=" + arrayIP[3] + "&rtcpport=" + strImpPortTunnelDevicePort[i - 2] + " HTTP/1.1\r\n");
+                        SendBytes = Encoding.ASCII.GetBytes("GET /port.cgi?port=" + (i - 1) + "&portmode=" + strImpPortPortMode[i - 2] + "&override=" + strImpPortOverRide[i - 2] + "&duplex=" + strImpPortDuplexMode[i - 2] + "&baud=" + strImpPortBaudRate[i - 2] + "&databits=" + strImpPortDataBits[i - 2] + "&parity=" + strImpPortParity[i - 2] + "&stopbits=" + strImpPortStopBits[i - 2] + "&flow=" + strImpPortFlowControl[i - 2] + "&protocol=" + strImpPortNetworkProtocol[i - 2] + "&tcpport=" + strImpPortNetworkPort[i - 2] + "&timeout=" + strImpPortConnectionIdleTimeout[i - 2] + "&txint=" + strImpPortTxInterval[i - 2] + "&tunnelling=1&trel=" + strImpPortTunnelMode[i - 2] + "&rip1=" + arrayIP[0] + "&rip2=" + arrayIP[1] + "&rip3=" + arrayIP[2] + "&rip4=" + arrayIP[3] + "&rtcpport=" + strImpPortTunnelDevicePort[i - 2] + " HTTP/1.1\r\n");
                     }
 
                     if (!this._EDDeviceUtil.SendCgiToDevice(this.IPAddress, (int)WebPort, Encoding.ASCII.GetString(SendBytes), true))
