@@ -2068,7 +2068,7 @@ namespace cytaVel
         /// </summary>
         public bool ReceiveUnicastUDP(string remoteIPAddress, int port, string MacAddress)
         {
-            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(remoteIPAddress), port);
+            IPEndPoint ep = new IPEndPoint(IPAddress.Any, port);
             UdpClient rw = new UdpClient();
             rw.Client.SetSocketOption(
                         SocketOptionLevel.Socket,
@@ -2076,6 +2076,7 @@ namespace cytaVel
                         true);
             rw.ExclusiveAddressUse = false;
             rw.Client.ReceiveTimeout = 5000;
+            rw.Client.Bind(ep);
             IPEndPoint RemoteepRetVal = null;
             try
             {
