@@ -19,6 +19,14 @@ namespace EDManager.Tests
         public TestLanFixture()
         {
             Lan("up " + NoOfDevices);
+            // Outside the default AppDomain (the runner's test domain), Mono's System.Web swaps in
+            // its own configuration system on first use (EDDevice.Rename encodes the name), after
+            // which ConfigurationManager.AppSettings no longer holds DiscoveryAddress. Use it once
+            // here and put the test domain's configuration back.
+            FieldInfo configSystem = typeof(System.Configuration.ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            object own = configSystem.GetValue(null);
+            System.Web.HttpUtility.UrlEncode(" ");
+            configSystem.SetValue(null, own);
         }
 
         public void Dispose()
