@@ -23,8 +23,6 @@ namespace EDDeviceSim
 {
     internal sealed partial class DeviceSimulator
     {
-        private const string IcmpEchoIgnoreAll = "/proc/sys/net/ipv4/icmp_echo_ignore_all";
-
         private readonly object _UpgradeSync = new object();
         private bool _InUpgradeMode;
 
@@ -55,7 +53,8 @@ namespace EDDeviceSim
             Thread.Sleep(500);
             this._Http.Stop();
             this._Ssdp.Stop();
-            SetPingAnswered(false);
+            this.StopSerialPorts();
+            AnswerPing(false);
             UpgradeLog("entered (upg=" + Mode + "), HTTP and SSDP stopped");
 
             byte[] mac;
@@ -125,7 +124,8 @@ namespace EDDeviceSim
             Thread.Sleep(1000);
             this._Ssdp.Start();
             this._Http.Start();
-            SetPingAnswered(true);
+            this.StartSerialPorts();
+            AnswerPing(true);
             lock (this._UpgradeSync)
             {
                 this._InUpgradeMode = false;
@@ -269,19 +269,6 @@ namespace EDDeviceSim
                 bytes[i] = (byte)(bytes[i] | ~mask[i]);
             }
             return new IPAddress(bytes);
-        }
-
-        /// <summary>A boot loader does not answer ping; this network namespace's kernel is told so.</summary>
-        private static void SetPingAnswered(bool Answered)
-        {
-            try
-            {
-                File.WriteAllText(IcmpEchoIgnoreAll, Answered ? "0" : "1");
-            }
-            catch (Exception e)
-            {
-                UpgradeLog("cannot change " + IcmpEchoIgnoreAll + ": " + e.Message);
-            }
         }
     }
 }
