@@ -112,7 +112,7 @@ namespace cytaVel
                 {
                     if (!_IsDottedIPv4(fields[i].Text.Trim()))
                     {
-                        this._lblMessage.Text = "Please enter a valid " + names[i] + " (e.g. 192.168.1.10).";
+                        this._lblMessage.Text = "Please enter a valid " + names[i] + " (four numbers 0-255).";
                         fields[i].Focus();
                         return;
                     }
