@@ -73,7 +73,7 @@ namespace EDDeviceSim
                     return HttpResponse.Text(400, "text/html", "<html><body>port.cgi failed: " + e.Message + "</body></html>\n");
                 }
             }
-            return HttpResponse.Text(200, "text/html", "<html><body>OK</body></html>\n");
+            return Done();
         }
 
         private static int IntArg(HttpRequest Request, string Name, int Default)

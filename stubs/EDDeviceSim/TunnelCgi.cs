@@ -62,7 +62,7 @@ namespace EDDeviceSim
                     SetTunnelLink(p, false);
                 }
             }
-            return HttpResponse.Text(200, "text/html", "<html><body>OK</body></html>\n");
+            return Done();
         }
 
         /// <summary>A connected tunnel is the port's connection to the remote end.</summary>

@@ -44,7 +44,7 @@ namespace EDDeviceSim
 
         private static void UpgradeLog(string Text)
         {
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0:HH:mm:ss.fff} upgrade mode: {1}", DateTime.Now, Text));
+            Log("upgrade mode: " + Text);
         }
 
         private void UpgradeModeLoop(object Mode)
