@@ -339,7 +339,8 @@ namespace EDManager.Tests
                 Assert.Equal(0, info.IOLinesEStopLine);
                 Assert.Equal(1, info.DconAddress);
                 Assert.Equal(9600, info.DconGatewayBaudRate);
-                PortXMLContent port2 = new EDDeviceUtil().RetrievePortXmlContent(_Ip4, "", 9000, 1);
+                PortXMLContent port2 = null;
+                Assert.True(UI.WaitFor(() => (port2 = new EDDeviceUtil().RetrievePortXmlContent(_Ip4, "", 9000, 1)) != null, 10000));
                 Assert.Equal(9600, (int)port2.BaudRate);
                 // The export writes TunnelMode 0 for both off modes; trel=0 brings it back as a slave that does not tunnel.
                 Assert.Equal(TunnellingMode.TunnellingModeSlaveOff, port2.TunnelMode);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,6 +19,11 @@ namespace EDManager.Tests
 
         public TestLanFixture()
         {
+            // A test that ends while a device thread still fetches from a device aborts that
+            // thread (CancelAllOperations, as the program does on exit). The aborted fetch never
+            // gives its connection back, and Mono allows two per device address and port, so the
+            // later tests of this process would wait behind it.
+            ServicePointManager.DefaultConnectionLimit = 100;
             Lan("up " + NoOfDevices);
         }
 

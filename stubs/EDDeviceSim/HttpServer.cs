@@ -3,7 +3,7 @@
 // by the client, after IdleSeconds, or by Stop. The program's CGI calls send
 // "GET /x.cgi?... HTTP/1.1\r\n" and no blank line, so, like the device, it answers once the
 // request line has come and nothing more arrives for a moment; such a connection is closed after
-// the answer.
+// the answer. Requests on different connections are answered in the order they came.
 // Handlers are looked up by path; anything else is 404.
 using System;
 using System.Collections.Generic;
@@ -113,7 +113,9 @@ namespace EDDeviceSim
         private readonly Dictionary<string, HttpHandler> _Handlers = new Dictionary<string, HttpHandler>(StringComparer.OrdinalIgnoreCase);
         private readonly List<TcpListener> _Listeners = new List<TcpListener>();
         private readonly HashSet<Socket> _Connections = new HashSet<Socket>();
+        private readonly Dictionary<Socket, long> _Arrivals = new Dictionary<Socket, long>();
         private readonly object _Sync = new object();
+        private long _NextArrival;
 
         public HttpServer(IPAddress BindAddress, params int[] Ports)
         {
@@ -186,24 +188,40 @@ namespace EDDeviceSim
             }
         }
 
+        /// <summary>
+        /// Accepts under the lock, so a connection is always either waiting in the listener or
+        /// known in _Connections (see WaitForEarlierRequests).
+        /// </summary>
         private void AcceptLoop(object State)
         {
             TcpListener listener = (TcpListener)State;
             while (true)
             {
-                Socket client;
                 try
                 {
-                    client = listener.AcceptSocket();
+                    listener.Server.Poll(500000, SelectMode.SelectRead);
+                    lock (this._Sync)
+                    {
+                        if (!this._Listeners.Contains(listener))
+                        {
+                            return;
+                        }
+                        this.AcceptPending(listener);
+                    }
                 }
                 catch (Exception)
                 {
                     return;
                 }
-                lock (this._Sync)
-                {
-                    this._Connections.Add(client);
-                }
+            }
+        }
+
+        private void AcceptPending(TcpListener Listener)
+        {
+            while (Listener.Pending())
+            {
+                Socket client = Listener.AcceptSocket();
+                this._Connections.Add(client);
                 Thread thread = new Thread(this.Serve);
                 thread.IsBackground = true;
                 thread.Name = "http connection";
@@ -225,7 +243,7 @@ namespace EDDeviceSim
                 while (true)
                 {
                     bool complete;
-                    string head = ReadHead(client, pending, first ? RequestTimeoutMilliseconds : IdleSeconds * 1000, out complete);
+                    string head = this.ReadHead(client, pending, first ? RequestTimeoutMilliseconds : IdleSeconds * 1000, out complete);
                     first = false;
                     if (head == null)
                     {
@@ -234,6 +252,7 @@ namespace EDDeviceSim
                     HttpRequest request = new HttpRequest();
                     request.RemoteEndPoint = remote;
                     request.LocalPort = localPort;
+                    this.WaitForEarlierRequests(client);
                     HttpResponse response = this.Answer(head, request);
 
                     string connection = request.Header("Connection").ToLowerInvariant();
@@ -241,6 +260,10 @@ namespace EDDeviceSim
                                      ((request.Version == "HTTP/1.1" && connection != "close") ||
                                       (request.Version == "HTTP/1.0" && connection == "keep-alive"));
                     this.Send(client, request, response, keepAlive);
+                    lock (this._Sync)
+                    {
+                        this._Arrivals.Remove(client);
+                    }
                     if (!keepAlive)
                     {
                         client.Shutdown(SocketShutdown.Send);
@@ -261,6 +284,7 @@ namespace EDDeviceSim
                 lock (this._Sync)
                 {
                     this._Connections.Remove(client);
+                    this._Arrivals.Remove(client);
                 }
                 client.Close();
             }
@@ -304,11 +328,78 @@ namespace EDDeviceSim
         }
 
         /// <summary>
+        /// The device answers its requests one at a time in the order they came. When a request is
+        /// first seen, the requests that are already waiting (unread on another connection, or on
+        /// a connection not accepted yet) are numbered before it.
+        /// </summary>
+        private void NoteArrival(Socket Client)
+        {
+            lock (this._Sync)
+            {
+                if (this._Arrivals.ContainsKey(Client))
+                {
+                    return;
+                }
+                foreach (TcpListener listener in this._Listeners)
+                {
+                    this.AcceptPending(listener);
+                }
+                foreach (Socket other in this._Connections)
+                {
+                    if (other != Client && !this._Arrivals.ContainsKey(other) && IsReadable(other))
+                    {
+                        this._Arrivals[other] = ++this._NextArrival;
+                    }
+                }
+                this._Arrivals[Client] = ++this._NextArrival;
+            }
+        }
+
+        /// <summary>
+        /// Waits until the requests numbered before this one are answered. The program relies on
+        /// the order: it sends a CGI and at once reloads description.xml on another connection.
+        /// </summary>
+        private void WaitForEarlierRequests(Socket Client)
+        {
+            DateTime until = DateTime.UtcNow.AddMilliseconds(RequestTimeoutMilliseconds);
+            while (DateTime.UtcNow < until)
+            {
+                bool earlier = false;
+                lock (this._Sync)
+                {
+                    long own;
+                    this._Arrivals.TryGetValue(Client, out own);
+                    foreach (long arrival in this._Arrivals.Values)
+                    {
+                        earlier |= arrival < own;
+                    }
+                }
+                if (!earlier)
+                {
+                    return;
+                }
+                Thread.Sleep(1);
+            }
+        }
+
+        private static bool IsReadable(Socket Connection)
+        {
+            try
+            {
+                return Connection.Poll(0, SelectMode.SelectRead);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Takes the next request head from Pending and the socket: up to the blank line
         /// (Complete), or the request line alone when nothing more comes for a moment. Null when
         /// the connection ends or stays silent for FirstByteTimeout ms before any byte.
         /// </summary>
-        private static string ReadHead(Socket Client, StringBuilder Pending, int FirstByteTimeout, out bool Complete)
+        private string ReadHead(Socket Client, StringBuilder Pending, int FirstByteTimeout, out bool Complete)
         {
             Complete = false;
             byte[] buffer = new byte[4096];
@@ -316,6 +407,10 @@ namespace EDDeviceSim
             while (true)
             {
                 string sofar = Pending.ToString().TrimStart('\r', '\n');
+                if (sofar.Length > 0)
+                {
+                    this.NoteArrival(Client);
+                }
                 int end = sofar.IndexOf("\r\n\r\n", StringComparison.Ordinal);
                 int endLength = 4;
                 int bare = sofar.IndexOf("\n\n", StringComparison.Ordinal);

@@ -5,7 +5,7 @@
 // address with broadcast=1), and for a few seconds echoes every datagram from another host that
 // reaches its port R back to the sender. The program sends its datagram for R at the same moment
 // as the request, so it usually arrives first: the device keeps the UDP datagrams of the last
-// few seconds (a raw socket; the device runs as root in its namespace) and echoes those for R too.
+// few seconds (a raw socket; the device runs as root in its namespace) and echoes R's from there.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -22,6 +22,7 @@ namespace EDDeviceSim
 
         private readonly List<Datagram> _RecentDatagrams = new List<Datagram>();
         private IPAddress _LanBroadcast;
+        private bool _Capturing;
 
         /// <summary>Enters upgrade mode: 1 keeps the configuration, 2 deletes it.</summary>
         partial void EnterUpgradeMode(int Mode);
@@ -65,7 +66,6 @@ namespace EDDeviceSim
             {
                 using (UdpClient udp = new UdpClient(new IPEndPoint(this._Options.BindAddress, EchoPort)))
                 {
-                    DateTime bound = DateTime.UtcNow;
                     udp.EnableBroadcast = true;
                     udp.Client.ReceiveTimeout = 200;
                     byte[] mac;
@@ -79,30 +79,34 @@ namespace EDDeviceSim
                     udp.Send(mac, mac.Length, To);
                     Log("connectivity test: MAC sent to " + To + ", echoing on " + EchoPort.ToString(CultureInfo.InvariantCulture));
 
-                    foreach (Datagram early in this.TakeDatagrams(EchoPort, since, bound).FindAll(d => !d.From.Address.Equals(own)))
-                    {
-                        udp.Send(early.Payload, early.Payload.Length, early.From);
-                        Log("connectivity test: echoed " + early.Payload.Length.ToString(CultureInfo.InvariantCulture) + " bytes to " + early.From);
-                    }
                     DateTime until = DateTime.UtcNow.AddSeconds(EchoSeconds);
                     while (DateTime.UtcNow < until)
                     {
-                        IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
-                        byte[] payload;
-                        try
+                        List<Datagram> datagrams = new List<Datagram>();
+                        if (this._Capturing)
                         {
-                            payload = udp.Receive(ref from);
+                            // Every datagram for the port is in the capture, from before the bind too.
+                            Thread.Sleep(20);
+                            datagrams = this.TakeDatagrams(EchoPort, since);
                         }
-                        catch (SocketException)
+                        else
                         {
-                            continue;
+                            Datagram received = new Datagram();
+                            received.From = new IPEndPoint(IPAddress.Any, 0);
+                            try
+                            {
+                                received.Payload = udp.Receive(ref received.From);
+                                datagrams.Add(received);
+                            }
+                            catch (SocketException)
+                            {
+                            }
                         }
-                        if (from.Address.Equals(own))
+                        foreach (Datagram d in datagrams.FindAll(x => !x.From.Address.Equals(own)))
                         {
-                            continue;
+                            udp.Send(d.Payload, d.Payload.Length, d.From);
+                            Log("connectivity test: echoed " + d.Payload.Length.ToString(CultureInfo.InvariantCulture) + " bytes to " + d.From);
                         }
-                        udp.Send(payload, payload.Length, from);
-                        Log("connectivity test: echoed " + payload.Length.ToString(CultureInfo.InvariantCulture) + " bytes to " + from);
                     }
                 }
             }
@@ -112,12 +116,14 @@ namespace EDDeviceSim
             }
         }
 
-        /// <summary>The kept datagrams for Port that arrived between From and To.</summary>
-        private List<Datagram> TakeDatagrams(int Port, DateTime From, DateTime To)
+        /// <summary>Takes the kept datagrams for Port that arrived since From out of the capture.</summary>
+        private List<Datagram> TakeDatagrams(int Port, DateTime From)
         {
             lock (this._RecentDatagrams)
             {
-                return this._RecentDatagrams.FindAll(d => d.Port == Port && d.Time >= From && d.Time < To);
+                List<Datagram> taken = this._RecentDatagrams.FindAll(d => d.Port == Port && d.Time >= From);
+                this._RecentDatagrams.RemoveAll(taken.Contains);
+                return taken;
             }
         }
 
@@ -135,6 +141,7 @@ namespace EDDeviceSim
                 Log("connectivity test: no datagram capture (" + e.Message + "); only datagrams after the request are echoed");
                 return;
             }
+            this._Capturing = true;
             Thread thread = new Thread(() =>
             {
                 byte[] packet = new byte[65536];
