@@ -3,9 +3,9 @@
 # Extra arguments go to the xunit console runner (e.g. -method NAME).
 set -euo pipefail
 cd "$(dirname "$0")"
-if ! dpkg -s mono-complete xvfb xauth iproute2 gcc >/dev/null 2>&1; then
+if ! dpkg -s mono-complete xvfb xauth iproute2 gcc fp-utils >/dev/null 2>&1; then
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb xauth iproute2 gcc >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete xvfb xauth iproute2 gcc fp-utils >/dev/null
 fi
 dotnet build EDManager.sln -nologo -v q
 PACKAGES="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"

@@ -15,8 +15,8 @@
 #
 # Environment: EDLAN_DIR state folder (pid files, logs; default /tmp/edlan); EDLAN_SIM the
 # simulator's .exe; per device I: EDLAN_MODEL_I, EDLAN_PORTS_I, EDLAN_FW_I, EDLAN_FWTYPE_I,
-# EDLAN_NAME_I, and EDLAN_EXTRA_OPTS_I (more simulator options, split on spaces); EDLAN_NS the
-# namespaces' name prefix (default edns).
+# EDLAN_NAME_I, EDLAN_IOLINES_I (IO lines, default 8), and EDLAN_EXTRA_OPTS_I (more simulator
+# options, split on spaces); EDLAN_NS the namespaces' name prefix (default edns).
 # Devices cycle through the models ED-204 (4 ports), ED-008 (8), ED-004 (4), ED-038 (2).
 set -euo pipefail
 
@@ -91,7 +91,7 @@ dev_up() {
   ip link show "$BR" >/dev/null 2>&1 || die "no $BR: run 'lan.sh up N' first"
   mac="$(printf '00:0a:4f:00:00:%02x' "$i")"
   v="EDLAN_MODEL_$i"; model="${!v:-${MODELS[$(((i - 1) % ${#MODELS[@]}))]}}"
-  local vp="EDLAN_PORTS_$i" vf="EDLAN_FW_$i" vt="EDLAN_FWTYPE_$i" vn="EDLAN_NAME_$i" vx="EDLAN_EXTRA_OPTS_$i"
+  local vp="EDLAN_PORTS_$i" vf="EDLAN_FW_$i" vt="EDLAN_FWTYPE_$i" vn="EDLAN_NAME_$i" vx="EDLAN_EXTRA_OPTS_$i" vio="EDLAN_IOLINES_$i"
   local ports="${!vp:-${PORTS[$model]:-4}}" fw="${!vf:-${FW[$model]:-1.0}}" fwtype="${!vt:-${FWTYPE[$model]:-S}}"
   local name="${!vn:-edsim-$i}"
   local -a extra=()
@@ -113,10 +113,10 @@ dev_up() {
   # setsid: the simulator outlives this script's session; ip netns exec execs mono, so $! is
   # the simulator's own pid.
   setsid ip netns exec "$ns" mono "$SIM" --ip "$ip" --mac "$mac" --model "$model" --name "$name" \
-    --ports "$ports" --fw "$fw" --fwtype "$fwtype" ${extra[@]+"${extra[@]}"} \
+    --ports "$ports" --fw "$fw" --fwtype "$fwtype" --iolines "${!vio:-8}" ${extra[@]+"${extra[@]}"} \
     >"$STATE/dev$i.log" 2>&1 </dev/null &
   echo $! >"$STATE/dev$i.pid"
-  echo "device $i: $ns $ip $mac $model ports $ports fw $fw$fwtype pid $!"
+  echo "device $i: $ns $ip $mac $model ports $ports io ${!vio:-8} fw $fw$fwtype pid $!"
 }
 
 # Waits until device I answers HTTP on the configuration port (at most 30 s); a device started

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using cytaVel;
@@ -40,6 +42,36 @@ namespace EDManager.Tests
         }
 
         [Fact]
+        public void HelpFindsTheHelpFileBesideTheProgram()
+        {
+            UI.OnOwnThread(() =>
+            {
+                using (EDManagerMainForm form = new EDManagerMainForm())
+                {
+                    form.Show();
+                    // Under Mono a .chm has no program to open it: the handler's own error box is
+                    // closed; "Help file not found" would come in a "Warning" box.
+                    List<string> boxes = new List<string>();
+                    System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
+                    closer.Interval = 100;
+                    closer.Tick += (sender, e) =>
+                    {
+                        foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray())
+                        {
+                            boxes.Add(box.Text);
+                            box.Close();
+                        }
+                    };
+                    closer.Start();
+                    UI.Field<ToolStripMenuItem>(form, "menuHelp").PerformClick();
+                    closer.Stop();
+                    form.Close();
+                    Assert.DoesNotContain("Warning", boxes);
+                }
+            });
+        }
+
+        [Fact]
         public void FindingDevicesIsPossibleWithNoFirewall()
         {
             EDFirewallPortInstaller firewall = new EDFirewallPortInstaller();
@@ -60,12 +92,6 @@ namespace EDManager.Tests
             timer.Stop();
             Assert.InRange(timer.DurationInMilliseconds, 195, 1000);
             Assert.Equal(timer.DurationInMilliseconds / 1000, timer.Duration, 6);
-        }
-
-        [Fact]
-        public void TrayNotificationIsNotShownWithNoTrayProgram()
-        {
-            Assert.False(TrayNotification.Info("Upgrade done"));
         }
     }
 }

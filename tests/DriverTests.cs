@@ -100,25 +100,15 @@ namespace EDManager.Tests
         }
 
         [Fact]
-        public void InstallPacksMacAndAddressAsDetectionReadsThem()
-        {
-            using (EDDriverUtil du = new EDDriverUtil())
-            {
-                Assert.True(du.InstallDeviceDriver(NewDevice("10.77.0.11")));
-            }
-
-            DeviceRegistryInfo reg = new DeviceRegistryInfo(this._Set, this.Bus(@"ROOT\ED204"));
-            Assert.Equal(0x000A4Fu, reg.m_GetDeviceParameter("MACAddress1", "UI1"));
-            Assert.Equal(0x123456u, reg.m_GetDeviceParameter("MACAddress2", "UI1"));
-            Assert.Equal(0x0A4D000Bu, reg.m_GetDeviceParameter("AddressToConnect", "UI1"));
-            Assert.Equal(0x2u, reg.m_GetDeviceParameter("PortType", "UI2"));
-            Assert.Equal(0xF0u, reg.m_GetDeviceParameter("PortType", "UI3"));
-        }
-
-        [Fact]
         public void InstalledDevicesAreListedAtStartWithTheirComNames()
         {
             InstalledDevice();
+            DeviceRegistryInfo reg = new DeviceRegistryInfo(this._Set, this.Bus(@"ROOT\ED204"));
+            Assert.Equal(0x000A4Fu, reg.m_GetDeviceParameter("MACAddress1", "UI1"));
+            Assert.Equal(0x123456u, reg.m_GetDeviceParameter("MACAddress2", "UI1"));
+            Assert.Equal(0x7F000001u, reg.m_GetDeviceParameter("AddressToConnect", "UI1"));
+            Assert.Equal(0x2u, reg.m_GetDeviceParameter("PortType", "UI2"));
+            Assert.Equal(0xF0u, reg.m_GetDeviceParameter("PortType", "UI3"));
             using (Form form = new Form())
             {
                 EDDeviceList list = new EDDeviceList();

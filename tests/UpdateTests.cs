@@ -3,7 +3,6 @@ using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using cytaVel;
 using Xunit;
@@ -70,13 +69,9 @@ namespace EDManager.Tests
         /// </summary>
         private static void RunProgram(Action<EDManagerMainForm> Test, params string[] Settings)
         {
-            Configuration config = ConfigurationManager.OpenExeConfiguration(Path.Combine(_Folder, "EDManager.exe"));
-            for (int i = 0; i < Settings.Length; i += 2)
-            {
-                config.AppSettings.Settings.Remove(Settings[i]);
-                config.AppSettings.Settings.Add(Settings[i], Settings[i + 1]);
-            }
-            config.Save(ConfigurationSaveMode.Modified);
+            // The shipped config searches the SSDP multicast address; the tests search the test LAN.
+            Save("DiscoveryAddress", "10.77.0.255");
+            Save(Settings);
             UI.OnOwnThread(() =>
             {
                 AppDomain domain = AppDomain.CreateDomain("EDManager", null, new AppDomainSetup { ApplicationBase = _Folder, ConfigurationFile = _Config });
@@ -93,6 +88,18 @@ namespace EDManager.Tests
                     AppDomain.Unload(domain);
                 }
             });
+        }
+
+        /// <summary>Stores the settings (key, value, ...) in the program's config, as the program does.</summary>
+        private static void Save(params string[] Settings)
+        {
+            Configuration config = ConfigurationManager.OpenExeConfiguration(Path.Combine(_Folder, "EDManager.exe"));
+            for (int i = 0; i < Settings.Length; i += 2)
+            {
+                config.AppSettings.Settings.Remove(Settings[i]);
+                config.AppSettings.Settings.Add(Settings[i], Settings[i + 1]);
+            }
+            config.Save(ConfigurationSaveMode.Modified);
         }
 
         private static void OnProgramIdle(object sender, EventArgs e)
@@ -143,14 +150,37 @@ namespace EDManager.Tests
                 Assert.False(Device(list, 2).FirmwareUpdateAvailable);
                 Assert.Equal("1 device firmware update(s) available.", UI.Field<ToolStripStatusLabel>(form, "tsMessage").Text);
 
-                form.GetType().GetMethod("_SetLocalFirmwareUpdateFile", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(form, new object[] { UpdateServerFixture.FirmwareArchive });
+                Save("LocalFirmwareUpdateFile", UpdateServerFixture.FirmwareArchive);
                 list.CheckForUpdate();
                 Assert.True(Device(list, 2).FirmwareUpdateAvailable);
                 Assert.EndsWith("ED-008-FW2.4T.efw", Device(list, 2).FirmwareUpdateFile);
                 Assert.True(File.Exists(Device(list, 2).FirmwareUpdateFile));
             }, "EnableFirmwareUpdateFeature", "True", "CheckDeviceFirmwareUpdate", "True", "CheckBoostIOUpdate", "False",
                "LocalFirmwareUpdateFile", "", "UpdateUrl", UpdateServerFixture.UpdateUrl);
+        }
+
+        [Fact]
+        public void UpgradeWithNoFileChosenTakesTheFirmwareUpdateFoundOnTheUpdateServer()
+        {
+            try
+            {
+                RunProgram(form =>
+                {
+                    EDDeviceList list = UI.Field<EDDeviceList>(form, "EDDevicePanel");
+                    EDDevice dev = UpgradeTests.ListedDevice(list, 1);
+                    list.CheckForUpdate();
+                    using (MultiDeviceUpgradeWizardSheet wiz = UpgradeTests.Wizard(list, dev))
+                    {
+                        Assert.Equal("Upgraded successfully", UpgradeTests.Upgrade(wiz, ""));
+                    }
+                    Assert.Equal("3.12", dev.FirmwareVersion);
+                }, "EnableFirmwareUpdateFeature", "True", "CheckDeviceFirmwareUpdate", "True", "CheckBoostIOUpdate", "False",
+                   "LocalFirmwareUpdateFile", "", "UpdateUrl", UpdateServerFixture.UpdateUrl);
+            }
+            finally
+            {
+                TestLanFixture.Lan("add 1");
+            }
         }
 
         [Fact]
@@ -186,9 +216,8 @@ namespace EDManager.Tests
                 Assert.Equal("Set Local Firmware Update", UI.Field<ToolStripMenuItem>(form, "menuSetRemoveLocalFrimwareUpdate").Text);
                 UI.Field<ToolStripMenuItem>(form, "menuCheckDeviceFrimwareUpdate").PerformClick();
                 UI.Field<ToolStripMenuItem>(form, "menuCheckBoostIOUpdate").PerformClick();
-                form.GetType().GetMethod("_SetLocalFirmwareUpdateFile", BindingFlags.NonPublic | BindingFlags.Instance)
-                    .Invoke(form, new object[] { "/tmp/ED-204-FW3.12S.efw" });
             }, "EnableFirmwareUpdateFeature", "True");
+            Save("LocalFirmwareUpdateFile", "/tmp/ED-204-FW3.12S.efw");
 
             RunProgram(form =>
             {

@@ -40,7 +40,7 @@ namespace EDManager.Tests
         }
 
         /// <summary>The wizard as EDDeviceList.ShowUpgradeWizard makes it, shown without ShowDialog.</summary>
-        private static MultiDeviceUpgradeWizardSheet Wizard(EDDeviceList List, EDDevice Device)
+        internal static MultiDeviceUpgradeWizardSheet Wizard(EDDeviceList List, EDDevice Device)
         {
             MultiDeviceUpgradeWizardSheet wiz = new MultiDeviceUpgradeWizardSheet();
             wiz.DeviceListCtrl = List;
@@ -51,7 +51,7 @@ namespace EDManager.Tests
         }
 
         /// <summary>Upgrade with the file (and address) as the user types them; the device's result text.</summary>
-        private static string Upgrade(MultiDeviceUpgradeWizardSheet Wiz, string File, string Address = "", Action WhileRunning = null)
+        internal static string Upgrade(MultiDeviceUpgradeWizardSheet Wiz, string File, string Address = "", Action WhileRunning = null)
         {
             UI.Field<TextBox>(Wiz, "_txtFile").Text = File;
             UI.Field<TextBox>(Wiz, "_txtAddress").Text = Address;
@@ -80,6 +80,20 @@ namespace EDManager.Tests
             }
         }
 
+        /// <summary>
+        /// LAN device Device added to the list as Add Device Manually does, once its driver detection
+        /// has ended: a detection that ends during an upgrade would let the upgrade flag it stuck.
+        /// </summary>
+        internal static EDDevice ListedDevice(EDDeviceList List, int Device)
+        {
+            EDDevice dev = new AddDeviceManually().AddDevice(TestLanFixture.IPAddressOf(Device), 9000);
+            bool detected = false;
+            dev.OnDeviceDriverDetectFinished += (d, Found, Problem) => detected = true;
+            List.AddDeviceManually(dev, false);
+            Assert.True(UI.WaitFor(() => detected, 20000));
+            return dev;
+        }
+
         private static ListViewItem WaitForStuckRow(ListView Lv, string Mac)
         {
             ListViewItem row = null;
@@ -93,11 +107,7 @@ namespace EDManager.Tests
         {
             WithList((list, lv) =>
             {
-                EDDevice dev = new AddDeviceManually().AddDevice(TestLanFixture.IPAddressOf(1), 9000);
-                bool detected = false;
-                dev.OnDeviceDriverDetectFinished += (d, Found, Problem) => detected = true;
-                list.AddDeviceManually(dev, false);
-                Assert.True(UI.WaitFor(() => detected, 20000));
+                EDDevice dev = ListedDevice(list, 1);
                 Assert.Equal("3.10", dev.FirmwareVersion);
 
                 using (MultiDeviceUpgradeWizardSheet wiz = Wizard(list, dev))

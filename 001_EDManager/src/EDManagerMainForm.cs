@@ -459,7 +459,8 @@ namespace EDManager
 				// Cancel leaves the setting unchanged and skips the update check.
 				if(ofd.ShowDialog() == DialogResult.Cancel)
 					return;
-				_SetLocalFirmwareUpdateFile(ofd.FileName);
+				setAppSetting("LocalFirmwareUpdateFile", ofd.FileName);
+				menuSetRemoveLocalFrimwareUpdate.Text = "Remove Local Firmware Update";
 				// Setting a file returns here, so only the remove path, answered Yes or No,
 				// reaches CheckForUpdate.
 				return;
@@ -475,13 +476,6 @@ namespace EDManager
 				}
 			}
 			EDDevicePanel.CheckForUpdate();
-		}
-
-		// Stores the file chosen in the dialog; the menu item offers removal from now on.
-		private void _SetLocalFirmwareUpdateFile(string FileName)
-		{
-			setAppSetting("LocalFirmwareUpdateFile", FileName);
-			menuSetRemoveLocalFrimwareUpdate.Text = "Remove Local Firmware Update";
 		}
 
 		private void menuStripMain_ItemClicked(object sender, ToolStripItemClickedEventArgs e)

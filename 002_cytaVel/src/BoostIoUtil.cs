@@ -193,7 +193,7 @@ namespace cytaVel
 
             if (IsFirmwareUpdateAvailable(ed, out FirmwareFileName))
             {
-                if (!String.IsNullOrEmpty(FirmwareFileName))
+                if (File.Exists(FirmwareFileName))
                 {
                     TraceLogger.LogInfoIgnoreTraceSwitch("Firmware file. Path:" + FirmwareFileName, "edUpdateInfo::GetFirmwareFile");
                     FirmwareFileFullPath = FirmwareFileName;

@@ -3,9 +3,9 @@
 # (http://10.77.0.1:8080/, lan.sh up first), update.json in the format edUpdateInfo
 # (002_cytaVel/src/BoostIoUtil.cs) reads, the firmware archive its "firmware" url names (a zip
 # with one ED-<code>-FW<maj>.<min><type>.efw placeholder image per name in "versions") and the
-# setup archive its "boost.io" url names (a placeholder Setup.exe: the installer is not rebuilt),
-# with python3's http.server. The archives are made here at each start. See shared
-# stand-ins.md, "Update stand-in".
+# setup archive its "boost.io" url names (Setup.exe built from Setup.cs, which only logs that it
+# ran to $EDLAN_DIR/update/setup.log: the installer is not rebuilt), with python3's http.server.
+# The archives are made here at each start. See shared stand-ins.md, "Update stand-in".
 #
 #   update.sh up     make the files in $EDLAN_DIR/update/www and start the server
 #   update.sh down   stop the server this script started (pid file)
@@ -34,7 +34,11 @@ server_up() {
   rm -rf "$STATE/www"
   mkdir -p "$STATE/www"
   cp "$HERE/update.json" "$STATE/www/"
-  python3 - "$STATE/www" <<'PY'
+  # The installer stand-in (Setup.cs), for the version update.json offers; it logs to setup.log.
+  sed -e "s|@VERSION@|$(python3 -c 'import json,sys; print(json.load(open(sys.argv[1]))["boost.io"]["version"])' "$HERE/update.json")|" \
+    -e "s|@LOG@|$STATE/setup.log|" "$HERE/Setup.cs" >"$STATE/Setup.cs"
+  mcs -nologo -out:"$STATE/Setup.exe" "$STATE/Setup.cs" >&2
+  python3 - "$STATE/www" "$STATE/Setup.exe" <<'PY'
 import json, os, sys, zipfile
 from urllib.parse import urlparse
 www = sys.argv[1]
@@ -45,7 +49,7 @@ with archive(info["firmware"]["url"]) as z:
     for name in info["firmware"]["versions"]:
         z.writestr(name + ".efw", "placeholder firmware image " + name + "\n")
 with archive(info["boost.io"]["url"]) as z:
-    z.writestr("Setup.exe", "placeholder for the installer of version " + info["boost.io"]["version"] + "\n")
+    z.write(sys.argv[2], "Setup.exe")
 PY
   # setsid: the server outlives this script's session; $! is the server's own pid.
   setsid python3 -m http.server 8080 --bind 10.77.0.1 --directory "$STATE/www" \
