@@ -37,10 +37,10 @@ namespace EDManager.Tests
         /// An offline ED-204 at 127.0.0.1 (nothing answers there) with an RS232, an RS422/485 and
         /// the IO port.
         /// </summary>
-        private static EDDevice NewDevice(string ip)
+        private static EDDevice NewDevice()
         {
             EDDevice dev = new EDDevice();
-            dev.IPAddress = ip;
+            dev.IPAddress = "127.0.0.1";
             dev.MacAddress = _Mac;
             dev.HardwareID = @"ROOT\ED204";
             dev.ModelNumber = dev.Model = "ED-204";
@@ -79,7 +79,7 @@ namespace EDManager.Tests
 
         private static EDDevice InstalledDevice()
         {
-            EDDevice dev = NewDevice("127.0.0.1");
+            EDDevice dev = NewDevice();
             using (EDDriverUtil du = new EDDriverUtil())
             {
                 Assert.True(du.InstallDeviceDriver(dev));
@@ -90,7 +90,7 @@ namespace EDManager.Tests
         [Fact]
         public void InstallGivesEachPortAFreeComName()
         {
-            EDDevice dev = NewDevice("127.0.0.1");
+            EDDevice dev = NewDevice();
 
             Assert.True(dev.InstallDeviceDriver());
 
@@ -197,7 +197,7 @@ namespace EDManager.Tests
         [Fact]
         public void DriverStateSetsGroupAndStatusOfOnlineRow()
         {
-            EDDevice dev = NewDevice("127.0.0.1");
+            EDDevice dev = NewDevice();
             dev.HardwareID = null;
             dev.DeviceUrl = "http://127.0.0.1/";
             using (Form form = new Form())
