@@ -392,6 +392,7 @@ namespace EDManager
 		{
 			AboutBoxForm frmAbout = new AboutBoxForm();
 			frmAbout.ShowDialog();
+			frmAbout.Dispose();
 		}
 
 		private void menuFindDevices_Click(object sender, EventArgs e)
@@ -458,12 +459,13 @@ namespace EDManager
 				ofd.Title = "Please select local firmware update file";
 				// Cancel leaves the setting unchanged and skips the update check.
 				if(ofd.ShowDialog() == DialogResult.Cancel)
+				{
+					ofd.Dispose();
 					return;
+				}
 				setAppSetting("LocalFirmwareUpdateFile", ofd.FileName);
+				ofd.Dispose();
 				menuSetRemoveLocalFrimwareUpdate.Text = "Remove Local Firmware Update";
-				// Setting a file returns here, so only the remove path, answered Yes or No,
-				// reaches CheckForUpdate.
-				return;
 			}
 			else
 			{

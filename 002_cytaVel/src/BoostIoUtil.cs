@@ -249,6 +249,11 @@ namespace cytaVel
                     {
                         return false;
                     }
+                    finally
+                    {
+                        if (zip != null)
+                            zip.Dispose();
+                    }
                 }
             }
 
@@ -296,6 +301,11 @@ namespace cytaVel
             catch (Exception ex)
             {
                 return false;
+            }
+            finally
+            {
+                if (zip != null)
+                    zip.Dispose();
             }
 
             return true;

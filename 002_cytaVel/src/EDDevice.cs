@@ -926,10 +926,8 @@ namespace cytaVel
             if ((bForce == false) && (this.DeviceState == DeviceStateType.Online) && (bOffline == false))
             {
                 TimeSpan ts = DateTime.Now.Subtract(_LastSeen);                
-                // TimeSpan.Seconds is the seconds part only (0–59), not the total. For example, 75
-                // s since the last sighting gives 15 here, so the cached "online" answer is
-                // reused.
-                if (ts.Seconds <= 15)
+                // The cached "online" answer is reused for 15 s after the last sighting.
+                if (ts.TotalSeconds <= 15)
                 {
                     return true;
                 }
@@ -1129,12 +1127,12 @@ namespace cytaVel
                         if (DocXMLcontent == null && ConfigPort != 80)
                         {
                             DocXMLcontent = _EDDeviceUtil.RetrieveDescriptionXmlContent(IPAddress, strMac, 80);
+                        }
 
-                            if (DocXMLcontent == null)
-                            {
-                                this.DeviceState = DeviceStateType.Offline;
-                                return;
-                            }
+                        if (DocXMLcontent == null)
+                        {
+                            this.DeviceState = DeviceStateType.Offline;
+                            return;
                         }
 
                         TraceLogger.LogVerbose(DocXMLcontent.ModelNumber + " from xml.", "EDDevice", "df_OnDeviceFound");
@@ -2943,9 +2941,9 @@ namespace cytaVel
 
                 // Set IO Values
                 strCGI = "GET /io.cgi?";
-                // The bound is inclusive. With NoOfDigitalOutputLines = 4, entries 0 through 4 are
-                // sent, which is five sets of values.
-                for (int i = 0; i <= this.NoOfDigitalOutputLines ; i++)
+                // One set of values is sent for each digital output line, entries 0 through
+                // NoOfDigitalOutputLines - 1.
+                for (int i = 0; i < this.NoOfDigitalOutputLines ; i++)
                 {
                     strCGI = strCGI + "ioPv" + (i).ToString() + "=" + strImpIOLinesPowerOnValues[i];
                     strCGI = strCGI + "&ioSv" + (i).ToString() + "=" + strImpIOLinesSafeValues[i];
@@ -3010,6 +3008,7 @@ namespace cytaVel
             }
             catch (Exception e)
             {
+                r = false;
                 TraceLogger.LogError(e, "EDDevice", "ImportSettings");
             }
 
@@ -3303,7 +3302,8 @@ namespace cytaVel
                 this.Manufacturer = DocXMLcontent.Manufacturer;
                 this.ModelNumber = DocXMLcontent.ModelNumber;
                 this.Model = DocXMLcontent.Model;
-                this.ModelVariant = infoXMLcontent.DeviceModelVariant;
+                if (infoXMLcontent != null)
+                    this.ModelVariant = infoXMLcontent.DeviceModelVariant;
 
                 if (!RoutedPortForwaredDevice)
                 {
@@ -3317,9 +3317,11 @@ namespace cytaVel
                 this.NoOfPorts = DocXMLcontent.NoOfPorts + 1;
                 
                 this.StaticIPAddress = DocXMLcontent.StaticIPAddress;
-                this.NetworkMask = infoXMLcontent.Subnet;
+                if (infoXMLcontent != null)
+                    this.NetworkMask = infoXMLcontent.Subnet;
                 this.GatewayAddress = DocXMLcontent.GatewayAddress;
-                this.CheckConnectivityEnabled = infoXMLcontent.CheckConnectivity;
+                if (infoXMLcontent != null)
+                    this.CheckConnectivityEnabled = infoXMLcontent.CheckConnectivity;
                 this.IsDHCP = DocXMLcontent.IsDHCP;
                 this._UniqueDeviceName = DocXMLcontent.UniqueDeviceName;
 
@@ -3333,7 +3335,8 @@ namespace cytaVel
                 this._LastSeen = DateTime.Now;
                 Uri iconUri = IconUrl == "" ? null : new Uri(IconUrl);
 
-                if ((this._bRetrieveDeviceIcon == true) && (iconUri != null))
+                // The IconUrl setter above may already have started this download.
+                if ((this._bRetrieveDeviceIcon == true) && (iconUri != null) && (this._WebClient.IsBusy == false))
                 {                    
                     this._WebClient.DownloadDataAsync(iconUri, this);                    
                 }
@@ -3458,9 +3461,8 @@ namespace cytaVel
             else
             {
                 TimeSpan ts = DateTime.Now.Subtract(_LastSeen);
-                // TimeSpan.Seconds is the seconds part only. For example, 95 s since the last
-                // sighting gives 35, and the entry is removed.
-                if (ts.Seconds > 30)
+                // The entry is removed once the device has not been seen for 30 s.
+                if (ts.TotalSeconds > 30)
                 {
                     if (this.OnRemoveFromList != null)
                     {
@@ -3581,7 +3583,7 @@ namespace cytaVel
                 // than once per 60 s window.
                 if (p.PortType == SerialPortType.RS232422485 && _DriverState == DeviceDrverStateType.Install)
                 {
-                    if (_LastDriverScan.Subtract(System.DateTime.Now).TotalSeconds > 60)
+                    if (System.DateTime.Now.Subtract(_LastDriverScan).TotalSeconds > 60)
                     {
                         _DetectDeviceDriverThread = new Thread(this._DetectDeviceDriverThreadFunction);
 
@@ -3623,9 +3625,9 @@ namespace cytaVel
             }
             else
             {
-                // Any boxed bool, including false, counts as user-started. Only non-bool arguments
-                // count as background runs.
-                bStartedByUser = o is bool;
+                // A boxed bool says whether the user started the run; false, or any non-bool
+                // argument, is a background run.
+                bStartedByUser = (o is bool) && (bool)o;
             }
 
             TraceLogger.LogVerbose("In -" + this.IPAddress, "EDDevice", "_DetectDeviceDriverThreadFunction");
@@ -3835,7 +3837,7 @@ namespace cytaVel
                                             if (!du.UpdatePortDriverInformation(pdi.DeviceInstanceID,
                                             p.PortIndex,
                                             IPAddress,
-                                            (int)p.NetworkPortNumber,
+                                            (int)(p.NetworkPortNumber == 0 ? pdi.NetworkPortNumber : p.NetworkPortNumber),
                                             (int)p.NetworkProtocol,
                                             (int)ConfigPort,
                                             (int)WebPort,
@@ -4099,6 +4101,7 @@ namespace cytaVel
 
                 attributes.SetColorMatrix(colorMatrix, ColorMatrixFlag.Default, ColorAdjustType.Bitmap);
                 g.DrawImage(image, new System.Drawing.Rectangle(0, 0, image.Width, image.Height), 0, 0, image.Width, image.Height, System.Drawing.GraphicsUnit.Pixel, attributes);
+                attributes.Dispose();
             }
             if (this.DeviceStatus == DeviceStatusType.Upgrading || this.DeviceState == DeviceStateType.StuckInUpgrade)
             {
@@ -4113,6 +4116,7 @@ namespace cytaVel
                 // Assert
                 g.DrawImage(Resources.Crash.ToBitmap(), 0, 0, hteww, wtewh);
             }
+            g.Dispose();
             // The small icon is the finished large image scaled to 32×32. The new bordersize does
             // not affect it.
             if (SmallIcon)
@@ -4125,6 +4129,7 @@ namespace cytaVel
                 System.Drawing.Graphics g2 = System.Drawing.Graphics.FromImage(SmallImage);
                 Rectangle rect = new Rectangle(0, 0, hteww, wtewh);
                 g2.DrawImage(image, rect, 0, 0, image_width, image_height, System.Drawing.GraphicsUnit.Pixel);
+                g2.Dispose();
                 return SmallImage;
             }
             return image;

@@ -414,12 +414,13 @@ namespace cytaVel
                 // The state is set after the row is built. _AddNewDeviceInDevicesList also resets
                 // the driver state to NotInstall until detection reports otherwise.
                 newDevice.DeviceState = DeviceStateType.Online;
-                // If no row's first column equals the MAC, idx stays 0 and the first row is
+                // The row is found by its MAC, in the first column of an upgrade-mode row and
+                // in the last of any other; if none has it, idx stays 0 and the first row is
                 // selected.
                 int idx = 0;
                 foreach (ListViewItem item in lvDevices.Items)
                 {
-                    if (String.Compare(item.SubItems[0].Text, newDevice.MacAddress, true) == 0)
+                    if ((String.Compare(item.SubItems[0].Text, newDevice.MacAddress, true) == 0) || (String.Compare(item.SubItems[4].Text, newDevice.MacAddress, true) == 0))
                     {
                         idx = item.Index;
                         break;
@@ -459,7 +460,7 @@ namespace cytaVel
                 int idx = 0;
                 foreach (ListViewItem item in lvDevices.Items)
                 {
-                    if (String.Compare(item.SubItems[0].Text, newDevice.MacAddress, true) == 0)
+                    if ((String.Compare(item.SubItems[0].Text, newDevice.MacAddress, true) == 0) || (String.Compare(item.SubItems[4].Text, newDevice.MacAddress, true) == 0))
                     {
                         idx = item.Index;
                         break;
@@ -478,7 +479,8 @@ namespace cytaVel
                     return;
                 }
 
-                foreach (EDDevice d in _Devices.Values)
+                // A copy is walked, since _IsSameDevice may drop an entry from _Devices.
+                foreach (EDDevice d in new List<EDDevice>(_Devices.Values))
                 {
                     if (_IsSameDevice(d, newDevice))
                     {
@@ -1554,6 +1556,7 @@ namespace cytaVel
                     EDDevice Dev;
 
                     DevInfoData = currentDevInfoData;
+                    bNetProblem = false;
                     DeviceRegistryInfo DevInfReg = new DeviceRegistryInfo(DevNIBTIDInfoSet, currentDevInfoData);
 
                     DevRegPara = DevInfReg.m_GetDeviceParameter("MACAddress1", "UI1");// MAC1 is Upper 24 bits
@@ -1564,7 +1567,7 @@ namespace cytaVel
                     else
                     {
                         object DevRegPara2 = DevInfReg.m_GetDeviceParameter("MACAddress2", "UI1");// MAC2 is Lower 24 bits
-                        if (DevRegPara == null)
+                        if (DevRegPara2 == null)
                         {
                             du.RemoveDevice(DevNIBTIDInfoSet, ref DevInfoData);
                         }

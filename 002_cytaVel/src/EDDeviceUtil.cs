@@ -484,10 +484,7 @@ namespace cytaVel
                                 DH.FirmwareType = XReader.Value;
                                 break;
                             case "fwdate":
-                                // The fwdate value is stored into MacAddress, the same field
-                                // macaddr fills. Whichever of the two tags comes later in
-                                // devinfo.xml decides the final value.
-                                DH.MacAddress = XReader.Value;
+                                DH.FirmwareDate = XReader.Value;
                                 break;
 
                             case "macaddr":
@@ -946,6 +943,13 @@ namespace cytaVel
                 catch (Exception)
                 {
                     WebRequest.DefaultWebProxy = null;
+                    httpWebRequest = (HttpWebRequest)WebRequest.Create(sURL);
+                    httpWebRequest.Proxy = null;
+                    httpWebRequest.UserAgent = "msie";
+                    httpWebRequest.Timeout = RequestTimeout;
+                    httpWebRequest.ReadWriteTimeout = RequestTimeout;
+
+                    httpWebRequest.KeepAlive = true;
                     webResponse = httpWebRequest.GetResponse();
                 }
 
@@ -979,7 +983,7 @@ namespace cytaVel
                                     // data. A mismatching portindex returns null. If portindex
                                     // itself fails to parse, the inner catch logs it and parsing
                                     // continues.
-                                    if (SerialPortIndex != int.Parse(XReader.Value)) return null;
+                                    if (SerialPortIndex != int.Parse(XReader.Value)) { XReader.Close(); webResponse.Close(); return null; }
                                     PortContent.PortIndex = int.Parse(XReader.Value);
                                     break;
 
@@ -1138,7 +1142,7 @@ namespace cytaVel
         }
         public static IPAddress ConvertIPAdressStringToIPAddress(string IPAddressString)
         {
-            return new IPAddress(EDDeviceUtil.ConvertIPAddressStringToLong(IPAddressString));
+            return new IPAddress(EDDeviceUtil.ConvertIPAddressStringToLongForWin32API(IPAddressString));
         }
 
         public static long ConvertIPAddressStringToLong(string IPAddressString)
@@ -1253,7 +1257,7 @@ namespace cytaVel
                     {
                         EDDeviceUtil cytavel = new EDDeviceUtil();
                         string ArpedMAC = cytavel.GetMACAddressFromARP(IPAddressString);
-                        if (ArpedMAC == null)
+                        if (string.IsNullOrEmpty(ArpedMAC))
                         {
                             // A successful echo with no ARP entry is accepted as a match.
                             bRetVal = true;
@@ -1374,7 +1378,7 @@ namespace cytaVel
                 // A non-zero SendARP result means no reply, and the method returns "". On success
                 // hLen holds the number of bytes actually written. Only those bytes are formatted,
                 // so the string length follows hLen rather than the buffer size of 6.
-                if (xDeviceToolsLib.Win32API.SendARP((int)EDDeviceUtil.ConvertIPAddressStringToLong(IPAddress),
+                if (xDeviceToolsLib.Win32API.SendARP((int)EDDeviceUtil.ConvertIPAddressStringToLongForWin32API(IPAddress),
                                                 0, Mac_addr, ref hLen) != 0)
                     return "";
                 string[] addressArray = new string[(int)hLen];
@@ -1605,9 +1609,10 @@ namespace cytaVel
                     catch (System.Exception inner)
                     {
                         // Every exception inside the connection block sets Error and is rethrown
-                        // wrapped. The outer handlers then leave RetVal as set here.
+                        // as it is, so a socket error (no connection) still reaches the
+                        // SocketException handler below and gives Offline.
                         RetVal = CgiReturnCode.Error;
-                        throw new Exception(inner.Message, inner);
+                        throw;
                     }
                 }
             }
@@ -1947,7 +1952,7 @@ namespace cytaVel
                     {
                         if ((ip_adds & mask) == (ip & mask)) // Found
                         {
-                            CallAddRoute(IPAddress, listTemp.Mask, listTemp.IP);
+                            CallAddRoute(IPAddress, Mask, listTemp.IP);
                             break;
                         }
                     }
@@ -2059,6 +2064,10 @@ namespace cytaVel
                 TraceLogger.LogError(err.Message + "\r\n" + err.StackTrace, "edDeviceUtil", "ReceiveBroadcastUDP");
                 return false;
             }
+            finally
+            {
+                rw.Close();
+            }
             return true;
         }
 
@@ -2093,6 +2102,10 @@ namespace cytaVel
             {
                 TraceLogger.LogError(err.Message + "\r\n" + err.StackTrace, "edDeviceUtil", "ReceiveUnicastUDP");
                 return false;
+            }
+            finally
+            {
+                rw.Close();
             }
             return true;
         }
@@ -2134,6 +2147,10 @@ namespace cytaVel
             {
                 TraceLogger.LogError(err.Message + "\r\n" + err.StackTrace, "edDeviceUtil", "SendAndReceiveUnicastUDP");
                 return false;
+            }
+            finally
+            {
+                rw.Close();
             }
             return true;
         }
@@ -2212,7 +2229,7 @@ namespace cytaVel
                         ((uint)(bIP[1] & 0xFF) << 16) |
                         ((uint)(bIP[2] & 0xFF) << 8) |
                         ((uint)(bIP[3] & 0xFF) << 0);
-                if ((uiLocalIP & (NetworkMask & 0x0FFFF000)) == (NetworkNumber & 0xFFFF0000))
+                if ((uiLocalIP & (NetworkMask & 0xFFFF0000)) == (NetworkNumber & 0xFFFF0000))
                     return uiLocalIP;
             }
 
@@ -2228,7 +2245,7 @@ namespace cytaVel
                         ((uint)(bIP[1] & 0xFF) << 16) |
                         ((uint)(bIP[2] & 0xFF) << 8) |
                         ((uint)(bIP[3] & 0xFF) << 0);
-                if ((uiLocalIP & (NetworkMask & 0x0FF00000)) == (NetworkNumber & 0xFF000000))
+                if ((uiLocalIP & (NetworkMask & 0xFF000000)) == (NetworkNumber & 0xFF000000))
                     return uiLocalIP;
             }
 
@@ -2417,6 +2434,11 @@ namespace cytaVel
             catch (Exception)
             {
                 return false;
+            }
+            finally
+            {
+                if (zip_fw != null)
+                    zip_fw.Dispose();
             }
             return false;
         }

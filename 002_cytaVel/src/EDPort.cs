@@ -544,13 +544,20 @@ namespace cytaVel
                 deviceInfoData.cbSize = (uint)Marshal.SizeOf(typeof(Win32API.DEVINFO_DATA));
                 string instanceID = DeviceInstanceID;
                 UIntPtr hDeviceInfoSet = tool.CreateDeviceInfoSet(Win32API.DIGCF.DIGCF_ALLCLASSES);
-                if (tool.GetDeviceInfoDataFromDevInstId(hDeviceInfoSet, ref instanceID, ref deviceInfoData))
+                try
                 {
-                    DeviceRegistryInfo dri = new DeviceRegistryInfo(hDeviceInfoSet, deviceInfoData);
-                    object oVal = dri.m_GetDeviceParameter("DuplexMode", "UI1");
+                    if (tool.GetDeviceInfoDataFromDevInstId(hDeviceInfoSet, ref instanceID, ref deviceInfoData))
+                    {
+                        DeviceRegistryInfo dri = new DeviceRegistryInfo(hDeviceInfoSet, deviceInfoData);
+                        object oVal = dri.m_GetDeviceParameter("DuplexMode", "UI1");
 
-                    if (oVal != null)
-                        return (DuplexModeType)((uint)oVal);
+                        if (oVal != null)
+                            return (DuplexModeType)((uint)oVal);
+                    }
+                }
+                finally
+                {
+                    Win32API.SetupDiDestroyDeviceInfoList(hDeviceInfoSet);
                 }
             }
             return DuplexModeType.DUPLEX_MODE_NONE;
@@ -581,6 +588,7 @@ namespace cytaVel
                     System.Threading.Thread.Sleep(500);
                     tool.EnableDevice(hDeviceInfoSet, ref deviceInfoData);
                 }
+                Win32API.SetupDiDestroyDeviceInfoList(hDeviceInfoSet);
             }
         }
 
@@ -614,16 +622,23 @@ namespace cytaVel
             deviceInfoData.cbSize = (uint)Marshal.SizeOf(typeof(Win32API.DEVINFO_DATA));
             string instanceID = DeviceInstanceID;
             UIntPtr hDeviceInfoSet = tool.CreateDeviceInfoSet(Win32API.DIGCF.DIGCF_ALLCLASSES);
-            if (tool.GetDeviceInfoDataFromDevInstId(hDeviceInfoSet, ref instanceID, ref deviceInfoData))
+            try
             {
-                COMPortUtil comUtil = new COMPortUtil(hDeviceInfoSet, ref deviceInfoData);
+                if (tool.GetDeviceInfoDataFromDevInstId(hDeviceInfoSet, ref instanceID, ref deviceInfoData))
+                {
+                    COMPortUtil comUtil = new COMPortUtil(hDeviceInfoSet, ref deviceInfoData);
 
-                if (!comUtil.m_ChangeComNumber(NewPortName, true, windows))
+                    if (!comUtil.m_ChangeComNumber(NewPortName, true, windows))
+                        return false;
+                }
+                else
+                {
                     return false;
+                }
             }
-            else
+            finally
             {
-                return false;
+                Win32API.SetupDiDestroyDeviceInfoList(hDeviceInfoSet);
             }
             return true;
         }

@@ -161,7 +161,6 @@ namespace cytaVel
 
                 // Reset after the stop above, which set the flag to true.
                 _bStop = false;
-                _Timer.Interval = 60 * 1000;
                 _Timer.Enabled = true;
 
                 _SendMulticastThread = new Thread(_SendMulticastThreadFunction);
@@ -299,11 +298,11 @@ namespace cytaVel
                 _MulticastSender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 try
                 {
-                    _MulticastSender.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
+                    _MulticastSender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, 1);
                 }
                 catch (SocketException)
                 {
-                    // Not every platform has a UDP debug option (Mono on Linux has none).
+                    // Socket debugging may need rights this process does not have.
                 }
                 _MulticastSender.EnableBroadcast = true;
 
@@ -434,9 +433,9 @@ namespace cytaVel
                     while (DateTime.Now.Subtract(suspendTime).TotalSeconds < 10)//listen on the Multicast for 10 seconds.
                     {
                         Int32 iLength = 0;
-                        // A reply longer than 512 bytes makes ReceiveFrom throw, and the outer
-                        // handler ends the search.
-                        byte[] bytes = new Byte[512]; //Should be enough.
+                        // Room for the largest UDP datagram, so no reply is too long for
+                        // ReceiveFrom.
+                        byte[] bytes = new Byte[65536]; //Should be enough.
                         IPEndPoint keepMyPointV = new IPEndPoint(IPAddress.Any, _LocalPort);
                         EndPoint keepMyPoint = (EndPoint)keepMyPointV;
                         try
@@ -492,10 +491,7 @@ namespace cytaVel
 
                                         if ((iStart != -1) && (iEnd != -1))
                                         {
-                                            // The +4 can reach past the line end into the next
-                                            // line. Replace then removes only the CRLF from that
-                                            // extra text.
-                                            strUniqueName = data.Substring(iStart, iEnd + 4 - iStart);
+                                            strUniqueName = data.Substring(iStart, iEnd - iStart);
                                             strUniqueName = strUniqueName.Replace("\r\n", "");
                                         }
 
@@ -534,9 +530,8 @@ namespace cytaVel
 
                                 #region parsing  : get the unique ID from USN:
 
-                                // Byebye names are cut the same way as found names, but the CRLF
-                                // is not removed here, so they can differ from the name given to
-                                // OnDeviceFound.
+                                // Byebye names are cut the same way as found names: from uuid:
+                                // to the end of the USN line.
                                 int iStartUSN = data.IndexOf("USN:", StringComparison.CurrentCultureIgnoreCase);
                                 if (iStartUSN != -1)//bug22296 
                                 {
@@ -546,7 +541,7 @@ namespace cytaVel
 
                                     if ((iStart != -1) && (iEnd != -1))
                                     {
-                                        string strUniqueName = data.Substring(iStart, iEnd + 4 - iStart);
+                                        string strUniqueName = data.Substring(iStart, iEnd - iStart);
                                         if (OnDeviceRemove != null)
                                             OnDeviceRemove(strUniqueName);
                                     }
@@ -608,11 +603,7 @@ namespace cytaVel
         {
             TraceLogger.LogInfo("Timer tick", "EDUdpDeviceFinder", "_Timer_Tick");
 
-            // StopFindingDevice already raises OnFinished, so handlers are called twice for each
-            // timeout.
             StopFindingDevice();// this will cause OnFinished
-            if (OnFinished != null)
-                OnFinished();
 
             _Timer.Enabled = false;
         }

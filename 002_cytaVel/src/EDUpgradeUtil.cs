@@ -190,9 +190,12 @@ namespace cytaVel
             }
 
             _ProgressPercent = 0;
+            _UserAborted = false;
 
             // Starts the no-response watchdog before the blocking native call; if no progress
-            // callback arrives within 120 s the upgrade is aborted.
+            // callback arrives within 120 s the upgrade is aborted. The interval is set again,
+            // since an expiry of an earlier upgrade left it at 2 s.
+            _CheckTimer.Interval = 120000;
             _CheckTimer.Enabled = true;
 
             // cb is held in a local for the whole native call, which keeps the delegate alive
@@ -231,8 +234,7 @@ namespace cytaVel
 					break;
                 case 6:
                     // Result 6 covers both a user cancel and a watchdog abort; _UserAborted tells
-                    // them apart. It is never reset here, so after a cancel later timeouts on this
-                    // instance also read "User aborted".
+                    // them apart. It is cleared at the start of each upgrade.
                     this.ErrorMessage = _UserAborted ? "User aborted" : "Time out occurred due no communication with ED device";
                     break;
                 // Unknown result codes leave ErrorMessage at its previous value.
@@ -254,7 +256,7 @@ namespace cytaVel
 			m_bFirmwareDidNotMatchDevice = (Result == 5);
 
 			_CheckTimer.Enabled = false;
-			_CheckTimer.Enabled = false;
+			_CountDownTimer.Enabled = false;
 			TraceLogger.LogInfo("Upgrade finish.", "EDUpgradeUtil", "Upgrade");
             if (Result != 0)
             {
@@ -333,7 +335,8 @@ namespace cytaVel
         #region Event Handler
         /// <summary>
         /// Watchdog expiry: stops the countdown and aborts the native upgrade. The 2 s interval
-        /// makes it keep re-aborting every 2 s until progress or Upgrade disables it.
+        /// makes it keep re-aborting every 2 s until progress or Upgrade disables it; the next
+        /// Upgrade sets 120 s again.
         /// </summary>
         private void _CheckTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {

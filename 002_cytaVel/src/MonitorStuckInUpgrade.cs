@@ -217,6 +217,10 @@ namespace cytaVel
             {
                 return false;
             }
+            finally
+            {
+                UDPClient.Close();
+            }
 
             return true;
         }
@@ -271,7 +275,7 @@ namespace cytaVel
 
                     string stringData = Encoding.ASCII.GetString(data);
 
-                    TraceLogger.LogInfo("Stuck In Upgrade " + ipep.Address.ToString(), "MonitorStuckInUpgrade", "_MonitorBOOTPThreadFunction");
+                    TraceLogger.LogInfo("Stuck In Upgrade " + ((IPEndPoint)endpoint).Address.ToString(), "MonitorStuckInUpgrade", "_MonitorBOOTPThreadFunction");
 
                     // Remember to free it or else we'll have
                     // a memory leak!
@@ -308,9 +312,10 @@ namespace cytaVel
                         if (mac.StartsWith("00:0A:4F:", StringComparison.OrdinalIgnoreCase) == true)
                         {
                             string hostName = ASCIIEncoding.ASCII.GetString(boot.pcSName, 0, boot.pcSName.Length);
-                            // Cuts the server-name field at its first NUL; the 64-byte field is
-                            // zero-filled, so a name shorter than 64 bytes always contains one.
-                            hostName = hostName.Remove(hostName.IndexOf('\0'));
+                            // Cuts the server-name field at its first NUL; a name that fills all
+                            // 64 bytes has none and is kept whole.
+                            if (hostName.IndexOf('\0') >= 0)
+                                hostName = hostName.Remove(hostName.IndexOf('\0'));
 
                             if (hostName.ToLower().StartsWith("boost.io_ed") == true)
                             {
@@ -343,7 +348,7 @@ namespace cytaVel
                                 {
                                     OnDeviceFound(mac, model, type);
                                 }
-                                TraceLogger.LogInfo(">> " + mac + " " + hostName + ipep.Address.ToString(), "MonitorStuckInUpgrade", "_MonitorBOOTPThreadFunction");
+                                TraceLogger.LogInfo(">> " + mac + " " + hostName + ((IPEndPoint)endpoint).Address.ToString(), "MonitorStuckInUpgrade", "_MonitorBOOTPThreadFunction");
                             }
                         }
                     }
@@ -351,9 +356,9 @@ namespace cytaVel
             }
             catch (Exception)
             {
-                // On any unexpected error the TFTP thread reference is cleared and Start is called
-                // again, which creates a new TFTP thread if the monitor is still running.
-                _MonitorTFTPThread = null;
+                // On any unexpected error the BOOTP thread reference is cleared and Start is
+                // called again, which creates a new BOOTP thread if the monitor is still running.
+                _MonitorBOOTPThread = null;
                 if (_bStarted == true)
                 {
                     this.Start();

@@ -38,6 +38,7 @@ namespace cytaVel
         public string DeviceModelVariant { get; set; } = "";
         public string FirmwareVersion { get; set; } = "";
         public string FirmwareType { get; set; } = "";
+        public string FirmwareDate { get; set; } = "";
         public string MacAddress { get; set; } = "";
         public string UpTime { get; set; } = "";
         public string VA { get; set; } = "";

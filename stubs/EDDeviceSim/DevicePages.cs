@@ -83,8 +83,7 @@ namespace EDDeviceSim
         }
 
         /// <summary>
-        /// Device information. fwdate comes before macaddr: the parser stores both in MacAddress
-        /// and the later one wins.
+        /// Device information.
         /// </summary>
         public string DeviceInfo()
         {

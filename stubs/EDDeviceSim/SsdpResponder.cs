@@ -143,8 +143,7 @@ namespace EDDeviceSim
                 return;
             }
 
-            // USN comes last, followed by the blank line: the program takes the unique name from
-            // "uuid:" to the end of the USN line plus the next 4 characters, less CRLFs.
+            // The program takes the unique name from "uuid:" to the end of the USN line.
             string reply = "HTTP/1.1 200 OK\r\n" +
                            "CACHE-CONTROL: max-age=1800\r\n" +
                            "EXT:\r\n" +
