@@ -355,6 +355,37 @@ namespace EDManager.Tests
         }
 
         [Fact]
+        public void ImportReachesTheNetworkSettingsOfADeviceWithoutIOLines()
+        {
+            string file = Path.GetTempFileName();
+            string ip5 = TestLanFixture.IPAddressOf(5);
+            Environment.SetEnvironmentVariable("EDLAN_IOLINES_5", "0");
+            Environment.SetEnvironmentVariable("EDLAN_EXTRA_OPTS_5", "--reboot 15");
+            TestLanFixture.Lan("add 5");
+            try
+            {
+                InHost(list =>
+                {
+                    EDDevice dev = Add(list, 5);
+                    Assert.Equal(0, dev.NoOfIOLines);
+                    Assert.True(OffUiThread(() => dev.ExportSettings(file)));
+                    Cgi(ip5, "/proto.cgi?dAddr=7");
+
+                    Assert.True(OffUiThread(() => { string message = ""; return dev.ImportSettings(file, ref message); }));
+                    Assert.True(UI.WaitFor(() => dev.DeviceState == DeviceStateType.Offline, 30000));
+                    DeviceInfoXMLContent info = null;
+                    Assert.True(UI.WaitFor(() => (info = DeviceInfo(ip5)) != null, 60000));
+                    Assert.Equal(1, info.DconAddress);
+                });
+            }
+            finally
+            {
+                TestLanFixture.Lan("del 5");
+                File.Delete(file);
+            }
+        }
+
+        [Fact]
         public void ImportRefusesAFileForAnotherModelOrWithoutItsSettings()
         {
             string file = Path.GetTempFileName();
@@ -429,7 +460,7 @@ namespace EDManager.Tests
             listener.Stop();
 
             Assert.False(util.SendCgiToDevice("127.0.0.1", port, "GET /x.cgi HTTP/1.1\r\n", true));
-            Assert.Equal(EDDeviceUtil.CgiReturnCode.Error, util.SendCgiToDeviceWithReturnCode("127.0.0.1", port, "GET /x.cgi HTTP/1.1\r\n\r\n"));
+            Assert.Equal(EDDeviceUtil.CgiReturnCode.Offline, util.SendCgiToDeviceWithReturnCode("127.0.0.1", port, "GET /x.cgi HTTP/1.1\r\n\r\n"));
         }
     }
 }

@@ -45,13 +45,22 @@ namespace EDManager.Tests
         }
 
         [Fact]
-        public void AddDeviceManuallyAddsTheDeviceAtAnAddress()
+        public void AddDeviceManuallyAddsTheDeviceAtAnAddressInPlaceOfOneListedThere()
         {
             using (Form host = new Form())
             {
                 EDDeviceList list = new EDDeviceList();
                 host.Controls.Add(list);
                 host.Show();
+                // A device listed earlier at the same address, now gone (nothing answers on its
+                // configuration port): the device found there replaces it.
+                EDDevice replaced = new EDDevice();
+                replaced.IPAddress = TestLanFixture.IPAddressOf(2);
+                replaced.MacAddress = "00:0A:4F:00:00:63";
+                replaced.ModelNumber = replaced.Model = "ED-204";
+                replaced.DeviceName = "replaced";
+                replaced.ConfigPort = 1;
+                list.AddDeviceManually(replaced, false);
 
                 EDDevice dev = new AddDeviceManually().AddDevice(TestLanFixture.IPAddressOf(2), 9000);
                 Assert.NotNull(dev);

@@ -128,15 +128,37 @@ namespace EDManager.Tests
         }
 
         [Fact]
-        public void BusNodeWithoutParametersIsRemovedAtStart()
+        public void BusNodeWithoutParametersOrAddressIsRemovedAtStartAndTheNextIsListed()
         {
             Win32API.DEVINFO_DATA bare = new Win32API.DEVINFO_DATA(true);
             Assert.True(this._DeviceUtils.CreateDevice(this._Set, @"ROOT\ED004", ref bare));
             Assert.True(this._DeviceUtils.InstallDevice(this._Set, ref bare));
+            EDDevice noAddress = NewDevice();
+            noAddress.IPAddress = "0.0.0.0";
+            noAddress.MacAddress = "00:0A:4F:65:43:21";
+            EDDevice next = NewDevice();
+            next.HardwareID = @"ROOT\ED008";
+            using (EDDriverUtil du = new EDDriverUtil())
+            {
+                Assert.True(du.InstallDeviceDriver(noAddress));
+                Assert.True(du.InstallDeviceDriver(next));
+            }
 
-            new EDDeviceList().DetectInstalledDevices();
+            using (Form form = new Form())
+            {
+                EDDeviceList list = new EDDeviceList();
+                form.Controls.Add(list);
+                form.Show();
 
-            WaitFor(() => this._DeviceUtils.FindDeviceByHardwareID(this._Set, @"ROOT\ED004").Count == 0);
+                list.DetectInstalledDevices();
+
+                WaitFor(() => !UI.Field<Thread>(list, "_DetectInstalledDevicesThread").IsAlive);
+                Assert.Empty(this._DeviceUtils.FindDeviceByHardwareID(this._Set, @"ROOT\ED004"));
+                Assert.Empty(this._DeviceUtils.FindDeviceByHardwareID(this._Set, @"ROOT\ED204"));
+                Assert.Single(this._DeviceUtils.FindDeviceByHardwareID(this._Set, @"ROOT\ED008"));
+                Assert.Equal(3, list.Devices[_Mac].Ports.Count);
+                form.Close();
+            }
         }
 
         [Fact]

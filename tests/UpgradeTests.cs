@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using cytaVel;
 using Ionic.Zip;
@@ -234,6 +237,41 @@ namespace EDManager.Tests
             MonitorStuckInUpgrade monitor = new MonitorStuckInUpgrade();
             Assert.Equal(TestLanFixture.MacAddressOf(3), lookup.Invoke(monitor, new object[] { TestLanFixture.IPAddressOf(3) }));
             Assert.Equal("", lookup.Invoke(monitor, new object[] { TestLanFixture.IPAddressOf(9) }));
+            // An echo from an address the ARP table has no entry for (here the loopback) counts.
+            Assert.True(new EDDeviceUtil().Ping("127.0.0.1", TestLanFixture.MacAddressOf(3), 1, 1000));
+        }
+
+        [Fact]
+        public void StuckInUpgradeMonitorReportsABootpRequestWhoseServerNameFillsItsField()
+        {
+            MonitorStuckInUpgrade monitor = new MonitorStuckInUpgrade();
+            string found = null;
+            monitor.OnDeviceFound += (Mac, Model, Type) => found = Mac + " " + Model + " " + Type;
+            Assert.True(monitor.Start());
+            try
+            {
+                // A BOOTREQUEST as a device in upgrade mode sends it, but with no NUL in its
+                // 64-byte server-name field.
+                byte[] packet = new byte[300];
+                packet[0] = 1;
+                packet[1] = 1;
+                packet[2] = 6;
+                new byte[] { 0x00, 0x0A, 0x4F, 0x00, 0x00, 0x64 }.CopyTo(packet, 28);
+                Encoding.ASCII.GetBytes("boost.io_ed204".PadRight(64, '-')).CopyTo(packet, 44);
+                Encoding.ASCII.GetBytes("F1V3.10ED204S").CopyTo(packet, 236);
+                UI.WaitFor(() => false, 500);
+                using (UdpClient device = new UdpClient(new IPEndPoint(IPAddress.Parse("10.77.0.1"), 0)))
+                {
+                    device.EnableBroadcast = true;
+                    device.Send(packet, packet.Length, new IPEndPoint(IPAddress.Parse("10.77.0.255"), 67));
+                }
+                Assert.True(UI.WaitFor(() => found != null, 5000));
+                Assert.Equal("00:0A:4F:00:00:64 ED-204 S", found);
+            }
+            finally
+            {
+                monitor.Stop();
+            }
         }
     }
 }

@@ -1234,8 +1234,8 @@ namespace cytaVel
             return Ping(IPAddressString, MacAddress, 4, 1000);
         }
         /// <summary>
-        /// Counts a ping as success only if ARP then agrees with MacAddress (case-insensitive). A
-        /// different MAC causes the ARP entry to be deleted and the next attempt to re-resolve.
+        /// Counts a ping as success only if ARP then agrees with MacAddress (case-insensitive) or
+        /// has no entry for the address. A different MAC causes the ARP entry to be deleted and the next attempt to re-resolve.
         /// Returns false if all attempts fail or mismatch.
         /// </summary>
         public bool Ping(string IPAddressString, string MacAddress, int MaxRetry, int TimeOut)
