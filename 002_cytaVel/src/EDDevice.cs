@@ -1967,6 +1967,7 @@ namespace cytaVel
 
             TraceLogger.LogVerbose("In -" + this.IPAddress, "EDDevice", "ExportSettings");
 
+            XmlTextWriter xmlWriter = null;
             try
             {
                 this.LoadDeviceInfo();
@@ -1974,7 +1975,7 @@ namespace cytaVel
 
                 // The file receives the admin and user credentials exactly as read from the
                 // device.
-                XmlTextWriter xmlWriter = new XmlTextWriter(strFileName, null);
+                xmlWriter = new XmlTextWriter(strFileName, null);
 
                 xmlWriter.WriteStartDocument();
                 xmlWriter.WriteComment("Gallezo Ethernet to IO configuration file.");
@@ -2382,6 +2383,12 @@ namespace cytaVel
             {
                 TraceLogger.LogError(e, "EDDevice", "ExportSettings");
                 r = false;
+            }
+            finally
+            {
+                // A write that failed leaves the file open until it is closed here.
+                if (xmlWriter != null)
+                    xmlWriter.Close();
             }
 
             TraceLogger.LogVerbose("Out -" + this.IPAddress, "EDDevice", "ExportSettings");

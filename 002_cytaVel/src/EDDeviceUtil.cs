@@ -189,6 +189,7 @@ namespace cytaVel
             TraceLogger.LogInfo("Retrieving description.xml for " + IPAddress + " from " + sURL, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
             // HttpWebRequest
 
+            WebResponse webResponse = null;
             try
             {
                 HttpWebRequest httpWebRequest = null;
@@ -229,7 +230,7 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                WebResponse webResponse = null;
+                webResponse = null;
                 // A request object cannot be sent twice. A failed GetResponse is therefore retried
                 // on a newly built request with no proxy and the same timeouts. A second failure
                 // falls through to the outer catch and the method returns null.
@@ -381,6 +382,12 @@ namespace cytaVel
                 TraceLogger.LogError(err, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
                 return null;
             }
+            finally
+            {
+                // Closing the response gives its connection back, also when reading failed.
+                if (webResponse != null)
+                    webResponse.Close();
+            }
             TraceLogger.LogInfo("Retrieved description.xml for " + IPAddress + " from " + sURL + " successfully", "EDDeviceUtil", "RetrieveDescriptionXmlContent");
             return DH;
 
@@ -396,6 +403,7 @@ namespace cytaVel
             TraceLogger.LogInfo("Retrieving devinfo.xml for " + IPAddress + " from " + sURL, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
             // HttpWebRequest
 
+            WebResponse webResponse = null;
             try
             {
                 HttpWebRequest httpWebRequest = null;
@@ -430,7 +438,7 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                WebResponse webResponse = null;
+                webResponse = null;
                 try
                 {
                     webResponse = httpWebRequest.GetResponse();
@@ -761,6 +769,12 @@ namespace cytaVel
                 TraceLogger.LogError(err, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
                 return null;
             }
+            finally
+            {
+                // Closing the response gives its connection back, also when reading failed.
+                if (webResponse != null)
+                    webResponse.Close();
+            }
             TraceLogger.LogInfo("Retrieved description.xml for " + IPAddress + " from " + sURL + " successfully", "EDDeviceUtil", "RetrieveDescriptionXmlContent");
             return DH;
         }
@@ -775,6 +789,7 @@ namespace cytaVel
             TraceLogger.LogInfo("Retrieving devinfo.xml for " + IPAddress + " from " + sURL, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
             // HttpWebRequest
 
+            WebResponse webResponse = null;
             try
             {
                 HttpWebRequest httpWebRequest = null;
@@ -809,7 +824,7 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                WebResponse webResponse = null;
+                webResponse = null;
                 try
                 {
                     webResponse = httpWebRequest.GetResponse();
@@ -881,6 +896,12 @@ namespace cytaVel
                 TraceLogger.LogError(err, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
                 return null;
             }
+            finally
+            {
+                // Closing the response gives its connection back, also when reading failed.
+                if (webResponse != null)
+                    webResponse.Close();
+            }
             TraceLogger.LogInfo("Retrieved description.xml for " + IPAddress + " from " + sURL + " successfully", "EDDeviceUtil", "RetrieveDescriptionXmlContent");
             return DH;
         }
@@ -901,6 +922,7 @@ namespace cytaVel
             string sURL =
                 "http://" + IPAddress + ":" + ConfigPortNumber.ToString() + "/p" + (SerialPortIndex + 1).ToString();
             TraceLogger.LogInfo("Retrieving port for " + IPAddress + " from " + sURL, "EDDeviceUtil", "RetrievePortXmlContent");
+            WebResponse webResponse = null;
             try
             {
                 HttpWebRequest httpWebRequest = null;
@@ -935,7 +957,7 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                WebResponse webResponse = null;
+                webResponse = null;
                 try
                 {
                     webResponse = httpWebRequest.GetResponse();
@@ -983,7 +1005,7 @@ namespace cytaVel
                                     // data. A mismatching portindex returns null. If portindex
                                     // itself fails to parse, the inner catch logs it and parsing
                                     // continues.
-                                    if (SerialPortIndex != int.Parse(XReader.Value)) { XReader.Close(); webResponse.Close(); return null; }
+                                    if (SerialPortIndex != int.Parse(XReader.Value)) return null;
                                     PortContent.PortIndex = int.Parse(XReader.Value);
                                     break;
 
@@ -1126,6 +1148,12 @@ namespace cytaVel
                 TraceLogger.LogWarning("Exception Throw while retriving port xml for " + IPAddress + " from " + sURL + " (No response).", "EDDeviceUtil", "RetrievePortXmlContent");
                 TraceLogger.LogError(err, "EDDeviceUtil", "RetrievePortXmlContent");
                 return null;
+            }
+            finally
+            {
+                // Closing the response gives its connection back, also when reading failed.
+                if (webResponse != null)
+                    webResponse.Close();
             }
             return PortContent;
         }

@@ -153,6 +153,7 @@ namespace cytaVel
                     System.Environment.OSVersion.ToString()));
             }
 
+            int nIndentLevel = Trace.IndentLevel;
             try
             {
                 ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
@@ -177,6 +178,8 @@ namespace cytaVel
             }
             catch (Exception)
             {
+                // A value that could not be read skipped the Unindent above.
+                Trace.IndentLevel = nIndentLevel;
             }
 
 
