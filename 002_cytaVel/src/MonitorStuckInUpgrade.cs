@@ -358,8 +358,10 @@ namespace cytaVel
             {
                 // On any unexpected error the BOOTP thread reference is cleared and Start is
                 // called again, which creates a new BOOTP thread if the monitor is still running.
+                // A port that could not be bound is not tried again at once, or each new thread
+                // would fail the same way.
                 _MonitorBOOTPThread = null;
-                if (_bStarted == true)
+                if ((_bStarted == true) && (_BootPSocket != null) && _BootPSocket.IsBound)
                 {
                     this.Start();
                 }
