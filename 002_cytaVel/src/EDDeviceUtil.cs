@@ -230,7 +230,6 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                webResponse = null;
                 // A request object cannot be sent twice. A failed GetResponse is therefore retried
                 // on a newly built request with no proxy and the same timeouts. A second failure
                 // falls through to the outer catch and the method returns null.
@@ -438,7 +437,6 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                webResponse = null;
                 try
                 {
                     webResponse = httpWebRequest.GetResponse();
@@ -824,7 +822,6 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                webResponse = null;
                 try
                 {
                     webResponse = httpWebRequest.GetResponse();
@@ -957,7 +954,6 @@ namespace cytaVel
 
                 // Retrieve the content.
                 // Getting Response.
-                webResponse = null;
                 try
                 {
                     webResponse = httpWebRequest.GetResponse();
@@ -1263,7 +1259,8 @@ namespace cytaVel
         }
         /// <summary>
         /// Counts a ping as success only if ARP then agrees with MacAddress (case-insensitive) or
-        /// has no entry for the address. A different MAC causes the ARP entry to be deleted and the next attempt to re-resolve.
+        /// has no entry for the address. A different MAC causes the ARP entry to be deleted and
+        /// the next attempt to re-resolve.
         /// Returns false if all attempts fail or mismatch.
         /// </summary>
         public bool Ping(string IPAddressString, string MacAddress, int MaxRetry, int TimeOut)
