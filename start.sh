@@ -16,7 +16,7 @@ bash stubs/lan.sh up "${EDLAN_DEVICES:-3}"
 trap 'bash "$ROOT/stubs/update/update.sh" down; bash "$ROOT/stubs/lan.sh" down' EXIT
 bash stubs/update/update.sh up
 export MONO_IOMAP=all
-cd 001_EDManager/bin/Debug/net48
+cd EDManager/bin/Debug/net48
 sed -i -e 's|<add key="UpdateUrl" value="[^"]*" />|<add key="UpdateUrl" value="http://10.77.0.1:8080/update.json" />|' \
   -e 's|<add key="DiscoveryAddress" value="[^"]*" />|<add key="DiscoveryAddress" value="10.77.0.255" />|' EDManager.exe.config
 if [ -n "${DISPLAY:-}" ]; then mono EDManager.exe; else xvfb-run -a mono EDManager.exe; fi
