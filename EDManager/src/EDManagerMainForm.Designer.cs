@@ -40,12 +40,12 @@ namespace EDManager
 			this.menuFindDevices = new System.Windows.Forms.ToolStripMenuItem();
 			this.toolStripSeparator6 = new System.Windows.Forms.ToolStripSeparator();
 			this.menuExit = new System.Windows.Forms.ToolStripMenuItem();
-			this.toolStripMenuItem2 = new System.Windows.Forms.ToolStripMenuItem();
+			this.menuTools = new System.Windows.Forms.ToolStripMenuItem();
 			this.menuManualAdd = new System.Windows.Forms.ToolStripMenuItem();
 			this.menuTunnelSetup = new System.Windows.Forms.ToolStripMenuItem();
 			this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
 			this.manualUpgradeToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
-			this.toolStripMenuItem1 = new System.Windows.Forms.ToolStripMenuItem();
+			this.menuView = new System.Windows.Forms.ToolStripMenuItem();
 			this.viewAllDevicesToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.allToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
 			this.deviceWithRS232PortsToolStripMenuItem = new System.Windows.Forms.ToolStripMenuItem();
@@ -162,8 +162,8 @@ namespace EDManager
 			this.menuStripMain.Font = new System.Drawing.Font("Tahoma", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
 			this.menuStripMain.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.menuFile,
-            this.toolStripMenuItem2,
-            this.toolStripMenuItem1,
+            this.menuTools,
+            this.menuView,
             this.menuHelpMenu});
 			this.menuStripMain.Location = new System.Drawing.Point(0, 50);
 			this.menuStripMain.Name = "menuStripMain";
@@ -218,20 +218,20 @@ namespace EDManager
 			this.menuExit.MouseLeave += new System.EventHandler(this.menu_MouseLeave);
 			this.menuExit.MouseHover += new System.EventHandler(this.menu_MouseHover);
 			// 
-			// toolStripMenuItem2
+			// menuTools
 			// 
-			this.toolStripMenuItem2.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+			this.menuTools.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.menuManualAdd,
             this.menuTunnelSetup,
             this.toolStripSeparator1,
             this.manualUpgradeToolStripMenuItem});
-			this.toolStripMenuItem2.ForeColor = System.Drawing.Color.White;
-			this.toolStripMenuItem2.Name = "toolStripMenuItem2";
-			this.toolStripMenuItem2.Size = new System.Drawing.Size(53, 23);
-			this.toolStripMenuItem2.Text = "&Tools";
-			this.toolStripMenuItem2.MouseEnter += new System.EventHandler(this.menu_MouseHover);
-			this.toolStripMenuItem2.MouseLeave += new System.EventHandler(this.menu_MouseLeave);
-			this.toolStripMenuItem2.MouseHover += new System.EventHandler(this.menu_MouseHover);
+			this.menuTools.ForeColor = System.Drawing.Color.White;
+			this.menuTools.Name = "menuTools";
+			this.menuTools.Size = new System.Drawing.Size(53, 23);
+			this.menuTools.Text = "&Tools";
+			this.menuTools.MouseEnter += new System.EventHandler(this.menu_MouseHover);
+			this.menuTools.MouseLeave += new System.EventHandler(this.menu_MouseLeave);
+			this.menuTools.MouseHover += new System.EventHandler(this.menu_MouseHover);
 			// 
 			// menuManualAdd
 			// 
@@ -272,9 +272,9 @@ namespace EDManager
 			this.manualUpgradeToolStripMenuItem.MouseLeave += new System.EventHandler(this.menu_MouseLeave);
 			this.manualUpgradeToolStripMenuItem.MouseHover += new System.EventHandler(this.menu_MouseHover);
 			// 
-			// toolStripMenuItem1
+			// menuView
 			// 
-			this.toolStripMenuItem1.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+			this.menuView.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
             this.viewAllDevicesToolStripMenuItem,
             this.toolStripSeparator2,
             this.menuTilesView,
@@ -284,14 +284,14 @@ namespace EDManager
             this.arrangeIconByToolStripMenuItem,
             this.toolStripSeparator4,
             this.tsbtnViewErrorLog});
-			this.toolStripMenuItem1.ForeColor = System.Drawing.Color.White;
-			this.toolStripMenuItem1.Name = "toolStripMenuItem1";
-			this.toolStripMenuItem1.Size = new System.Drawing.Size(51, 23);
-			this.toolStripMenuItem1.Text = "&View";
-			this.toolStripMenuItem1.Click += new System.EventHandler(this.menu_MouseHover);
-			this.toolStripMenuItem1.MouseEnter += new System.EventHandler(this.menu_MouseHover);
-			this.toolStripMenuItem1.MouseLeave += new System.EventHandler(this.menu_MouseLeave);
-			this.toolStripMenuItem1.MouseHover += new System.EventHandler(this.menu_MouseHover);
+			this.menuView.ForeColor = System.Drawing.Color.White;
+			this.menuView.Name = "menuView";
+			this.menuView.Size = new System.Drawing.Size(51, 23);
+			this.menuView.Text = "&View";
+			this.menuView.Click += new System.EventHandler(this.menu_MouseHover);
+			this.menuView.MouseEnter += new System.EventHandler(this.menu_MouseHover);
+			this.menuView.MouseLeave += new System.EventHandler(this.menu_MouseLeave);
+			this.menuView.MouseHover += new System.EventHandler(this.menu_MouseHover);
 			// 
 			// viewAllDevicesToolStripMenuItem
 			// 

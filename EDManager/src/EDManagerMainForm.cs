@@ -31,7 +31,7 @@ namespace EDManager
 		private System.Windows.Forms.StatusStrip statusStripBottom;
 		private System.Windows.Forms.ToolStripMenuItem menuHelpMenu;
 		private GradiantPanel mainPanel;
-		private ToolStripMenuItem toolStripMenuItem1;
+		private ToolStripMenuItem menuView;
 		private ToolStripMenuItem viewAllDevicesToolStripMenuItem;
 		private ToolStripMenuItem allToolStripMenuItem;
 		private ToolStripMenuItem deviceWithRS232PortsToolStripMenuItem;
@@ -39,7 +39,7 @@ namespace EDManager
 		private ToolStripMenuItem onlyDevicesAssocatedToLocalPCToolStripMenuItem;
 		private ToolStripMenuItem devicesNotAssociatedWithLocalSystemToolStripMenuItem;
 		private ToolStripMenuItem menuTilesView;
-		private ToolStripMenuItem toolStripMenuItem2;
+		private ToolStripMenuItem menuTools;
 		private ToolStripMenuItem menuManualAdd;
 		private ToolStripSeparator toolStripSeparator1;
 		private EDDeviceList EDDevicePanel;
@@ -365,8 +365,8 @@ namespace EDManager
 
 		private void menuHelp_Click(object sender, EventArgs e)
 		{
-			string titlePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			string filePath = titlePath + "\\BoostIO.chm";
+			string folderPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			string filePath = folderPath + "\\BoostIO.chm";
 
 			//Check the file. If not exist, Show error message
 			if(File.Exists(filePath) == false)
