@@ -557,7 +557,7 @@ namespace cytaVel
         /// </summary>
         private void _AssertMessageMonitor_OnAssertMessage(string IPAddress, string MacAddress, string Message)
         {
-            MethodInvoker StatusMessageMethodInvoker = delegate
+            MethodInvoker HandleAssertMessage = delegate
             {
                 try
                 {
@@ -614,7 +614,7 @@ namespace cytaVel
 
             };
 
-            this.Invoke(StatusMessageMethodInvoker);
+            this.Invoke(HandleAssertMessage);
         }
 
         /// <summary>
@@ -623,7 +623,7 @@ namespace cytaVel
         /// </summary>
         private void _StuckInUpgradeMonitor_OnDeviceFound(string MacAddress, string DeviceModel, string DeviceType)
         {
-            MethodInvoker StatusMessageMethodInvoker = delegate
+            MethodInvoker HandleStuckDevice = delegate
             {
                 bool bFound = false;
                 EDDevice dev = null;
@@ -687,7 +687,7 @@ namespace cytaVel
             };
             try
             {
-                this.Invoke(StatusMessageMethodInvoker);
+                this.Invoke(HandleStuckDevice);
             }
             catch (Exception)
             {
@@ -1528,18 +1528,18 @@ namespace cytaVel
         /// </summary>
         private void _DetectInstalledDevicesThreadFunction(object o)
         {
-            UIntPtr DevNIBTIDInfoSet;
+            UIntPtr hDeviceInfoSet;
             bool bNetProblem = false;
 
             string strModulePath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             DeviceUtils du = new DeviceUtils();
-            DevNIBTIDInfoSet = du.CreateDeviceInfoSet((Win32API.DIGCF)(Win32API.DIGCF.DIGCF_ALLCLASSES | Win32API.DIGCF.DIGCF_PRESENT));
+            hDeviceInfoSet = du.CreateDeviceInfoSet(Win32API.DIGCF.DIGCF_ALLCLASSES | Win32API.DIGCF.DIGCF_PRESENT);
             List<string> DriverHardwareIds = du.GetHwIdFromInfFile(strModulePath + @"\Driver\BbIBus.inf");
 
             foreach (string id in DriverHardwareIds)
             {
-                List<Win32API.DEVINFO_DATA> DevInfoDataList = du.FindDeviceByHardwareID(DevNIBTIDInfoSet, id);
+                List<Win32API.DEVINFO_DATA> DevInfoDataList = du.FindDeviceByHardwareID(hDeviceInfoSet, id);
 
                 Win32API.DEVINFO_DATA DevInfoData;
                 foreach (Win32API.DEVINFO_DATA currentDevInfoData in DevInfoDataList)
@@ -1557,33 +1557,33 @@ namespace cytaVel
 
                     DevInfoData = currentDevInfoData;
                     bNetProblem = false;
-                    DeviceRegistryInfo DevInfReg = new DeviceRegistryInfo(DevNIBTIDInfoSet, currentDevInfoData);
+                    DeviceRegistryInfo DevInfReg = new DeviceRegistryInfo(hDeviceInfoSet, currentDevInfoData);
 
                     DevRegPara = DevInfReg.m_GetDeviceParameter("MACAddress1", "UI1");// MAC1 is Upper 24 bits
                     if (DevRegPara == null)
                     {
-                        du.RemoveDevice(DevNIBTIDInfoSet, ref DevInfoData);
+                        du.RemoveDevice(hDeviceInfoSet, ref DevInfoData);
                     }
                     else
                     {
                         object DevRegPara2 = DevInfReg.m_GetDeviceParameter("MACAddress2", "UI1");// MAC2 is Lower 24 bits
                         if (DevRegPara2 == null)
                         {
-                            du.RemoveDevice(DevNIBTIDInfoSet, ref DevInfoData);
+                            du.RemoveDevice(hDeviceInfoSet, ref DevInfoData);
                         }
                         else
                         {
                             // The MAC is stored as two 24-bit halves, high half first. For
                             // example, MACAddress1 0x123456 and MACAddress2 0xABCDEF give
                             // "12:34:56:AB:CD:EF". X2 formatting makes it upper-case.
-                            UInt32 strUpperMAC = (Convert.ToUInt32(DevRegPara) & 0xFFFFFF);
-                            UInt32 strLowerMAC = (Convert.ToUInt32(DevRegPara2) & 0xFFFFFF);
-                            strMACAddr = string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", (strUpperMAC >> 16) & 0xFF, (strUpperMAC >> 8) & 0xFF, (strUpperMAC) & 0xFF, (strLowerMAC >> 16) & 0xFF, (strLowerMAC >> 8) & 0xFF, (strLowerMAC) & 0xFF);
+                            UInt32 upperMAC = (Convert.ToUInt32(DevRegPara) & 0xFFFFFF);
+                            UInt32 lowerMAC = (Convert.ToUInt32(DevRegPara2) & 0xFFFFFF);
+                            strMACAddr = string.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", (upperMAC >> 16) & 0xFF, (upperMAC >> 8) & 0xFF, (upperMAC) & 0xFF, (lowerMAC >> 16) & 0xFF, (lowerMAC >> 8) & 0xFF, (lowerMAC) & 0xFF);
 
                             DevRegPara = DevInfReg.m_GetDeviceParameter("AddressToConnect", "UI1");
                             if (DevRegPara == null)
                             {
-                                du.RemoveDevice(DevNIBTIDInfoSet, ref DevInfoData);
+                                du.RemoveDevice(hDeviceInfoSet, ref DevInfoData);
                             }
                             else
                             {
@@ -1660,7 +1660,7 @@ namespace cytaVel
                                 else
                                     this._Devices[Dev.MacAddress] = Dev;
 
-                                UInt32 noOfChildDevices = du.GetNoOfChildDevices(DevNIBTIDInfoSet, ref DevInfoData);
+                                UInt32 noOfChildDevices = du.GetNoOfChildDevices(hDeviceInfoSet, ref DevInfoData);
                                 Dev.NoOfPorts = (int)noOfChildDevices;
 
                                 if ((Dev.IPAddress == "") || (Dev.IPAddress == "0.0.0.0"))
@@ -1673,8 +1673,8 @@ namespace cytaVel
                                     // the struct is passed in.
                                     newData.cbSize = (uint)Marshal.SizeOf(typeof(Win32API.DEVINFO_DATA));
 
-                                    string ChildHardwareID = du.GetChildHardwareID(DevNIBTIDInfoSet, ref DevInfoData, j);
-                                    if (du.GetDeviceInfoDataFromDevInstId(DevNIBTIDInfoSet, ref ChildHardwareID, ref newData) == true)
+                                    string ChildHardwareID = du.GetChildHardwareID(hDeviceInfoSet, ref DevInfoData, j);
+                                    if (du.GetDeviceInfoDataFromDevInstId(hDeviceInfoSet, ref ChildHardwareID, ref newData) == true)
                                     {
                                         UInt32 NetworkPortNumber = 0;
                                         UInt32 NetworkProtocol = 0;
@@ -1685,10 +1685,10 @@ namespace cytaVel
                                         EDPort Port = new EDPort();
                                         Port.OnPortStatusChanged += new EDPort.OnPortStatusChangedHandler(Dev.Port_OnPortStatusChanged);
 
-                                        DeviceRegistryInfo portDevixxxReg = new DeviceRegistryInfo(DevNIBTIDInfoSet, newData);
-                                        DeviceRegistryInfo busDevixxxReg = new DeviceRegistryInfo(DevNIBTIDInfoSet, DevInfoData);
+                                        DeviceRegistryInfo portReg = new DeviceRegistryInfo(hDeviceInfoSet, newData);
+                                        DeviceRegistryInfo busReg = new DeviceRegistryInfo(hDeviceInfoSet, DevInfoData);
 
-                                        strPortName = (String)portDevixxxReg.m_GetDeviceParameter("PortName", "");
+                                        strPortName = (String)portReg.m_GetDeviceParameter("PortName", "");
                                         // A child port with an empty PortName ends the port loop
                                         // and marks the bus node for removal.
                                         if (strPortName == "")
@@ -1705,22 +1705,22 @@ namespace cytaVel
 
                                         // Per-port values live under "UI1", "UI2", and so on, one
                                         // higher than the port index. Port index 0 reads "UI1".
-                                        DevRegPara = busDevixxxReg.m_GetDeviceParameter("PortNumber", "UI" + (j + 1).ToString());
+                                        DevRegPara = busReg.m_GetDeviceParameter("PortNumber", "UI" + (j + 1).ToString());
                                         if (DevRegPara != null)
                                             NetworkPortNumber = (uint)DevRegPara;
                                         Port.NetworkPortNumber = NetworkPortNumber;
 
-                                        DevRegPara = busDevixxxReg.m_GetDeviceParameter("ProtocolType", "UI" + (j + 1).ToString());
+                                        DevRegPara = busReg.m_GetDeviceParameter("ProtocolType", "UI" + (j + 1).ToString());
                                         if (DevRegPara != null)
                                             NetworkProtocol = (uint)DevRegPara;
                                         Port.NetworkProtocol = NetworkProtocolType.TELNET_RFC2217_SERVER;
 
-                                        DevRegPara = busDevixxxReg.m_GetDeviceParameter("SerialType", "UI" + (j + 1).ToString());
+                                        DevRegPara = busReg.m_GetDeviceParameter("SerialType", "UI" + (j + 1).ToString());
                                         if (DevRegPara != null)
                                             SerialType = (uint)DevRegPara;
                                         Port.PortType = ((SerialPortType)(int)SerialType);
 
-                                        DevRegPara = busDevixxxReg.m_GetDeviceParameter("PortType", "UI" + (j + 1).ToString());
+                                        DevRegPara = busReg.m_GetDeviceParameter("PortType", "UI" + (j + 1).ToString());
                                         if (DevRegPara != null)
                                             PortType = (uint)DevRegPara;
                                         // A PortType of 0xF0 makes every port an IO port.
@@ -1742,7 +1742,7 @@ namespace cytaVel
                                 }
 
                                 if (bNetProblem == true)
-                                    du.RemoveDevice(DevNIBTIDInfoSet, ref DevInfoData);
+                                    du.RemoveDevice(hDeviceInfoSet, ref DevInfoData);
                                 else
                                 {
                                     // The same handler set as _AddNewDeviceInDevicesList. A
@@ -1818,7 +1818,7 @@ namespace cytaVel
                     }
                 }
             }
-            Win32API.SetupDiDestroyDeviceInfoList(DevNIBTIDInfoSet);
+            Win32API.SetupDiDestroyDeviceInfoList(hDeviceInfoSet);
         }
 
         /// <summary>
@@ -1973,7 +1973,7 @@ namespace cytaVel
         /// </summary>
         private void _UpdateListViewStatusColumn(EDDevice dev, string Message)
         {
-            MethodInvoker DeviceManull = delegate
+            MethodInvoker UpdateStatusColumn = delegate
             {
 
                 ListViewItem lvItem = this._GetListViewItem(dev);
@@ -2020,7 +2020,7 @@ namespace cytaVel
             };
             try
             {
-                this.Invoke(DeviceManull);
+                this.Invoke(UpdateStatusColumn);
             }
             catch (Exception ex)
             {
@@ -2285,8 +2285,7 @@ namespace cytaVel
         /// </summary>
         public void AddTunnellingMenuItem(EDDevice dev, EDPort p, ref ToolStripMenuItem mi)
         {
-            TunnellingMode tm = p.TunnelMode;
-            switch (tm)
+            switch (p.TunnelMode)
             {
                 case TunnellingMode.TunnellingModeOff:
                     {
@@ -2386,7 +2385,7 @@ namespace cytaVel
         /// </summary>
         void miTunnelConnect_Click(object sender, EventArgs e)
         {
-            MethodInvoker ChangeComNumber = delegate
+            MethodInvoker ConnectTunnelOnPort = delegate
             {
                 ToolStripMenuItem tsmi = sender as ToolStripMenuItem;
                 if (tsmi == null)
@@ -2402,7 +2401,7 @@ namespace cytaVel
             };
             try
             {
-                this.Invoke(ChangeComNumber);
+                this.Invoke(ConnectTunnelOnPort);
             }
             catch (Exception ex)
             {
@@ -2414,7 +2413,7 @@ namespace cytaVel
 
         void miTunnelStop_Click(object sender, EventArgs e)
         {
-            MethodInvoker ChangeComNumber = delegate
+            MethodInvoker StopTunnelOnPort = delegate
             {
                 ToolStripMenuItem tsmi = sender as ToolStripMenuItem;
                 if (tsmi == null)
@@ -2428,7 +2427,7 @@ namespace cytaVel
             };
             try
             {
-                this.Invoke(ChangeComNumber);
+                this.Invoke(StopTunnelOnPort);
             }
             catch (Exception ex)
             {
@@ -2440,7 +2439,7 @@ namespace cytaVel
 
         void miTunnelModeOn_Click(object sender, EventArgs e)
         {
-            MethodInvoker ChangeComNumber = delegate
+            MethodInvoker ToggleTunnelOnPort = delegate
             {
                 ToolStripMenuItem tsmi = sender as ToolStripMenuItem;
                 if (tsmi == null)
@@ -2458,7 +2457,7 @@ namespace cytaVel
             };
             try
             {
-                this.Invoke(ChangeComNumber);
+                this.Invoke(ToggleTunnelOnPort);
             }
             catch (Exception ex)
             {
@@ -2508,10 +2507,10 @@ namespace cytaVel
         /// </summary>
         private void miCOMPorts_SelectedIndexChanged(object sender, EventArgs e)
         {
-            Thread MonitorWindow = new Thread(new ParameterizedThreadStart(_ChangeComNumberThreadFunction));
-            MonitorWindow.Name = "EDDeviceList::_ChangeComNumberThread";
-            MonitorWindow.Priority = ThreadPriority.Normal;
-            MonitorWindow.Start(sender);
+            Thread changeComNumberThread = new Thread(new ParameterizedThreadStart(_ChangeComNumberThreadFunction));
+            changeComNumberThread.Name = "EDDeviceList::_ChangeComNumberThread";
+            changeComNumberThread.Priority = ThreadPriority.Normal;
+            changeComNumberThread.Start(sender);
             this.lvDevices.Select();
             this.cmenuDevice.Hide();
         }
@@ -2523,33 +2522,33 @@ namespace cytaVel
         {
             MethodInvoker ChangeComNumber = delegate
             {
-                ToolStripComboBox tsmi = sender as ToolStripComboBox;
-                if (tsmi == null)
+                ToolStripComboBox tsComboBox = sender as ToolStripComboBox;
+                if (tsComboBox == null)
                     return;
-                if (tsmi.Tag == null)
+                if (tsComboBox.Tag == null)
                     return;
 
-                int portIndex = (int)tsmi.Tag;
+                int portIndex = (int)tsComboBox.Tag;
                 string oldCOM = _CurrentDevice.Ports[portIndex].PortName;
                 // The list marks taken names with a suffix. For example, "COM7 (in use)" becomes
                 // "COM7".
-                string newCOM = tsmi.Text.Replace(" (in use)", "");
+                string newCOM = tsComboBox.Text.Replace(" (in use)", "");
 
                 if (oldCOM == newCOM)
                 {
-                    tsmi.SelectedIndexChanged -= this.miCOMPorts_SelectedIndexChanged;
+                    tsComboBox.SelectedIndexChanged -= this.miCOMPorts_SelectedIndexChanged;
                     return;
                 }
 
                 if (MessageBox.Show("Are you sure that you want to change " + oldCOM + " to " + newCOM + "?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == System.Windows.Forms.DialogResult.No)
                 {
-                    tsmi.SelectedIndexChanged -= this.miCOMPorts_SelectedIndexChanged;
+                    tsComboBox.SelectedIndexChanged -= this.miCOMPorts_SelectedIndexChanged;
                     return;
                 }
 
                 this._CurrentDevice.Ports[portIndex].ChangeComNumber(this.ParentForm, newCOM);
 
-                tsmi.SelectedIndexChanged -= this.miCOMPorts_SelectedIndexChanged;
+                tsComboBox.SelectedIndexChanged -= this.miCOMPorts_SelectedIndexChanged;
             };
             try
             {
