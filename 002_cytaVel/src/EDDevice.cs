@@ -1847,11 +1847,11 @@ namespace cytaVel
 
             ManualResetEvent _evtDeviceFound = new ManualResetEvent(false);
 
-            MonitorStuckInUpgrade StuckInUpgradeDevice = new MonitorStuckInUpgrade();
+            MonitorStuckInUpgrade stuckInUpgradeMonitor = new MonitorStuckInUpgrade();
 
             // The device counts as in upgrade mode once the monitor reports a MAC equal to this
             // device's, compared without regard to case.
-            StuckInUpgradeDevice.OnDeviceFound += (Mac, DeviceModel, DeviceType) =>
+            stuckInUpgradeMonitor.OnDeviceFound += (Mac, DeviceModel, DeviceType) =>
             {
                 if (Mac.ToUpper() == this.MacAddress.ToUpper())
                 {
@@ -1868,10 +1868,10 @@ namespace cytaVel
                 // upgrade mode within 5 s, the Error code is returned unchanged.
                 if (result == EDDeviceUtil.CgiReturnCode.Error)
                 {
-                    StuckInUpgradeDevice.Start();
+                    stuckInUpgradeMonitor.Start();
                     if (_evtDeviceFound.WaitOne (5000) == true)
                     {
-                        StuckInUpgradeDevice.Stop();
+                        stuckInUpgradeMonitor.Stop();
                         return result;
                     }
 
@@ -1885,7 +1885,7 @@ namespace cytaVel
             }
 
 
-            StuckInUpgradeDevice.Start();
+            stuckInUpgradeMonitor.Start();
 
             // If the device did not show up in 5 s and still pings, the request is repeated once.
             // The device then gets 10 s to appear.
@@ -1899,16 +1899,16 @@ namespace cytaVel
                     {
                         if (result == EDDeviceUtil.CgiReturnCode.Error)
                         {
-                            StuckInUpgradeDevice.Start();
+                            stuckInUpgradeMonitor.Start();
                             if (_evtDeviceFound.WaitOne (10000) == true)
                             {
-                                StuckInUpgradeDevice.Stop();
+                                stuckInUpgradeMonitor.Stop();
                                 return result;
                             }
                         }
                         else
                         {
-                            StuckInUpgradeDevice.Stop();
+                            stuckInUpgradeMonitor.Stop();
                             return result;
                         }
                     }
@@ -1918,7 +1918,7 @@ namespace cytaVel
             // Reaching here returns Success even if the device was never seen in upgrade mode. The
             // monitor is stopped on every return once started, so its listeners do not outlive
             // the call.
-            StuckInUpgradeDevice.Stop();
+            stuckInUpgradeMonitor.Stop();
             TraceLogger.LogVerbose("Out -" + this.IPAddress, "EDDevice", "SetUpgradeMode");
             return EDDeviceUtil.CgiReturnCode.Success;
         }
@@ -2869,7 +2869,7 @@ namespace cytaVel
 
                 // All 32 SecurityMac entries are required. Any missing entry fails the import
                 // before anything is sent.
-                for (int i = 0; i < 32; i++)
+                for (int i = 0; i < Macs.Length; i++)
                 {
                     if (_RetrieveXMLNodeValue(xmlDoc, "/EDSettings/SecuritySettings/SecurityMac" + i.ToString(), out Macs[i]) == false)
                     {
@@ -3500,15 +3500,15 @@ namespace cytaVel
                 }
 
                 uri = this._GetDeviceUri();
-                PortXMLContent infoXMLcontext = null;
+                PortXMLContent portXMLcontent = null;
                 
                 // Indexes below NoOfPorts - 1 are serial ports read from the device. The last
                 // index is the IO port and gets fixed defaults plus the IO protocol TCP port.
                 if (PortIndex < this.NoOfPorts - 1)
                 {
-                    infoXMLcontext = this._EDDeviceUtil.RetrievePortXmlContent(uri.Host, this.MacAddress, uri.Port, PortIndex);
+                    portXMLcontent = this._EDDeviceUtil.RetrievePortXmlContent(uri.Host, this.MacAddress, uri.Port, PortIndex);
 
-                    if (infoXMLcontext == null)
+                    if (portXMLcontent == null)
                     {
                         TraceLogger.LogError("Error loading port data." + this.IPAddress + " port index:" + PortIndex.ToString(), "EDDevice", "_RetrievePortInfoFunction");
                         return false;
@@ -3517,39 +3517,39 @@ namespace cytaVel
                     TraceLogger.LogInfo("Loading port data successfully." + this.IPAddress + " port index:" + PortIndex.ToString(), "EDDevice", "_RetrievePortInfoFunction");
 
                     p.PortIndex = PortIndex;
-                    p.PortType = infoXMLcontext.PortType;
-                    p.PortMode = infoXMLcontext.PortMode;
-                    p.Override = infoXMLcontext.Override;
-                    p.BaudRate = infoXMLcontext.BaudRate;
-                    p.DataBits = infoXMLcontext.DataBits;
-                    p.Parity = infoXMLcontext.Parity;
-                    p.StopBits = infoXMLcontext.StopBits;
-                    p.FlowControl = infoXMLcontext.FlowControl;
-                    p.DuplexMode = infoXMLcontext.DuplexMode;
-                    p.PortState = infoXMLcontext.PortState;
-                    p.NetworkProtocol = infoXMLcontext.NetworkProtocol;
+                    p.PortType = portXMLcontent.PortType;
+                    p.PortMode = portXMLcontent.PortMode;
+                    p.Override = portXMLcontent.Override;
+                    p.BaudRate = portXMLcontent.BaudRate;
+                    p.DataBits = portXMLcontent.DataBits;
+                    p.Parity = portXMLcontent.Parity;
+                    p.StopBits = portXMLcontent.StopBits;
+                    p.FlowControl = portXMLcontent.FlowControl;
+                    p.DuplexMode = portXMLcontent.DuplexMode;
+                    p.PortState = portXMLcontent.PortState;
+                    p.NetworkProtocol = portXMLcontent.NetworkProtocol;
                     if (RoutedPortForwaredDevice == false)
                     {
-                        p.NetworkPortNumber = infoXMLcontext.NetworkPortNumber;
+                        p.NetworkPortNumber = portXMLcontent.NetworkPortNumber;
                     }
-                    p.ConnectionIdleTimeout = infoXMLcontext.ConnectionIdleTimeout;
-                    p.MaximumBaudRate = infoXMLcontext.MaximumBaudRate;
-                    p.MinimumBaudRate = infoXMLcontext.MinimumBaudRate;
-                    p.DhcpWasUsed = infoXMLcontext.DhcpWasUsed;
-                    p.CtsLineSupported = infoXMLcontext.CtsLineSupported;
-                    p.RtsLineSupported = infoXMLcontext.RtsLineSupported;
-                    p.DtrLineSupported = infoXMLcontext.DtrLineSupported;
-                    p.DsrLineSupported = infoXMLcontext.DsrLineSupported;
-                    p.RiLineSupported = infoXMLcontext.RiLineSupported;
-                    p.DcdLineSupported = infoXMLcontext.DcdLineSupported;
-                    p.SupportedFlowControl = infoXMLcontext.SupportedFlowControl;
-                    p.HalfDuplexSupported = infoXMLcontext.HalfDuplexSupported;
-                    p.TxInterval = infoXMLcontext.TxInterval;
-                    p.ConnnectedIP = infoXMLcontext.ConnectedIP;
-                    p.ConnectedPort = infoXMLcontext.ConnectedPort;
-                    p.TunnelDeviceIP = infoXMLcontext.TunnelDeviceIP;
-                    p.TunnelDevicePort = infoXMLcontext.TunnelDevicePort;
-                    p.TunnelMode = infoXMLcontext.TunnelMode;
+                    p.ConnectionIdleTimeout = portXMLcontent.ConnectionIdleTimeout;
+                    p.MaximumBaudRate = portXMLcontent.MaximumBaudRate;
+                    p.MinimumBaudRate = portXMLcontent.MinimumBaudRate;
+                    p.DhcpWasUsed = portXMLcontent.DhcpWasUsed;
+                    p.CtsLineSupported = portXMLcontent.CtsLineSupported;
+                    p.RtsLineSupported = portXMLcontent.RtsLineSupported;
+                    p.DtrLineSupported = portXMLcontent.DtrLineSupported;
+                    p.DsrLineSupported = portXMLcontent.DsrLineSupported;
+                    p.RiLineSupported = portXMLcontent.RiLineSupported;
+                    p.DcdLineSupported = portXMLcontent.DcdLineSupported;
+                    p.SupportedFlowControl = portXMLcontent.SupportedFlowControl;
+                    p.HalfDuplexSupported = portXMLcontent.HalfDuplexSupported;
+                    p.TxInterval = portXMLcontent.TxInterval;
+                    p.ConnnectedIP = portXMLcontent.ConnectedIP;
+                    p.ConnectedPort = portXMLcontent.ConnectedPort;
+                    p.TunnelDeviceIP = portXMLcontent.TunnelDeviceIP;
+                    p.TunnelDevicePort = portXMLcontent.TunnelDevicePort;
+                    p.TunnelMode = portXMLcontent.TunnelMode;
                 }
                 else
                 {
@@ -3789,7 +3789,7 @@ namespace cytaVel
                                         // For RS422/485, the receiver mask holds the bit for this
                                         // port: index 2 gives 1 << 2 = 4. IO ports pass their port
                                         // type value instead.
-                                        int ReceiverBits = p.PortType == SerialPortType.RS422485 || p.PortMode == SerialPortType.RS422485 ? 1 << (int)p.PortIndex : 0;
+                                        int ReceiverBits = p.PortType == SerialPortType.RS422485 || p.PortMode == SerialPortType.RS422485 ? 1 << p.PortIndex : 0;
                                         if (p.PortType == SerialPortType.IOPort)
                                         {
                                             ReceiverBits = (int)p.PortType;
@@ -4061,8 +4061,8 @@ namespace cytaVel
             int image_width = image.Width;
             int image_height = image.Height;
             
-            int hteww = 48;
-            int wtewh = 48;
+            int iconWidth = 48;
+            int iconHeight = 48;
             
             int bordersize = 16;
             
@@ -4121,20 +4121,20 @@ namespace cytaVel
             if (this.DeviceState == DeviceStateType.Assert)
             {
                 // Assert
-                g.DrawImage(Resources.Crash.ToBitmap(), 0, 0, hteww, wtewh);
+                g.DrawImage(Resources.Crash.ToBitmap(), 0, 0, iconWidth, iconHeight);
             }
             g.Dispose();
             // The small icon is the finished large image scaled to 32×32. The new bordersize does
             // not affect it.
             if (SmallIcon)
             {
-                hteww = 32;
-                wtewh = 32;
+                iconWidth = 32;
+                iconHeight = 32;
                 bordersize = 8;
 
-                System.Drawing.Image SmallImage = new System.Drawing.Bitmap(hteww, wtewh);
+                System.Drawing.Image SmallImage = new System.Drawing.Bitmap(iconWidth, iconHeight);
                 System.Drawing.Graphics g2 = System.Drawing.Graphics.FromImage(SmallImage);
-                Rectangle rect = new Rectangle(0, 0, hteww, wtewh);
+                Rectangle rect = new Rectangle(0, 0, iconWidth, iconHeight);
                 g2.DrawImage(image, rect, 0, 0, image_width, image_height, System.Drawing.GraphicsUnit.Pixel);
                 g2.Dispose();
                 return SmallImage;
