@@ -141,34 +141,34 @@ namespace cytaVel
                                                                     int Timeout
         )
         {
-            DescriptionXMLContent DH = null;
+            DescriptionXMLContent description = null;
 
             AddRoute(IPAddress);
-            DH = RetrieveDescriptionXmlContent(IPAddress, "", PortNumber, Timeout);
-            if (DH != null)
-                return DH;
+            description = RetrieveDescriptionXmlContent(IPAddress, "", PortNumber, Timeout);
+            if (description != null)
+                return description;
 
             if (PortNumber != 80)
             {
-                DH = RetrieveDescriptionXmlContent(IPAddress, "", 80, Timeout);
-                if (DH != null)
+                description = RetrieveDescriptionXmlContent(IPAddress, "", 80, Timeout);
+                if (description != null)
                 {
                     PortNumber = 80;
-                    return DH;
+                    return description;
                 }
             }
 
             if (PortNumber != 9000)
             {
-                DH = RetrieveDescriptionXmlContent(IPAddress, "", 9000, Timeout);
-                if (DH != null)
+                description = RetrieveDescriptionXmlContent(IPAddress, "", 9000, Timeout);
+                if (description != null)
                 {
                     PortNumber = 9000;
-                    return DH;
+                    return description;
                 }
             }
 
-            return DH;
+            return description;
 
         }
 
@@ -182,7 +182,7 @@ namespace cytaVel
         /// </summary>
         public DescriptionXMLContent RetrieveDescriptionXmlContent(string IPAddress, string MacAddress, int PortNumber, int RequestTimeout)
         {
-            DescriptionXMLContent DH = new DescriptionXMLContent();
+            DescriptionXMLContent description = new DescriptionXMLContent();
 
             string sURL =
                 "http://" + IPAddress + ":" + PortNumber.ToString() + "/description.xml";
@@ -279,10 +279,10 @@ namespace cytaVel
                                 string URL = XReader.Value;
                                 if (URL.Contains(":80/") || URL.EndsWith(":80"))
                                     URL = URL.Replace(":80", "");
-                                DH.IconURL = URL;
+                                description.IconURL = URL;
                                 break;
                             case "friendlyname":
-                                DH.DeviceName = XReader.Value;
+                                description.DeviceName = XReader.Value;
                                 break;
                             case "serialnumber":
                                 // The serial number is expected to be the MAC as 12 hex digits and
@@ -291,23 +291,22 @@ namespace cytaVel
                                 // which the outer catch turns into a null result for the whole
                                 // description. Characters past the twelfth are ignored.
                                 char[] aChars = XReader.Value.ToUpper().ToCharArray();
-                                string strMACAddress = string.Format("{0}{1}:{2}{3}:{4}{5}:{6}{7}:{8}{9}:{10}{11}",
+                                description.MacAddress = string.Format("{0}{1}:{2}{3}:{4}{5}:{6}{7}:{8}{9}:{10}{11}",
                                                                       aChars[0], aChars[1], aChars[2], aChars[3],
                                                                       aChars[4], aChars[5], aChars[6], aChars[7],
                                                                       aChars[8], aChars[9], aChars[10], aChars[11]);
-                                DH.MacAddress = strMACAddress;
                                 break;
                             case "manufacturer":
-                                DH.Manufacturer = XReader.Value;
+                                description.Manufacturer = XReader.Value;
                                 break;
                             case "modelnumber":
-                                DH.ModelNumber = XReader.Value;
+                                description.ModelNumber = XReader.Value;
                                 break;
                             case "modelname":
-                                DH.Model = XReader.Value;
+                                description.Model = XReader.Value;
                                 break;
                             case "udn":
-                                DH.UniqueDeviceName = XReader.Value;
+                                description.UniqueDeviceName = XReader.Value;
                                 break;
                             case "presentationurl":
                                 string urlDev = XReader.Value;
@@ -316,58 +315,58 @@ namespace cytaVel
                                 urlDev = urlDev.Replace("\t", "");
                                 urlDev = urlDev.Replace("\r", "");
                                 urlDev = urlDev.Replace("\n", "");
-                                DH.DeviceUrl = urlDev;
+                                description.DeviceUrl = urlDev;
                                 break;
                             case "fwver":
                             // Both tags fill FirmwareVersion. If a document carries both, the one
                             // that appears later wins.
                             case "software"://context dependancy
-                                DH.FirmwareVersion = XReader.Value;
+                                description.FirmwareVersion = XReader.Value;
                                 break;
                             case "fwt":
-                                DH.FirmwareType = XReader.Value;
+                                description.FirmwareType = XReader.Value;
                                 break;
                             case "x_hardwareid":
-                                DH.HardwareID = XReader.Value;
+                                description.HardwareID = XReader.Value;
                                 break;
                             case "noofports":
                                 // Any int.Parse failure in this switch aborts the whole parse
                                 // through the outer catch, and the method returns null. A single
                                 // bad number therefore discards every field read so far.
                                 if (XReader.Value == "") continue;
-                                DH.NoOfPorts = int.Parse(XReader.Value);
+                                description.NoOfPorts = int.Parse(XReader.Value);
                                 break;
                             case "sip":
-                                DH.StaticIPAddress = XReader.Value;
+                                description.StaticIPAddress = XReader.Value;
                                 break;
                             case "ipmask":
-                                DH.NetworkMask = XReader.Value;
+                                description.NetworkMask = XReader.Value;
                                 break;
                             case "gateway":
-                                DH.GatewayAddress = XReader.Value;
+                                description.GatewayAddress = XReader.Value;
                                 break;
                             case "dhcp":
                                 // Only the value 1 means DHCP. Any other integer is treated as
                                 // static, and non-numeric text aborts the parse.
-                                DH.IsDHCP = (int.Parse(XReader.Value) == 1 ? true : false);
+                                description.IsDHCP = (int.Parse(XReader.Value) == 1 ? true : false);
                                 break;
                             case "noofiolines":
-                                DH.NoOfIOLines = int.Parse(XReader.Value);
+                                description.NoOfIOLines = int.Parse(XReader.Value);
                                 break;
                             case "noofdigitalinputlines":
-                                DH.NoOfDigitalInputLines = int.Parse(XReader.Value);
+                                description.NoOfDigitalInputLines = int.Parse(XReader.Value);
                                 break;
                             case "noofdigitaloutputlines":
-                                DH.NoOfDigitalOutputLines = int.Parse(XReader.Value);
+                                description.NoOfDigitalOutputLines = int.Parse(XReader.Value);
                                 break;
                             case "currentnetworkioprotocol":
-                                DH.CurrentNetworkIOProtocol = int.Parse(XReader.Value);
+                                description.CurrentNetworkIOProtocol = int.Parse(XReader.Value);
                                 break;
                             case "currentnetworkioprotocoltcpport":
-                                DH.CurrentNetworkIOProtocolTcpPort = int.Parse(XReader.Value);
+                                description.CurrentNetworkIOProtocolTcpPort = int.Parse(XReader.Value);
                                 break;
                             case "upg":
-                                DH.UpgradeLink = XReader.Value;
+                                description.UpgradeLink = XReader.Value;
                                 break;
                         }
                     }
@@ -388,7 +387,7 @@ namespace cytaVel
                     webResponse.Close();
             }
             TraceLogger.LogInfo("Retrieved description.xml for " + IPAddress + " from " + sURL + " successfully", "EDDeviceUtil", "RetrieveDescriptionXmlContent");
-            return DH;
+            return description;
 
 
         }
@@ -396,7 +395,7 @@ namespace cytaVel
                                                    int PortNumber,
                                                    int RequestTimeout)
         {
-            DeviceInfoXMLContent DH = new DeviceInfoXMLContent();
+            DeviceInfoXMLContent deviceInfo = new DeviceInfoXMLContent();
             string sURL =
                 "http://" + IPAddress + ":" + PortNumber.ToString() + "/devinfo.xml";
             TraceLogger.LogInfo("Retrieving devinfo.xml for " + IPAddress + " from " + sURL, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
@@ -477,283 +476,283 @@ namespace cytaVel
                         {
                             case "model":
 
-                                DH.DeviceModel = XReader.Value;
+                                deviceInfo.DeviceModel = XReader.Value;
                                 break;
                             case "variant":
-                                DH.DeviceModelVariant = XReader.Value;
+                                deviceInfo.DeviceModelVariant = XReader.Value;
                                 break;
 
                             case "fwver":
-                                DH.FirmwareVersion = XReader.Value;
+                                deviceInfo.FirmwareVersion = XReader.Value;
                                 break;
                             case "fwt":
-                                DH.FirmwareType = XReader.Value;
+                                deviceInfo.FirmwareType = XReader.Value;
                                 break;
                             case "fwdate":
-                                DH.FirmwareDate = XReader.Value;
+                                deviceInfo.FirmwareDate = XReader.Value;
                                 break;
 
                             case "macaddr":
-                                DH.MacAddress = XReader.Value;
+                                deviceInfo.MacAddress = XReader.Value;
                                 break;
 
                             case "uptime":
-                                DH.UpTime = XReader.Value;
+                                deviceInfo.UpTime = XReader.Value;
                                 break;
 
                             case "va":
-                                DH.VA = XReader.Value;
+                                deviceInfo.VA = XReader.Value;
                                 break;
 
                             case "vb":
-                                DH.VB = XReader.Value;
+                                deviceInfo.VB = XReader.Value;
                                 break;
 
                             case "v5":
-                                DH.V5 = XReader.Value;
+                                deviceInfo.V5 = XReader.Value;
                                 break;
 
                             case "v3v3":
-                                DH.V3V3 = XReader.Value;
+                                deviceInfo.V3V3 = XReader.Value;
                                 break;
 
                             case "tc":
-                                DH.Tc = XReader.Value;
+                                deviceInfo.Tc = XReader.Value;
                                 break;
 
                             case "devname":
-                                DH.DeviceName = XReader.Value;
+                                deviceInfo.DeviceName = XReader.Value;
                                 break;
 
                             case "ip":
-                                DH.CurrentIPAddress = XReader.Value;
+                                deviceInfo.CurrentIPAddress = XReader.Value;
                                 break;
 
                             case "dhcp":
                                 // Exact, case-sensitive match. Any text other than "DHCP" means
                                 // static.
-                                DH.IsDHCP = (XReader.Value == "DHCP" ? true : false);
+                                deviceInfo.IsDHCP = (XReader.Value == "DHCP" ? true : false);
                                 break;
 
                             case "subnet":
-                                DH.Subnet = XReader.Value;
+                                deviceInfo.Subnet = XReader.Value;
                                 break;
 
                             case "gateway":
-                                DH.GatewayAddress = XReader.Value;
+                                deviceInfo.GatewayAddress = XReader.Value;
                                 break;
 
                             case "dns":
-                                DH.DNS = XReader.Value;
+                                deviceInfo.DNS = XReader.Value;
                                 break;
                             case "webport":
-                                DH.WebServerPort = int.Parse(XReader.Value);
+                                deviceInfo.WebServerPort = int.Parse(XReader.Value);
                                 break;
                             case "chkconn":
                                 // Zero means off and any other integer means on.
-                                DH.CheckConnectivity = (int.Parse(XReader.Value) == (int)0 ? false : true);
+                                deviceInfo.CheckConnectivity = (int.Parse(XReader.Value) == 0 ? false : true);
                                 break;
                             case "curpro":
-                                DH.CurrentProtocolString = XReader.Value;
+                                deviceInfo.CurrentProtocolString = XReader.Value;
                                 break;
                             case "nodo":
-                                DH.NoOfDigitalOutputLines = int.Parse(XReader.Value);
+                                deviceInfo.NoOfDigitalOutputLines = int.Parse(XReader.Value);
                                 break;
                             case "nodi":
-                                DH.NoOfDigitalInputLines = int.Parse(XReader.Value);
+                                deviceInfo.NoOfDigitalInputLines = int.Parse(XReader.Value);
                                 break;
                             case "nocon":
-                                DH.NoOfCurrentConnections = int.Parse(XReader.Value);
+                                deviceInfo.NoOfCurrentConnections = int.Parse(XReader.Value);
                                 break;
                             case "conns":
-                                DH.ListOfCurrentConnections = XReader.Value;
+                                deviceInfo.ListOfCurrentConnections = XReader.Value;
                                 break;
                             case "dadd":
-                                DH.DconAddress = int.Parse(XReader.Value);
+                                deviceInfo.DconAddress = int.Parse(XReader.Value);
                                 break;
 
                             case "dtcpport":
-                                DH.DconTcpPort = int.Parse(XReader.Value);
+                                deviceInfo.DconTcpPort = int.Parse(XReader.Value);
                                 break;
                             case "dmaxc":
-                                DH.DconMaxConn = int.Parse(XReader.Value);
+                                deviceInfo.DconMaxConn = int.Parse(XReader.Value);
                                 break;
                             case "dmaxcd":
-                                DH.DconMaxConnPerDev = int.Parse(XReader.Value);
+                                deviceInfo.DconMaxConnPerDev = int.Parse(XReader.Value);
                                 break;
                             case "didle":
-                                DH.DconIdleTimeout = int.Parse(XReader.Value);
+                                deviceInfo.DconIdleTimeout = int.Parse(XReader.Value);
                                 break;
                             case "dcu":
-                                DH.DconCounterUpdateDirection = int.Parse(XReader.Value);
+                                deviceInfo.DconCounterUpdateDirection = int.Parse(XReader.Value);
                                 break;
                             case "dcs":
-                                DH.DconChecksum = int.Parse(XReader.Value);
+                                deviceInfo.DconChecksum = int.Parse(XReader.Value);
                                 break;
                             case "dia":
-                                DH.DconInputActiveState = int.Parse(XReader.Value);
+                                deviceInfo.DconInputActiveState = int.Parse(XReader.Value);
                                 break;
                             case "doa":
-                                DH.DconOutputActiveState = int.Parse(XReader.Value);
+                                deviceInfo.DconOutputActiveState = int.Parse(XReader.Value);
                                 break;
                             case "dbaud":
-                                DH.DconGatewayBaudRate = int.Parse(XReader.Value);
+                                deviceInfo.DconGatewayBaudRate = int.Parse(XReader.Value);
                                 break;
                             case "dcmdto":
-                                DH.DconGatewayTimeout = int.Parse(XReader.Value);
+                                deviceInfo.DconGatewayTimeout = int.Parse(XReader.Value);
                                 break;
                             case "iopv":
-                                DH.IOLinesPowerOnValues = XReader.Value;
+                                deviceInfo.IOLinesPowerOnValues = XReader.Value;
                                 break;
                             case "iosv":
-                                DH.IOLinesSafeValues = XReader.Value;
+                                deviceInfo.IOLinesSafeValues = XReader.Value;
                                 break;
                             case "ioev":
-                                DH.IOLinesEStopValues = XReader.Value;
+                                deviceInfo.IOLinesEStopValues = XReader.Value;
                                 break;
                             case "ioel":
-                                DH.IOLinesEStopLine = int.Parse(XReader.Value);
+                                deviceInfo.IOLinesEStopLine = int.Parse(XReader.Value);
                                 break;
                             case "ioed":
-                                DH.IOLinesEStopLineEdgeDirection = int.Parse(XReader.Value);
+                                deviceInfo.IOLinesEStopLineEdgeDirection = int.Parse(XReader.Value);
                                 break;
                             case "adminun":
-                                DH.SecurityAdminUserName = (XReader.Value);
+                                deviceInfo.SecurityAdminUserName = (XReader.Value);
                                 break;
                             case "adminpass":
-                                DH.SecurityAdminPassword = (XReader.Value);
+                                deviceInfo.SecurityAdminPassword = (XReader.Value);
                                 break;
                             case "enableadmac":
-                                DH.SecurityAdminMacEnabled = int.Parse(XReader.Value);
+                                deviceInfo.SecurityAdminMacEnabled = int.Parse(XReader.Value);
                                 break;
                             case "adminmac1":
-                                DH.SecurityAdminMac1 = (XReader.Value);
+                                deviceInfo.SecurityAdminMac1 = (XReader.Value);
                                 break;
                             case "adminmac2":
-                                DH.SecurityAdminMac2 = (XReader.Value);
+                                deviceInfo.SecurityAdminMac2 = (XReader.Value);
                                 break;
                             case "adminmac3":
-                                DH.SecurityAdminMac3 = (XReader.Value);
+                                deviceInfo.SecurityAdminMac3 = (XReader.Value);
                                 break;
                             case "adminmac4":
-                                DH.SecurityAdminMac4 = (XReader.Value);
+                                deviceInfo.SecurityAdminMac4 = (XReader.Value);
                                 break;
                             case "adminmac5":
-                                DH.SecurityAdminMac5 = (XReader.Value);
+                                deviceInfo.SecurityAdminMac5 = (XReader.Value);
                                 break;
                             case "adminmac6":
-                                DH.SecurityAdminMac6 = (XReader.Value);
+                                deviceInfo.SecurityAdminMac6 = (XReader.Value);
                                 break;
                             case "username":
-                                DH.SecurityUserName = (XReader.Value);
+                                deviceInfo.SecurityUserName = (XReader.Value);
                                 break;
                             case "password":
-                                DH.SecurityPassword = (XReader.Value);
+                                deviceInfo.SecurityPassword = (XReader.Value);
                                 break;
                             case "enablemlist":
-                                DH.SecurityMacListEnabled = int.Parse(XReader.Value);
+                                deviceInfo.SecurityMacListEnabled = int.Parse(XReader.Value);
                                 break;
                             case "challenge":
-                                DH.SecurityChallenge = int.Parse(XReader.Value);
+                                deviceInfo.SecurityChallenge = int.Parse(XReader.Value);
                                 break;
                             case "reset":
-                                DH.SecurityReset = int.Parse(XReader.Value);
+                                deviceInfo.SecurityReset = int.Parse(XReader.Value);
                                 break;
                             case "mac0":
-                                DH.SecurityMac0 = (XReader.Value);
+                                deviceInfo.SecurityMac0 = (XReader.Value);
                                 break;
                             case "mac1":
-                                DH.SecurityMac1 = (XReader.Value);
+                                deviceInfo.SecurityMac1 = (XReader.Value);
                                 break;
                             case "mac2":
-                                DH.SecurityMac2 = (XReader.Value);
+                                deviceInfo.SecurityMac2 = (XReader.Value);
                                 break;
                             case "mac3":
-                                DH.SecurityMac3 = (XReader.Value);
+                                deviceInfo.SecurityMac3 = (XReader.Value);
                                 break;
                             case "mac4":
-                                DH.SecurityMac4 = (XReader.Value);
+                                deviceInfo.SecurityMac4 = (XReader.Value);
                                 break;
                             case "mac5":
-                                DH.SecurityMac5 = (XReader.Value);
+                                deviceInfo.SecurityMac5 = (XReader.Value);
                                 break;
                             case "mac6":
-                                DH.SecurityMac6 = (XReader.Value);
+                                deviceInfo.SecurityMac6 = (XReader.Value);
                                 break;
                             case "mac7":
-                                DH.SecurityMac7 = (XReader.Value);
+                                deviceInfo.SecurityMac7 = (XReader.Value);
                                 break;
                             case "mac8":
-                                DH.SecurityMac8 = (XReader.Value);
+                                deviceInfo.SecurityMac8 = (XReader.Value);
                                 break;
                             case "mac9":
-                                DH.SecurityMac9 = (XReader.Value);
+                                deviceInfo.SecurityMac9 = (XReader.Value);
                                 break;
                             case "mac10":
-                                DH.SecurityMac10 = (XReader.Value);
+                                deviceInfo.SecurityMac10 = (XReader.Value);
                                 break;
                             case "mac11":
-                                DH.SecurityMac11 = (XReader.Value);
+                                deviceInfo.SecurityMac11 = (XReader.Value);
                                 break;
                             case "mac12":
-                                DH.SecurityMac12 = (XReader.Value);
+                                deviceInfo.SecurityMac12 = (XReader.Value);
                                 break;
                             case "mac13":
-                                DH.SecurityMac13 = (XReader.Value);
+                                deviceInfo.SecurityMac13 = (XReader.Value);
                                 break;
                             case "mac14":
-                                DH.SecurityMac14 = (XReader.Value);
+                                deviceInfo.SecurityMac14 = (XReader.Value);
                                 break;
                             case "mac15":
-                                DH.SecurityMac15 = (XReader.Value);
+                                deviceInfo.SecurityMac15 = (XReader.Value);
                                 break;
                             case "mac16":
-                                DH.SecurityMac16 = (XReader.Value);
+                                deviceInfo.SecurityMac16 = (XReader.Value);
                                 break;
                             case "mac17":
-                                DH.SecurityMac17 = (XReader.Value);
+                                deviceInfo.SecurityMac17 = (XReader.Value);
                                 break;
                             case "mac18":
-                                DH.SecurityMac18 = (XReader.Value);
+                                deviceInfo.SecurityMac18 = (XReader.Value);
                                 break;
                             case "mac19":
-                                DH.SecurityMac19 = (XReader.Value);
+                                deviceInfo.SecurityMac19 = (XReader.Value);
                                 break;
                             case "mac20":
-                                DH.SecurityMac20 = (XReader.Value);
+                                deviceInfo.SecurityMac20 = (XReader.Value);
                                 break;
                             case "mac21":
-                                DH.SecurityMac21 = (XReader.Value);
+                                deviceInfo.SecurityMac21 = (XReader.Value);
                                 break;
                             case "mac22":
-                                DH.SecurityMac22 = (XReader.Value);
+                                deviceInfo.SecurityMac22 = (XReader.Value);
                                 break;
                             case "mac23":
-                                DH.SecurityMac23 = (XReader.Value);
+                                deviceInfo.SecurityMac23 = (XReader.Value);
                                 break;
                             case "mac24":
-                                DH.SecurityMac24 = (XReader.Value);
+                                deviceInfo.SecurityMac24 = (XReader.Value);
                                 break;
                             case "mac25":
-                                DH.SecurityMac25 = (XReader.Value);
+                                deviceInfo.SecurityMac25 = (XReader.Value);
                                 break;
                             case "mac26":
-                                DH.SecurityMac26 = (XReader.Value);
+                                deviceInfo.SecurityMac26 = (XReader.Value);
                                 break;
                             case "mac27":
-                                DH.SecurityMac27 = (XReader.Value);
+                                deviceInfo.SecurityMac27 = (XReader.Value);
                                 break;
                             case "mac28":
-                                DH.SecurityMac28 = (XReader.Value);
+                                deviceInfo.SecurityMac28 = (XReader.Value);
                                 break;
                             case "mac29":
-                                DH.SecurityMac29 = (XReader.Value);
+                                deviceInfo.SecurityMac29 = (XReader.Value);
                                 break;
                             case "mac30":
-                                DH.SecurityMac30 = (XReader.Value);
+                                deviceInfo.SecurityMac30 = (XReader.Value);
                                 break;
                             case "mac31":
-                                DH.SecurityMac31 = (XReader.Value);
+                                deviceInfo.SecurityMac31 = (XReader.Value);
                                 break;
                         }
                     }
@@ -774,14 +773,14 @@ namespace cytaVel
                     webResponse.Close();
             }
             TraceLogger.LogInfo("Retrieved description.xml for " + IPAddress + " from " + sURL + " successfully", "EDDeviceUtil", "RetrieveDescriptionXmlContent");
-            return DH;
+            return deviceInfo;
         }
 
         public LineInfoXMLContent RetrieveLineInfoXmlContent(string IPAddress, string MacAddress,
                                                    int PortNumber,
                                                    int RequestTimeout)
         {
-            LineInfoXMLContent DH = new LineInfoXMLContent();
+            LineInfoXMLContent lineInfo = new LineInfoXMLContent();
             string sURL =
                 "http://" + IPAddress + ":" + PortNumber.ToString() + "/lineinfo.xml";
             TraceLogger.LogInfo("Retrieving devinfo.xml for " + IPAddress + " from " + sURL, "EDDeviceUtil", "RetrieveDescriptionXmlContent");
@@ -861,25 +860,25 @@ namespace cytaVel
                         switch (strLastTag.ToLower())
                         {
                             case "va":
-                                DH.VA = XReader.Value;
+                                lineInfo.VA = XReader.Value;
                                 break;
                             case "vb":
-                                DH.VB = XReader.Value;
+                                lineInfo.VB = XReader.Value;
                                 break;
                             case "v5":
-                                DH.V5 = XReader.Value;
+                                lineInfo.V5 = XReader.Value;
                                 break;
                             case "v3v3":
-                                DH.V3V3 = XReader.Value;
+                                lineInfo.V3V3 = XReader.Value;
                                 break;
                             case "tc":
-                                DH.Tc = XReader.Value;
+                                lineInfo.Tc = XReader.Value;
                                 break;
                             case "nocon":
-                                DH.NoOfCurrentConnections = int.Parse(XReader.Value);
+                                lineInfo.NoOfCurrentConnections = int.Parse(XReader.Value);
                                 break;
                             case "conns":
-                                DH.ListOfCurrentConnections = XReader.Value;
+                                lineInfo.ListOfCurrentConnections = XReader.Value;
                                 break;
                         }
                     }
@@ -900,7 +899,7 @@ namespace cytaVel
                     webResponse.Close();
             }
             TraceLogger.LogInfo("Retrieved description.xml for " + IPAddress + " from " + sURL + " successfully", "EDDeviceUtil", "RetrieveDescriptionXmlContent");
-            return DH;
+            return lineInfo;
         }
 
         public PortXMLContent RetrievePortXmlContent(string IPAddress, string MacAddress,
@@ -1471,10 +1470,9 @@ namespace cytaVel
                 {
                     if (table[index].dwAddr == (int)ip)
                     {
-                        string MAC = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", table[index].bPhysAddr[0],
+                        Macresult = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", table[index].bPhysAddr[0],
                             table[index].bPhysAddr[1], table[index].bPhysAddr[2], table[index].bPhysAddr[3],
                             table[index].bPhysAddr[4], table[index].bPhysAddr[5]);
-                        Macresult = MAC;
                         break;
                     }
                 }
@@ -1526,7 +1524,7 @@ namespace cytaVel
                                     // failure text must arrive in this first chunk to be seen.
                                     // Zero bytes read means the device closed the connection,
                                     // which counts as failure.
-                                    int len = cgi_stream.Read(buf, 0, 1024);
+                                    int len = cgi_stream.Read(buf, 0, buf.Length);
                                     if (len == 0)
                                     {
                                         return false;
@@ -1599,7 +1597,7 @@ namespace cytaVel
 
                                     // Read Response. 
                                     byte[] buf = new byte[1024];
-                                    int len = cgi_stream.Read(buf, 0, 1024);
+                                    int len = cgi_stream.Read(buf, 0, buf.Length);
                                     if (len == 0)
                                     {
                                         return CgiReturnCode.Error;
@@ -1656,18 +1654,18 @@ namespace cytaVel
         public static bool IsPrivateAddressRange(string IPAddress)
         {
             int iAddr = (int)ConvertIPAddressStringToLong(IPAddress);
-            int VersusNetwork24 = (int)ConvertIPAddressStringToLong("255.255.0.0");
-            int Network24 = (int)ConvertIPAddressStringToLong("192.168.0.0");
-            int VersusNetwork20 = (int)ConvertIPAddressStringToLong("255.240.0.0");
-            int Network20 = (int)ConvertIPAddressStringToLong("172.16.0.0");
-            int VersusNetwork16 = (int)ConvertIPAddressStringToLong("255.0.0.0");
-            int Network16 = (int)ConvertIPAddressStringToLong("10.0.0.0");
+            int PrivateMask16 = (int)ConvertIPAddressStringToLong("255.255.0.0");
+            int PrivateNetwork16 = (int)ConvertIPAddressStringToLong("192.168.0.0");
+            int PrivateMask12 = (int)ConvertIPAddressStringToLong("255.240.0.0");
+            int PrivateNetwork12 = (int)ConvertIPAddressStringToLong("172.16.0.0");
+            int PrivateMask8 = (int)ConvertIPAddressStringToLong("255.0.0.0");
+            int PrivateNetwork8 = (int)ConvertIPAddressStringToLong("10.0.0.0");
 
-            if ((iAddr & VersusNetwork24) == Network24)
+            if ((iAddr & PrivateMask16) == PrivateNetwork16)
                 return true;
-            if ((iAddr & VersusNetwork20) == Network20)
+            if ((iAddr & PrivateMask12) == PrivateNetwork12)
                 return true;
-            if ((iAddr & VersusNetwork16) == Network16)
+            if ((iAddr & PrivateMask8) == PrivateNetwork8)
                 return true;
             return false;
         }
@@ -2072,11 +2070,10 @@ namespace cytaVel
             rw.ExclusiveAddressUse = false;
             rw.Client.ReceiveTimeout = 5000;
             rw.Client.Bind(ep);
-            IPEndPoint RemoteepRetVal = null;
+            IPEndPoint RemoteEP = null;
             try
             {
-                byte[] retVal = rw.Receive(ref RemoteepRetVal);
-                IPEndPoint RemoteEP = RemoteepRetVal;
+                byte[] retVal = rw.Receive(ref RemoteEP);
                 string strRemoteIPAddress = RemoteEP.Address.ToString();
                 if (remoteIPAddress != strRemoteIPAddress)
                     return false;
@@ -2111,11 +2108,10 @@ namespace cytaVel
             rw.ExclusiveAddressUse = false;
             rw.Client.ReceiveTimeout = 5000;
             rw.Client.Bind(ep);
-            IPEndPoint RemoteepRetVal = null;
+            IPEndPoint RemoteEP = null;
             try
             {
-                byte[] retVal = rw.Receive(ref RemoteepRetVal);
-                IPEndPoint RemoteEP = RemoteepRetVal;
+                byte[] retVal = rw.Receive(ref RemoteEP);
                 string strRemoteIPAddress = RemoteEP.Address.ToString();
                 if (remoteIPAddress != strRemoteIPAddress)
                     return false;
@@ -2151,7 +2147,7 @@ namespace cytaVel
             rw.ExclusiveAddressUse = false;
             rw.Client.ReceiveTimeout = 2000;
             rw.Client.SendTimeout = 2000;
-            IPEndPoint RemoteepRetVal = null;
+            IPEndPoint RemoteEP = null;
             try
             {
                 byte[] Message = System.Text.Encoding.ASCII.GetBytes(MacAddress);
@@ -2159,8 +2155,7 @@ namespace cytaVel
                 if (iSent != Message.Length)
                     return false;
 
-                byte[] retVal = rw.Receive(ref RemoteepRetVal);
-                IPEndPoint RemoteEP = RemoteepRetVal;
+                byte[] retVal = rw.Receive(ref RemoteEP);
                 string strRemoteIPAddress = RemoteEP.Address.ToString();
                 if (remoteIPAddress != strRemoteIPAddress)
                     return false;
@@ -2379,15 +2374,13 @@ namespace cytaVel
                 string strUpdateLinkWithRandString = strUpdateLink + "?random=" + rnd.Next().ToString();
                 string json = (new System.Net.WebClient()).DownloadString(strUpdateLinkWithRandString);
                 TraceLogger.LogVerbose("Update information json file is:\r\n" + json, "GetLatestUpdateInfo");
-                edUpdateInfo ret = (edUpdateInfo)Newtonsoft.Json.JsonConvert.DeserializeObject<edUpdateInfo>(json);
-                return ret;
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<edUpdateInfo>(json);
             }
             catch (Exception err)
             {
                 TraceLogger.LogError("Error retrieving Update Info from " + strUpdateLink + ".", "GetLatestUpdateInfo");
                 TraceLogger.LogError(err, "GetLatestUpdateInfo");
-                edUpdateInfo ret = new edUpdateInfo();
-                return ret;
+                return new edUpdateInfo();
             }
         }
 
