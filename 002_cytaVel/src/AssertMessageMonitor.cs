@@ -98,7 +98,7 @@ namespace cytaVel
                 this._AssertSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 this._AssertSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 this._AssertSocket.Bind(ipep);
-                EndPoint endpoint = (EndPoint)ipep;
+                EndPoint endpoint = ipep;
 
                 TraceLogger.LogInfo("Ready to receive (Assert)...", "AssertMessageMonitor", "_MonitorAssertThreadFunction");
 

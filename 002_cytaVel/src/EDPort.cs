@@ -109,13 +109,11 @@ namespace cytaVel
                 }
                 else
                 {
-                    DeviceUtils.DeviceDriverStatusType retval;
                     DeviceUtils tool = new DeviceUtils();
 
                     // Looks the node up by DeviceInstanceIDNumber, not by the ID string, so both
                     // must be set for the status to match the port.
-                    retval = tool.GetDeviceNodeStatus(_DeviceInstanceIDNumber);
-                    return retval;
+                    return tool.GetDeviceNodeStatus(_DeviceInstanceIDNumber);
                 }
             }
         }

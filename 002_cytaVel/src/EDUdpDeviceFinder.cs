@@ -436,12 +436,12 @@ namespace cytaVel
                         // Room for the largest UDP datagram, so no reply is too long for
                         // ReceiveFrom.
                         byte[] bytes = new Byte[65536]; //Should be enough.
-                        IPEndPoint keepMyPointV = new IPEndPoint(IPAddress.Any, _LocalPort);
-                        EndPoint keepMyPoint = (EndPoint)keepMyPointV;
+                        IPEndPoint remoteIpEndPoint = new IPEndPoint(IPAddress.Any, _LocalPort);
+                        EndPoint remoteEndPoint = remoteIpEndPoint;
                         try
                         {
                             TraceLogger.LogVerbose("Waiting/Listening device responses.." + count.ToString(), "EDUdpDeviceFinder", "_StartMulticastSender");
-                            iLength = _MulticastSender.ReceiveFrom(bytes, SocketFlags.None, ref keepMyPoint);
+                            iLength = _MulticastSender.ReceiveFrom(bytes, SocketFlags.None, ref remoteEndPoint);
                         }
                         catch (SocketException ex)
                         {
@@ -463,8 +463,8 @@ namespace cytaVel
                         {
                             //This should have enough to determine which kind of device this is and what it should do. 
                             string data = Encoding.ASCII.GetString(bytes, 0, iLength);
-                            keepMyPointV = (IPEndPoint)keepMyPoint;//turn  to IPEndPoint
-                            TraceLogger.LogVerbose("Got Response from..." + keepMyPointV.Address.ToString(), "EDUdpDeviceFinder", "_StartReeciveUnicast");
+                            remoteIpEndPoint = (IPEndPoint)remoteEndPoint;//turn  to IPEndPoint
+                            TraceLogger.LogVerbose("Got Response from..." + remoteIpEndPoint.Address.ToString(), "EDUdpDeviceFinder", "_StartReeciveUnicast");
                             // In a general search any reply with ST: and uuid: counts. In a
                             // specific search the reply must contain DeviceID.
                             if (((FindSpecificDeviceID == false) &&
@@ -506,7 +506,7 @@ namespace cytaVel
                                             string strDocUrl = data.Substring(iStart, iEnd + 4 - iStart);
 
                                             _FoundDevice Fd = new _FoundDevice();
-                                            Fd.DevEndPoint = (IPEndPoint)keepMyPoint;
+                                            Fd.DevEndPoint = (IPEndPoint)remoteEndPoint;
                                             Fd.strDocUrl = strDocUrl;
                                             Fd.strUniqueName = strUniqueName;
                                             // Each report runs on its own thread, so OnDeviceFound

@@ -98,13 +98,11 @@ namespace cytaVel
         /// </summary>
         static public bool IsCorrectFirmwareFile(string FileName, string ModelNumberWithFirmwareType)
         {
-            bool OK = false;
             if (ModelNumberWithFirmwareType == "")
             {
                 return true;
             }
-            OK = ((CheckIfCorrectFirmwareFile(FileName, ModelNumberWithFirmwareType) == 0) ? false : true);
-            return OK;
+            return CheckIfCorrectFirmwareFile(FileName, ModelNumberWithFirmwareType) != 0;
         }
         #endregion
 
@@ -139,10 +137,6 @@ namespace cytaVel
                 if (EDDeviceUtil.CheckCorrectArpEntry(EDDeviceUtil.ConvertLongToIPAddressString(RemoteIpAddress), strMAC))
                 {
                     LocalIpAddress = EDDeviceUtil.GetLocalIP((RemoteIpAddress & RemoteIpMask), RemoteIpMask);
-                    if (LocalIpAddress == 0)
-                    {
-                        LocalIpAddress = 0;
-                    }
                 }
                 else
                 {
@@ -158,10 +152,6 @@ namespace cytaVel
                 MAC[i] = MACAddress[i];
                
                 _CurrentMAC += MACAddress[i].ToString("X2");
-                if (i < (MACAddress.Length - 1))
-                {
-                    _CurrentMAC = _CurrentMAC ?? "";
-                }
             }
 
             // These checks run after the local IP lookup, so an unreachable device is reported
@@ -353,8 +343,7 @@ namespace cytaVel
             IPAddress[] addr = Dns.GetHostAddresses(strHostName);
             for (int n = 0; n < addr.Length; n++)
             {
-                IPAddress ip=addr[n];
-                return ip;
+                return addr[n];
             }
             return new IPAddress(new byte[4] );
         }

@@ -242,7 +242,7 @@ namespace cytaVel
                 _BootPSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 _BootPSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                 _BootPSocket.Bind(ipep);
-                EndPoint endpoint = (EndPoint)ipep;
+                EndPoint endpoint = ipep;
 
                 TraceLogger.LogInfo("Ready to receive (BOOTP)...", "MonitorStuckInUpgrade", "_MonitorBOOTPThreadFunction");
                 // Each listener is also released by the one-second receive timeout, so the loop
@@ -391,7 +391,7 @@ namespace cytaVel
                 // allow multiple sockets use the same port number
                 _TFTPSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
                 _TFTPSocket.Bind(ipep);
-                EndPoint endpoint = (EndPoint)ipep;
+                EndPoint endpoint = ipep;
 
                 TraceLogger.LogInfo("Ready to receive (TFTP)...", "MonitorStuckInUpgrade", "_MonitorTFTPThreadFunction");
 
@@ -567,10 +567,8 @@ namespace cytaVel
                 {
                     if (rTable[i].dwAddr == nIpAddr)
                     {
-                        string strTemp = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", rTable[i].bPhysAddr[0], rTable[i].bPhysAddr[1],
+                        macAddress = String.Format("{0:X2}:{1:X2}:{2:X2}:{3:X2}:{4:X2}:{5:X2}", rTable[i].bPhysAddr[0], rTable[i].bPhysAddr[1],
                                                 rTable[i].bPhysAddr[2], rTable[i].bPhysAddr[3], rTable[i].bPhysAddr[4], rTable[i].bPhysAddr[5]);
-                        
-                        macAddress = strTemp;
                         break;
                     }
                 }

@@ -21,13 +21,11 @@ namespace cytaVel
         /// </summary>
         private static TraceSwitch GetTraceSwitch()
         {
-            TraceSwitch loggingLevelSwitch = new TraceSwitch("TraceLevelSwitch", "Application Switch");
-            return loggingLevelSwitch;
+            return new TraceSwitch("TraceLevelSwitch", "Application Switch");
         }
         private static TraceSwitch GetExceptionTraceSwitch()
         {
-            TraceSwitch loggingLevelSwitch = new TraceSwitch("ExceptionTraceLevelSwitch", "Application Switch");
-            return loggingLevelSwitch;
+            return new TraceSwitch("ExceptionTraceLevelSwitch", "Application Switch");
         }
 
         public static void LogError(string message, string module)
