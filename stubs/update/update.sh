@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Stand-in: the vendor's update server that UpdateUrl names. Serves, on the test LAN's bridge
 # (http://10.77.0.1:8080/, lan.sh up first), update.json in the format edUpdateInfo
-# (002_cytaVel/src/BoostIoUtil.cs) reads, the firmware archive its "firmware" url names (a zip
+# (cytaVel/src/BoostIoUtil.cs) reads, the firmware archive its "firmware" url names (a zip
 # with one ED-<code>-FW<maj>.<min><type>.efw placeholder image per name in "versions") and the
 # setup archive its "boost.io" url names (Setup.exe built from Setup.cs, which only logs that it
 # ran to $EDLAN_DIR/update/setup.log: the installer is not rebuilt), with python3's http.server.
