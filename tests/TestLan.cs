@@ -16,9 +16,13 @@ namespace EDManager.Tests
     public class TestLanFixture : IDisposable
     {
         public const int NoOfDevices = 3;
+        private readonly string _Store = Path.Combine(Path.GetTempPath(), "edm-lan-store-" + Guid.NewGuid().ToString("N") + ".xml");
 
         public TestLanFixture()
         {
+            // The tests' virtual COM ports go to a device store of their own: ports installed on
+            // this machine before (the default store in the temp folder) would change the lists.
+            Environment.SetEnvironmentVariable("EDMANAGER_DEVICE_STORE", this._Store);
             // A test that ends while a device thread still fetches from a device aborts that
             // thread (CancelAllOperations, as the program does on exit). The aborted fetch never
             // gives its connection back, and Mono allows two per device address and port, so the
@@ -30,6 +34,8 @@ namespace EDManager.Tests
         public void Dispose()
         {
             Lan("down");
+            File.Delete(this._Store);
+            File.Delete(this._Store + ".lock");
         }
 
         public static string RepoRoot
