@@ -2501,9 +2501,9 @@ namespace cytaVel
 
 
         /// <summary>
-        /// The change runs on a new thread that immediately Invokes back. The menu is hidden and
-        /// the list focused first; the confirmation box only appears once this handler has
-        /// returned. The thread is a foreground thread.
+        /// The change runs on a new thread that immediately Invokes back. The menu is closed with
+        /// its submenus and the list focused first; the confirmation box only appears once this
+        /// handler has returned. The thread is a foreground thread.
         /// </summary>
         private void miCOMPorts_SelectedIndexChanged(object sender, EventArgs e)
         {
@@ -2512,7 +2512,7 @@ namespace cytaVel
             changeComNumberThread.Priority = ThreadPriority.Normal;
             changeComNumberThread.Start(sender);
             this.lvDevices.Select();
-            this.cmenuDevice.Hide();
+            this.cmenuDevice.Close();
         }
         /// <summary>
         /// Applies a COM number picked in a port submenu to _CurrentDevice. The handler is detached
